@@ -1,0 +1,31 @@
+/// <summary>
+/// Sends one request for the normalized key; a cancelled job sends nothing.
+/// </summary>
+internal sealed class Synchronizer : ChangeEventArgs
+{
+	protected override string Describe()
+	{
+		return StringTable.Get(19583) + Bucket + StringTable.Get(19333) + Key;
+	}
+
+	public Synchronizer(ClientCredentials credentials, StorageOptions options, string bucket, string key) : base(credentials, options, bucket, PathNormalizer.Normalize(key))
+	{
+	}
+
+	public override void Execute()
+	{
+		if (((ClientBase)this).IsCancelled)
+		{
+			return;
+		}
+		Prepare();
+		// The job is marked done before the request, so it counts as done even if the request
+		// throws.
+		IsDone = true;
+		OpenSource();
+		UpdateSpeed();
+		SetOffset(0L);
+		ExecuteForText();
+		LogDebug(string.Concat(StringTable.Get(19399), Bucket, StringTable.Get(15242), Key));
+	}
+}

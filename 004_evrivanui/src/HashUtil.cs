@@ -1,0 +1,39 @@
+using System.Security.Cryptography;
+using System.Text;
+
+#nullable disable
+public static class HashUtil
+{
+  private static readonly Encoding Utf8 = Encoding.UTF8;
+
+  /// <summary>
+  /// Text is encoded as UTF-8 before hashing.
+  /// </summary>
+  public static string ComputeSha256Hex(string text) => HexCodec.a(HashUtil.ComputeSha256(HashUtil.Utf8.GetBytes(text)));
+
+  /// <summary>
+  /// Hashes only the first length bytes; zero or a negative length means the whole array, so an
+  /// explicit zero-length prefix cannot be requested.
+  /// </summary>
+  public static byte[] ComputeSha256(byte[] data, int length = 0)
+  {
+    using (SHA256 shA256 = SHA256.Create())
+      return shA256.ComputeHash(data, 0, length > 0 ? length : data.Length);
+  }
+
+  public static string ComputeHmacSha256Hex(string text, string key)
+  {
+    return HexCodec.a(HashUtil.ComputeHmacSha256(HashUtil.Utf8.GetBytes(text), HashUtil.Utf8.GetBytes(key)));
+  }
+
+  public static byte[] ComputeHmacSha256(byte[] data, byte[] key)
+  {
+    using (HMACSHA256 hmacshA256 = new HMACSHA256(key))
+      return hmacshA256.ComputeHash(data);
+  }
+
+  /// <summary>
+  /// The 64 is the hex length of a 32-byte SHA-256 digest, two characters per byte.
+  /// </summary>
+  public static bool IsSha256Hex(string text) => HexCodec.c(text, 64 /*0x40*/);
+}

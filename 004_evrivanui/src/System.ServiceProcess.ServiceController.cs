@@ -1,0 +1,110 @@
+using System;
+using System.ServiceProcess;
+
+public static class ShellIntegration
+{
+    private static System.ServiceProcess.ServiceController Controller
+    {
+        get
+        {
+            // One shared instance; Refresh drops the cached status so each read reflects the
+            // service's current state.
+            ServiceController value = lazyController.Value;
+            value.Refresh();
+            return value;
+        }
+    }
+    public static bool IsInstalled
+    {
+        get
+        {
+            try
+            {
+                // Reading Status throws InvalidOperationException when no service by this name
+                // exists.
+                var status = Controller.Status;
+                return true;
+            }
+            catch (System.InvalidOperationException)
+            {
+                return false;
+            }
+        }
+    }
+    public static bool IsRunning => ServiceControllerStatus.Running == Status;
+    public static bool IsStopped => ServiceControllerStatus.Stopped == Status;
+    public static bool IsStopPending => ServiceControllerStatus.StopPending == Status;
+    /// <summary>
+    /// A missing service reports Stopped, so IsStopped is also true when it is not installed.
+    /// </summary>
+    public static ServiceControllerStatus Status => !IsInstalled ? ServiceControllerStatus.Stopped : Controller.Status;
+    public static void WaitUntilRunning()
+    {
+        Controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
+    }
+    public static void Start()
+    {
+        // Any failure, such as a denied request without administrator rights, hands the task to a
+        // hidden copy of this program.
+        try
+        {
+            Controller.Start();
+        }
+        catch
+        {
+            ProcessRelauncher.RelaunchForStart();
+        }
+    }
+    public static void Stop()
+    {
+        try
+        {
+            Controller.Stop();
+        }
+        catch
+        {
+            ProcessRelauncher.RelaunchForStop();
+        }
+    }
+    public static void Restart()
+    {
+        try
+        {
+            // Stop is skipped when the service is already stopped or stopping.
+            if (!(IsStopped || IsStopPending))
+            {
+                Controller.Stop();
+            }
+            // If the service is not Stopped within 5 seconds, this throws and the catch
+            // relaunches.
+            Controller.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5));
+            if (IsStopped)
+            {
+                Controller.Start();
+            }
+        }
+        catch
+        {
+            ProcessRelauncher.RelaunchForRestart();
+        }
+    }
+    public static void RestartApplication()
+    {
+        ProcessRelauncher.RelaunchForElevatedRestart();
+    }
+    private static readonly Lazy<ServiceController> lazyController = new Lazy<ServiceController>(ControllerFactory.Instance.CreateController);
+    [System.Serializable]
+    private sealed class ControllerFactory
+    {
+        public static readonly ShellIntegration.ControllerFactory Instance = new ShellIntegration.ControllerFactory();
+
+        public ControllerFactory()
+        {
+        }
+
+        internal ServiceController CreateController()
+        {
+            return new System.ServiceProcess.ServiceController(LocalizedText.bh(48318));
+        }
+    }
+}
