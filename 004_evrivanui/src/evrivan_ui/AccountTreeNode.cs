@@ -15,7 +15,7 @@ namespace evrivan_ui
         }
 
         public AccountTreeNode()
-            : base(hb.a(25329))
+            : base(LocalizedText.bh(25329))
         {
             this.ImageIndex = 5;
             // Same icon whether selected or not, so selection never changes it.
