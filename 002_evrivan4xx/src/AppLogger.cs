@@ -124,7 +124,7 @@ internal static class AppLogger
       }
       catch (Exception ex)
       {
-        FileLogWriter.Instance.Write(ex);
+        FileLogWriter.Instance.ReportException(ex);
       }
     }
   }

@@ -103,9 +103,9 @@ internal sealed class ChunkDownloader : FileTransferBase
 		});
 	}
 
-	public override void Download()
+	public override void Execute()
 	{
-		if (IsAborted)
+		if (IsCancelled)
 		{
 			return;
 		}

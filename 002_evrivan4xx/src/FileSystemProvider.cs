@@ -127,7 +127,7 @@ internal sealed class FileSystemProvider : EntryIndex
         return new FileEntry()
         {
             Path = path,
-            Size = probe.al_,
+            Size = probe.ContentLength,
             Created = probe.LastModified,
             IsReadOnly = ((isArchived == true) && (hasHiddenValue == false))
         };
@@ -148,7 +148,7 @@ internal sealed class FileSystemProvider : EntryIndex
         }
         return 31;
     }
-    public override int CreateFile(string path, long size, string contentType)
+    public override int Download(string path, long size, string contentType)
     {
         ClientBase request = null;
         // Large files go through the other request type only when the setting is enabled and the
@@ -227,11 +227,11 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         return this.RunRequest(new Synchronizer(this.ace, this.acf, this.acg, path));
     }
-    public override int RemoveDirectory(string path)
+    public override int DeleteDirectory(string path)
     {
         return this.RunRequest(new EncodedListing(this.ace, this.acf, this.acg, path));
     }
-    public override bool CopyDirectory(string source, string target)
+    public override bool RenameDirectory(string source, string target)
     {
         if ((string.IsNullOrEmpty(source) == false)
             && (string.IsNullOrEmpty(target) == false))
@@ -264,7 +264,7 @@ internal sealed class FileSystemProvider : EntryIndex
                         // Strips the source prefix and re-roots the item under target. Example:
                         // source "a/", target "b", item "a/x.txt" gives "b" + separator + "x.txt".
                         string targetPath = (string.IsNullOrEmpty(source)) ? item.Name : item.Name.Remove(0x0, source.Length);
-                        targetPath = targetPath.Insert(0x0, string.Concat(target, PathNormalizer.wb));
+                        targetPath = targetPath.Insert(0x0, string.Concat(target, PathNormalizer.Separator));
                         if ((item.IsPlaceholder == true))
                         {
                             targetPath = PathNormalizer.b(targetPath);
@@ -278,7 +278,7 @@ internal sealed class FileSystemProvider : EntryIndex
         }
         return false;
     }
-    public override bool EntryExists(string path)
+    public override bool IsEmpty(string path)
     {
         if ((string.IsNullOrEmpty(path) == false))
         {

@@ -32,3 +32,9 @@ static class HashHelper {
         }
     }
 }
+
+/// <summary>
+/// The hash behind HashHelper: SHA-1.
+/// </summary>
+sealed class HashProvider : System.Security.Cryptography.SHA1Managed {
+}

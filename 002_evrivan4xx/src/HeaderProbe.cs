@@ -37,7 +37,7 @@ internal sealed class HeaderProbe : ClientBase
 		Key = key;
 	}
 
-	public override void Probe()
+	public override void Execute()
 	{
 		if (IsCancelled)
 		{

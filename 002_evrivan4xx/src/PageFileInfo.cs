@@ -1,10 +1,10 @@
-internal sealed class PageFileInfo : PageOperation
+internal sealed class PageFileInfo : ChangeEventArgs
 {
     protected override string Describe()
     {
         if (!this.bq)
         {
-            return StringTable.bi(22009) + this.xd + StringTable.bi(21769) + this.wy + StringTable.bi(21774) + this.wz;
+            return StringTable.bi(22009) + this.xd + StringTable.bi(21769) + this.Bucket + StringTable.bi(21774) + this.Key;
         }
         return StringTable.bi(21760) + this.xd;
     }
@@ -16,32 +16,32 @@ internal sealed class PageFileInfo : PageOperation
         // work.
         try
         {
-            this.al_ = PathUtils.GetFileLength(e);
+            this.ContentLength = PathUtils.GetFileLength(e);
         }
         catch
         {
         }
     }
 
-    public override void Process()
+    public override void Execute()
     {
-        base.at();
-        this.wu = true;
-        this.ap();
+        base.Prepare();
+        this.IsDone = true;
+        this.OpenSource();
         // The length is re-read so a file that changed since construction is sent at its current
         // size.
-        this.al_ = PathUtils.GetFileLength(this.xd);
-        this.j(StringTable.bi(21785), AliasResolver.Resolve(this.wz));
-        this.a();
-        base.Process();
-        if (!this.xi)
+        this.ContentLength = PathUtils.GetFileLength(this.xd);
+        this.AddHeader(StringTable.bi(21785), AliasResolver.Resolve(this.Key));
+        this.ResetProgress();
+        base.Execute();
+        if (!this.IsCancelled)
         {
-            this.au(StringTable.bi(21782) + this.xd + StringTable.bi(21821) + this.wy + StringTable.bi(21813) + this.wz);
+            this.LogDebug(StringTable.bi(21782) + this.xd + StringTable.bi(21821) + this.Bucket + StringTable.bi(21813) + this.Key);
         }
     }
 
     public override string ToString()
     {
-        return StringTable.bi(21815) + this.xd + StringTable.bi(21848) + this.wy + StringTable.bi(21850) + this.wz;
+        return StringTable.bi(21815) + this.xd + StringTable.bi(21848) + this.Bucket + StringTable.bi(21850) + this.Key;
     }
 }

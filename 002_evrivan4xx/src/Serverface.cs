@@ -68,7 +68,8 @@ internal static class UrlBuilder
     private static string MakeRequest (string svc, string argList)
     {
         // A null argList concatenates as empty, which gives the no-argument form.
-        return StringTable.Get(29920) + svc + StringTable.Get(29724) + ClientConstants.AgentName + argList;
+        // EVRIVAN_SERVER_URL, when set, points the requests at a stand-in server on this machine.
+        return (Environment.GetEnvironmentVariable("EVRIVAN_SERVER_URL") ?? StringTable.Get(29920)) + svc + StringTable.Get(29724) + ClientConstants.AgentName + argList;
     }
 
     private static string MakeRequestNoArgs (string svc)

@@ -94,6 +94,18 @@ static class EventLogger
     public static readonly string SourceName = StringTable.bi(29444);
 }
 
+/// <summary>
+/// Base of the tasks addressed to the vendor's server (ConfigurableOperation, StartupTask,
+/// PortSettingTask, ActivationTask).
+/// </summary>
+abstract class aq
+{
+    /// <summary>
+    /// Hash of the configuration given to the last ConfigurableOperation, shared by every task.
+    /// </summary>
+    public static string i_;
+}
+
 sealed class ConfigurableOperation : aq
 {
     readonly string configuration;
@@ -159,6 +171,15 @@ static class SettingsCache
             s_namesMapping[key] = a_cValue;
         }
     }
+}
+
+/// <summary>
+/// Status names of a StatusReport and their codes: the reverse lookup of ResultCodeCatalog, strict,
+/// so a name missing from it throws.
+/// </summary>
+static class az
+{
+    public static readonly ResultCodeCatalog b = new ResultCodeCatalog { IsStrict = true, CaseInsensitive = true };
 }
 
 sealed class StatusReport

@@ -50,7 +50,7 @@ static class SettingsFile
             // A missing or unreadable file is logged and treated as an empty list, so callers
             // never get an exception from loading.
             AppLogger.LogWarning(string.Format("Error reading logs container. Exception: {0}", err));
-            FileLogWriter.Instance.a(err);
+            FileLogWriter.Instance.ReportException(err);
         }
         return new VirtualDriveSession[0];
     }

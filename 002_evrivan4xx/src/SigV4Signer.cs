@@ -68,20 +68,20 @@ internal static class SigV4Signer
 	private static byte[] DeriveSigningKey(DateTime date, string secret, string region, string service)
 	{
 		ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
-		byte[] data = Hmac.c(aSCIIEncoding.GetBytes(ClockOffset.FormatUtcAlt(date)), aSCIIEncoding.GetBytes("AWS4" + secret));
-		byte[] data2 = Hmac.c(aSCIIEncoding.GetBytes(region), data);
-		byte[] data3 = Hmac.c(aSCIIEncoding.GetBytes(service), data2);
-		return Hmac.c(aSCIIEncoding.GetBytes("aws4_request"), data3);
+		byte[] data = HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes(ClockOffset.FormatUtcAlt(date)), aSCIIEncoding.GetBytes("AWS4" + secret));
+		byte[] data2 = HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes(region), data);
+		byte[] data3 = HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes(service), data2);
+		return HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes("aws4_request"), data3);
 	}
 
 	private static string BuildAuthorizationHeader(DateTime date, string signature, string accessKey, string region, string service, SortedDictionary<string, string> headers)
 	{
 		string dateText = ClockOffset.FormatUtcAlt(date);
 		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.Append("AWS4-HMAC-SHA256\n");
-		stringBuilder.Append("" + accessKey + "/" + dateText + "/" + region + "/" + service + "/aws4_request\n");
-		stringBuilder.Append("host:" + SigV4Signer.SignedHeaders(headers) + "\n");
-		stringBuilder.Append("\n" + signature + "\n");
+		stringBuilder.Append("AWS4-HMAC-SHA256 ");
+		stringBuilder.Append("Credential=" + accessKey + "/" + dateText + "/" + region + "/" + service + "/aws4_request, ");
+		stringBuilder.Append("SignedHeaders=" + SigV4Signer.SignedHeaders(headers) + ", ");
+		stringBuilder.Append("Signature=" + signature);
 		return stringBuilder.ToString();
 	}
 
@@ -103,8 +103,8 @@ internal static class SigV4Signer
 	{
 		StringBuilder stringBuilder = new StringBuilder();
 		stringBuilder.Append(method + "\n");
-		// A null uri signs PathNormalizer.wb as the path.
-		stringBuilder.Append(((uri == null) ? PathNormalizer.wb : uri.AbsolutePath) + "\n");
+		// A null uri signs PathNormalizer.Separator as the path.
+		stringBuilder.Append(((uri == null) ? PathNormalizer.Separator : uri.AbsolutePath) + "\n");
 		stringBuilder.Append(SigV4Signer.ToQueryString(parameters) + "\n");
 		stringBuilder.Append(SigV4Signer.CanonicalHeaders(headers) + "\n");
 		stringBuilder.Append(SigV4Signer.SignedHeaders(headers) + "\n");
@@ -113,8 +113,8 @@ internal static class SigV4Signer
 		stringToSign.Append(StringTable.bi(5906));
 		stringToSign.Append(ClockOffset.FormatUtcPrecise(date) + "\n");
 		stringToSign.Append(SigV4Signer.CredentialScope(date, region, service) + "\n");
-		stringToSign.Append(Hmac.a(stringBuilder.ToString()));
+		stringToSign.Append(HashUtil.ComputeSha256Hex(stringBuilder.ToString()));
 		byte[] key = SigV4Signer.DeriveSigningKey(date, credentials.p, region, service);
-		return HexConverter.ToHexString(Hmac.c(Encoding.ASCII.GetBytes(stringToSign.ToString()), key));
+		return HexConverter.ToHexString(HashUtil.ComputeHmacSha256(Encoding.ASCII.GetBytes(stringToSign.ToString()), key));
 	}
 }

@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-internal static class StringCipher {
+internal static class KeyedPasswordCipher {
     public static string Encrypt(string inputText, string password) {
         if (string.IsNullOrEmpty(inputText) || string.IsNullOrEmpty(password)) {
             return string.Empty;

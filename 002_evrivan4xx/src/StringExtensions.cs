@@ -12,7 +12,7 @@ internal static class StringExtensions
   {
     // Splits on CR and LF separately; RemoveEmptyEntries keeps a CRLF pair from yielding a blank
     // line.
-    return value.SplitTrimmed(new[] { '\r', '\n' }, trimLines: true);
+    return value.SplitTrimmed(new[] { '\r', '\n' }, trimLines: false);
   }
 
   public static string[] SplitSpaces(this string value)

@@ -403,7 +403,7 @@ internal sealed class VirtualDriveSession
     private string ToVirtual(string path)
     {
         string normalized = PathNormalizer.ResolveFullPath(path);
-        string virtualRoot = PathNormalizer.Canonicalize(PathNormalizer.ResolveFullPath(volumeSettings.VirtualRoot));
+        string virtualRoot = PathNormalizer.Normalize(PathNormalizer.ResolveFullPath(volumeSettings.VirtualRoot));
 
         if (!string.IsNullOrEmpty(virtualRoot))
         {
@@ -709,7 +709,7 @@ internal sealed class VirtualDriveSession
             // -1 means the remote size has not been looked up yet for this handle.
             if (-1L == file.RemoteSize)
             {
-                FileEntry remote = m_file_list_manager.GetEntry(file.Path);
+                FileEntry remote = m_file_list_manager.ResolveEntry(file.Path);
                 if (null != remote)
                 {
                     file.RemoteSize = remote.Size;
@@ -838,7 +838,7 @@ internal sealed class VirtualDriveSession
             return result;
         }
 
-        FileEntry entry = m_file_list_manager.GetEntry(normalized);
+        FileEntry entry = m_file_list_manager.ResolveEntry(normalized);
         if (null == entry)
         {
             // Missing paths get an invalid placeholder. It is cached like real entries, so
@@ -961,7 +961,7 @@ internal sealed class VirtualDriveSession
             {
                 // A queued upload's size takes precedence over the indexed size, so listings show
                 // the size of unsent local changes.
-                var source = m_storage.Get(NormalizePath(fileToReturn.Path));
+                var source = m_storage.Get(NormalizePath(args.DirectoryName + PathNormalizer.VirtualSeparator + fileToReturn.Path));
                 if (null != source)
                 {
                     fileToReturn.Size = source.Size;
@@ -1040,8 +1040,9 @@ internal sealed class VirtualDriveSession
             file.LocalStream.Flush();
 
             // remote holds the size before truncation when a remote copy exists, else -1. A resize
-            // therefore counts as a change unless the final size equals that value.
-            file.IsModified = file.Size != remote;
+            // therefore counts as a change unless the final size equals that value; earlier changes
+            // of the handle still count.
+            file.IsModified |= file.Size != remote;
 
             // Any queued upload for the path is dropped after a resize, so the upload built at
             // close replaces it.
@@ -1180,6 +1181,10 @@ internal sealed class VirtualDriveSession
                         m_caches.MoveFile(normalized, newName);
                     }
                 }
+                else
+                {
+                    args.ResultCode = 31;
+                }
 
                 return;
             }
@@ -1242,7 +1247,7 @@ internal sealed class VirtualDriveSession
 
         // Reached when there is no queued upload or the store rename failed. The rename then goes
         // to the index, and its non-zero status is handed back to the driver.
-        int status = m_file_list_manager.RenameFile(oldPath, newName);
+        int status = m_file_list_manager.RenameEntry(oldPath, newName);
         if (status == 0)
         {
             if (cachePolicy.IsActive)
@@ -1283,7 +1288,7 @@ internal sealed class VirtualDriveSession
             {
                 if (-1L == file.RemoteSize)
                 {
-                    var remote = m_file_list_manager.GetEntry(file.Path);
+                    var remote = m_file_list_manager.ResolveEntry(file.Path);
                     if (null != remote)
                     {
                         file.RemoteSize = remote.Size;
@@ -1426,9 +1431,9 @@ internal sealed class VirtualDriveSession
                 {
                     // The range cache is dropped when the position falls outside it, so the index
                     // read starts a new one for this region.
-                    if (null != file.RangeCache && !file.RangeCache.Contains(args.Position))
+                    if (null != file.RangeCache && !file.RangeCache.IsAtPosition(args.Position))
                     {
-                        file.RangeCache.Destroy();
+                        file.RangeCache.Release();
 
                         file.RangeCache = null;
                     }
@@ -1436,11 +1441,11 @@ internal sealed class VirtualDriveSession
                     int readbytes = 0;
                     // The index read may create or replace RangeCache through the ref argument,
                     // which is why it is used right after the call.
-                    if (m_file_list_manager.Read(file.Path, args.Position, buffer, (int)args.BytesToRead, ref readbytes, ref file.RangeCache))
+                    if (m_file_list_manager.TransferData(file.Path, args.Position, buffer, (int)args.BytesToRead, ref readbytes, ref file.RangeCache))
                     {
                         args.BytesRead = readbytes;
 
-                        file.RangeCache.Add(args.Position, (int)args.BytesRead);
+                        file.RangeCache.SetEndPosition(args.Position, (int)args.BytesRead);
 
                         // Data read from the index is also written into the memory cache so later
                         // reads of the same region can skip the index.
@@ -1534,7 +1539,7 @@ internal sealed class VirtualDriveSession
                     if (chunk.Offset >= start && localend > chunk.Offset)
                     {
                         start_position_in_file = chunk.Offset;
-                        available_space_to_read = (int)(localend - chunk.Offset);
+                        available_space_to_read = (int)(Math.Min(localend, chunk.Offset + chunk.Length) - chunk.Offset);
                         start_position = (int)(chunk.Offset - start);
                     }
 
@@ -1592,8 +1597,8 @@ internal sealed class VirtualDriveSession
             // on read.
             file.WrittenRanges.Add(new ByteRange(args.Position, (int)args.BytesWritten));
 
-            // A short write leaves the file marked unmodified.
-            file.IsModified = args.BytesWritten == args.BytesToWrite;
+            // A short write does not mark the file modified.
+            file.IsModified |= args.BytesWritten == args.BytesToWrite;
         }
         catch (Exception ex)
         {

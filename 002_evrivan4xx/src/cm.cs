@@ -18,7 +18,7 @@ internal abstract class DownloadBase : FileTransfer
 		{
 			this.FilePath = PathUtils.NormalizePath(filePath);
 		}
-		public override void Download()
+		public override void Execute()
 		{
 			if (IsCancelled) return;
 
@@ -50,7 +50,7 @@ internal abstract class DownloadBase : FileTransfer
 	}
 internal sealed class FullDownload : DownloadBase
 	{
-		protected override string DescribeTransfer()
+		protected override string Describe()
 		{
 			return string.Format(
 				  StringTable.Get(24714)
@@ -79,7 +79,7 @@ internal sealed class FullDownload : DownloadBase
 			)
 		{
 		}
-		public override void Download()
+		public override void Execute()
 		{
 			this.PrepareTarget();
 
@@ -88,10 +88,10 @@ internal sealed class FullDownload : DownloadBase
 			if (!FileTransfer.CanStore(this.FilePath, this.Length))
 				throw new System.Exception(StringTable.Get(24742));
 
-			base.Download();
+			base.Execute();
 			// An aborted transfer leaves the partial file in place; it is not verified, moved or
 			// logged.
-			if (this.IsAborted) return;
+			if (this.IsCancelled) return;
 
 			// The hash is checked on the partial file before it is moved, so FilePath only ever
 			// receives a verified file.
@@ -108,14 +108,14 @@ internal sealed class FullDownload : DownloadBase
 		public override void RemovePartialFile()
 		{
 			if (PathUtils.FileExists(RangeHeader)) {
-				PartialFileCleaner.Remove(RangeHeader);
+				PathUtils.DeleteFileWithRetry(RangeHeader);
 			}
 			base.RemovePartialFile();
 		}
 	}
 internal sealed class RangeDownload : DownloadBase
 	{
-		protected override string DescribeTransfer()
+		protected override string Describe()
 		{
 			return string.Format(
 				  StringTable.Get(23553)
@@ -156,10 +156,10 @@ internal sealed class RangeDownload : DownloadBase
 				return FileTransfer.GetPartialPath(this.FilePath, this.Offset, this.Length);
 			}
 		}
-		public override void Download()
+		public override void Execute()
 		{
-			base.Download();
-			if (this.IsAborted) return;
+			base.Execute();
+			if (this.IsCancelled) return;
 
 			this.LogTrace(string.Format(
 				  StringTable.Get(23605)

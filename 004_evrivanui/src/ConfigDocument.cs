@@ -104,14 +104,14 @@ public sealed class ConfigDocument : ModelValidator
                 return new string[] { };
             }
             else { 
-                return Details.value.SplitArr(";");
+                return Details.value.SplitByString(";");
             }
         }
         set
         {
             // Setting an empty list stores an empty string, so reading it back gives an empty
             // array.
-            Details.value = value.IsEmpty() ? string.Empty : String.Join(";", value);
+            Details.value = value.IsNullOrEmpty() ? string.Empty : String.Join(";", value);
         }
     }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-public class DriveTypeLabels : gb<DriveType>
+internal class DriveTypeLabels : TypedLookup<DriveType>
 {
 	public static DriveTypeLabels Instance
 	{

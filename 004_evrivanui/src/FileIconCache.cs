@@ -116,7 +116,7 @@ public static class FileIconCache
             catch (System.Exception e)
             {
                 // Assert the exception.
-                bw.q(string.Format(LocalizedText.bh(48944), e));
+                AppLogger.LogDebug(string.Format(LocalizedText.bh(48944), e));
 
                 // Return the default index.
                 return num;
@@ -156,7 +156,7 @@ public static class FileIconCache
             catch (System.InvalidOperationException e)
             {
                 // Assert the exception.
-                bw.p(e.ToString());
+                AppLogger.LogDebug(e.ToString());
 
                 // Return the default index.
                 return num;

@@ -9,7 +9,7 @@ public static class HashUtil
   /// <summary>
   /// Text is encoded as UTF-8 before hashing.
   /// </summary>
-  public static string ComputeSha256Hex(string text) => HexCodec.a(HashUtil.ComputeSha256(HashUtil.Utf8.GetBytes(text)));
+  public static string ComputeSha256Hex(string text) => HexConverter.ToHexString(HashUtil.ComputeSha256(HashUtil.Utf8.GetBytes(text)));
 
   /// <summary>
   /// Hashes only the first length bytes; zero or a negative length means the whole array, so an
@@ -23,7 +23,7 @@ public static class HashUtil
 
   public static string ComputeHmacSha256Hex(string text, string key)
   {
-    return HexCodec.a(HashUtil.ComputeHmacSha256(HashUtil.Utf8.GetBytes(text), HashUtil.Utf8.GetBytes(key)));
+    return HexConverter.ToHexString(HashUtil.ComputeHmacSha256(HashUtil.Utf8.GetBytes(text), HashUtil.Utf8.GetBytes(key)));
   }
 
   public static byte[] ComputeHmacSha256(byte[] data, byte[] key)
@@ -35,5 +35,5 @@ public static class HashUtil
   /// <summary>
   /// The 64 is the hex length of a 32-byte SHA-256 digest, two characters per byte.
   /// </summary>
-  public static bool IsSha256Hex(string text) => HexCodec.c(text, 64 /*0x40*/);
+  public static bool IsSha256Hex(string text) => HexConverter.IsHexOfLength(text, 64 /*0x40*/);
 }

@@ -10,7 +10,7 @@ static class Program
     {
         try
         {
-            UnhandledExceptionHandler.Instance.BindToUnhandledExceptions();
+            UnhandledExceptionHandler.Instance.RegisterHandlers();
             // Any argument means a one-off task; the window and update check never run.
             if (HandleCommandLine(args))
             {
@@ -31,7 +31,7 @@ static class Program
         }
         catch (Exception ex)
         {
-            UnhandledExceptionHandler.Instance.HandleException(ex);
+            UnhandledExceptionHandler.Instance.ReportException(ex);
         }
     }
 

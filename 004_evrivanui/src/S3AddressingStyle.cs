@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using evrivan_lib;
 
-public class S3AddressingStyle : gb<S3AddressingModel>
+internal class S3AddressingStyle : TypedLookup<S3AddressingModel>
 {
     // .NET guarantees thread safety for static initialization
     // https://msdn.microsoft.com/en-us/library/system.lazy(v=vs.110).aspx#ThreadSafety

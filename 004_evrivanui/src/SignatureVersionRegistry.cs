@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-public class SignatureVersionRegistry : gb<fa>
+internal class SignatureVersionRegistry : TypedLookup<evrivan_lib.SignatureVersion>
 {
     public static SignatureVersionRegistry Instance
     {
@@ -11,10 +11,10 @@ public class SignatureVersionRegistry : gb<fa>
     private static readonly Lazy<SignatureVersionRegistry> instance = new Lazy<SignatureVersionRegistry>(() => new SignatureVersionRegistry());
 
     /// <summary>
-    /// Maps fa.b and fa.c to their text forms; fa.d is passed to the base as the value for anything
+    /// Maps V2 and V4 to their text forms; Unknown is passed to the base as the value for anything
     /// else.
     /// </summary>
-    private SignatureVersionRegistry() : base(new Dictionary<fa, String>(){{ fa.b, LocalizedText.bh(56264) }, { fa.c, LocalizedText.bh(55867) }}, fa.d, null)
+    private SignatureVersionRegistry() : base(new Dictionary<evrivan_lib.SignatureVersion, String>(){{ evrivan_lib.SignatureVersion.V2, LocalizedText.bh(56264) }, { evrivan_lib.SignatureVersion.V4, LocalizedText.bh(55867) }}, evrivan_lib.SignatureVersion.Unknown, null)
     {
     }
 }

@@ -1,6 +1,6 @@
 using System;
 
-public class StatusNames : EnumDescDictionary<ServiceState>
+internal class StatusNames : TypedLookup<ServiceState>
 {
     public static StatusNames Instance
     {

@@ -92,6 +92,38 @@ public static class ShellIntegration
     {
         ProcessRelauncher.RelaunchForElevatedRestart();
     }
+    /// <summary>
+    /// Makes the service run: it is started unless it already runs, and the task ends once it
+    /// runs; a service that is not installed cannot run, so the wait throws.
+    /// </summary>
+    public static void Initialize()
+    {
+        if (!IsRunning)
+        {
+            Start();
+        }
+        WaitUntilRunning();
+    }
+    /// <summary>
+    /// The service unmounts every drive when it stops, so this stops it and waits until it has
+    /// stopped; a service that is not running has no drive mounted and is left alone.
+    /// </summary>
+    public static void Unmount()
+    {
+        if (IsRunning)
+        {
+            Stop();
+            Controller.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 30));
+        }
+    }
+    /// <summary>
+    /// Shows the registry key that holds the service's settings; nothing is read, written or
+    /// created there.
+    /// </summary>
+    public static void ShowKey()
+    {
+        System.Windows.Forms.MessageBox.Show(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\" + lazyController.Value.ServiceName, lazyController.Value.ServiceName);
+    }
     private static readonly Lazy<ServiceController> lazyController = new Lazy<ServiceController>(ControllerFactory.Instance.CreateController);
     [System.Serializable]
     private sealed class ControllerFactory

@@ -1,23 +1,23 @@
 using System;
 using System.Windows.Forms;
 
-internal sealed class UnhandledExceptionHandler : ExceptionHandlerBase {
+internal sealed class UnhandledExceptionHandler : CrashReporter {
     public static UnhandledExceptionHandler Instance {
         get {
             return instance.Value;
         }
     }
 
-    public override void BindToUnhandledExceptions() {
+    public override void RegisterHandlers() {
         // Keeps the base bindings and also routes Windows Forms UI-thread exceptions here.
-        base.BindToUnhandledExceptions();
+        base.RegisterHandlers();
         Application.ThreadException += new System.Threading.ThreadExceptionEventHandler(this.OnThreadException);
     }
 
-    protected override void LogException(string message) {
+    protected override void Submit(string message) {
         // Logging failures are swallowed so the report dialog is still shown.
         try {
-            Log.WriteError(message);
+            AppLogger.LogError(message);
         } catch {
         }
 
@@ -34,12 +34,12 @@ internal sealed class UnhandledExceptionHandler : ExceptionHandlerBase {
         }
 
         if (DialogResult.OK == result) {
-            ErrorReportSender.SendReport(message);
+            PayloadUploader.PostPayload(message);
         }
     }
 
     private void OnThreadException(object sender, System.Threading.ThreadExceptionEventArgs e) {
-        this.HandleException(e.Exception);
+        this.ReportException(e.Exception);
     }
 
     private static readonly Lazy<UnhandledExceptionHandler> instance = new Lazy<UnhandledExceptionHandler>(() => new UnhandledExceptionHandler());

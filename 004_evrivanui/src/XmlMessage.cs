@@ -5,9 +5,9 @@ using System.Security;
 
 using evrivan_lib;
 
-public class XmlMessage
+internal class XmlMessage
 {
-    public ev Header = new ev();
+    public ServiceOptions Header = new ServiceOptions();
     public String[] Items = new String[0];
 
     /// <summary>
@@ -21,7 +21,7 @@ public class XmlMessage
         // XML header.
         builder.Append(LocalizedText.bh(55519) + RootTag + LocalizedText.bh(55517));
 
-        builder.Append(Header.a());
+        builder.Append(Header.ToXml());
 
         // Each item is passed through SecurityElement.Escape so markup characters in its text
         // cannot break the message structure.
@@ -37,10 +37,10 @@ public class XmlMessage
     {
         // Items are read back from child nodes whose name matches the item tag; other children of
         // the wrapper are ignored, and an empty wrapper gives an empty array.
-        var root = fw.c(xml).au_;
+        var root = XmlSettingsDocument.Create(xml).RootElement;
         var message = new XmlMessage
         {
-            Header = ev.b(root[ev.f].OuterXml),
+            Header = ServiceOptions.FromXml(root[ServiceOptions.RootElement].OuterXml),
         };
 
         message.Items = root[LocalizedText.bh(55495)].ChildNodes.Cast<XmlNode>().Where(node => LocalizedText.bh(56266) == node.Name).Select(node => node.InnerText).ToArray();

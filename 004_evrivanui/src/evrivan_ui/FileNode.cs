@@ -18,7 +18,7 @@ namespace evrivan_ui
             : base(fileName)
         {
             // Icon follows the file name given here; renaming the node later does not update it.
-            int imageIndex = evrivan_lib.ImageUtils.getFileImageIndex(fileName);
+            int imageIndex = FileIconCache.GetIconIndex(fileName);
             this.ImageIndex = imageIndex;
             this.SelectedImageIndex = imageIndex;
         }

@@ -1,0 +1,34 @@
+using System;
+
+/// <summary>
+/// Runs one request and says whether it succeeded.
+/// </summary>
+internal static class StateValue
+{
+    /// <summary>
+    /// False when the request threw; its S3 error code, if the server gave one, is in xj.
+    /// </summary>
+    public static bool c(ClientBase r)
+    {
+        try
+        {
+            r.Execute();
+            return true;
+        }
+        catch (Exception e)
+        {
+            AppLogger.LogWarning(r.GetType().Name + " " + r.Bucket + "/" + r.Key + ": " + e.Message);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// A task for the vendor's server: that server cannot be reached from here, so the task
+    /// fails without sending anything.
+    /// </summary>
+    public static bool c(aq task)
+    {
+        AppLogger.LogWarning(task.GetType().Name + ": no vendor server here");
+        return false;
+    }
+}
