@@ -8,8 +8,9 @@ using System.Xml;
 /// <summary>
 /// Lists a bucket's keys under a prefix (S3 ListObjects), page by page into an_. A page holds up
 /// to maxKeys items (0: the server's page size); at most maxPages pages are read (0: all). With
-/// useDelimiter the listing stops at "/" and the prefix is taken in its folder form, so the items
-/// are the folder's direct children and its subfolders come back as placeholders.
+/// useDelimiter the listing stops at "/": below a folder form prefix ("a/") the items are the
+/// folder's direct children and its subfolders come back as placeholders; a plain prefix ("a")
+/// gives the key itself and its folder form, as ResolveEntry asks.
 /// </summary>
 internal sealed class CodeTable : ClientBase
 {
@@ -39,7 +40,7 @@ internal sealed class CodeTable : ClientBase
     {
         Bucket = bucket;
         Key = string.Empty;
-        c = useDelimiter ? PathNormalizer.b(prefix) : (prefix ?? string.Empty);
+        c = prefix ?? string.Empty;
         this.marker = marker;
         this.maxKeys = maxKeys;
         this.maxPages = maxPages;

@@ -202,16 +202,17 @@ internal sealed class FileCache
                     entries.Add(parent_path, new ItemCache());
                 }
 
-                // An existing entry keeps its IsDirectory and IsValid flags; only the size is
-                // taken from in_metadata.
+                // An existing entry keeps its IsDirectory flag; its validity is taken from
+                // in_metadata, so a path looked up again after its entry expired is served as found
+                // (or missing) from then on, not with the expired entry's flag.
                 FileEntry entry = entries[parent_path].Find(name);
                 if (entry == null)
                 {
                     entry = new FileEntry();
                     entry.Path = name;
                     entry.IsDirectory = in_metadata.IsDirectory;
-                    entry.IsValid = in_metadata.IsValid;
                 }
+                entry.IsValid = in_metadata.IsValid;
 
                 // A size of -1 means unknown; in that case the cached size is kept.
                 if (in_metadata.Size != -1L)

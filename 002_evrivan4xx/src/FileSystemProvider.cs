@@ -200,7 +200,7 @@ internal sealed class FileSystemProvider : EntryIndex
     public override ItemCache ListDirectory(string path)
     {
         ItemCache result = new ItemCache();
-        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 0, 0, true);
+        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.b(path), null, 0, 0, true);
         if (StateValue.c(request) == false)
         {
             result.Label = request.aj_;
