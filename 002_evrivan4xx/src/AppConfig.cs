@@ -58,10 +58,6 @@ internal sealed class AppConfigData
     public IntSetting ThrottleRate;
     public BoolSetting ParallelHashing;
 
-    /// <summary>Upload hash on.</summary>
-    public BoolSetting c;
-    /// <summary>Upload hash algorithm id (HashDigest.CreateAlgorithm).</summary>
-    public int @as;
     /// <summary>Segmented download on.</summary>
     public BoolSetting s;
     /// <summary>Size in bytes above which a download is segmented.</summary>
@@ -95,8 +91,6 @@ internal sealed class AppConfigData
             Throttling = new BoolSetting(bool.Parse(Read(values, "Throttling", "false"))),
             ThrottleRate = new IntSetting(int.Parse(Read(values, "ThrottleRate", "0"))),
             ParallelHashing = new BoolSetting(bool.Parse(Read(values, "ParallelHashing", "false"))),
-            c = new BoolSetting(bool.Parse(Read(values, "UploadHash", "false"))),
-            @as = int.Parse(Read(values, "UploadHashAlgorithm", "2")),
             s = new BoolSetting(bool.Parse(Read(values, "SegmentedDownload", "false"))),
             t = new IntSetting(int.Parse(Read(values, "SegmentedDownloadThreshold", "0"))),
         };

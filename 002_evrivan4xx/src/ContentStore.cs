@@ -232,17 +232,10 @@ internal sealed class ContentStore
 
     private bool Upload(string key, string localPath)
     {
-        try
+        // StateValue.c catches and logs the request's failure.
+        if (StateValue.c(new PageFileInfo(credentials, options, bucket, key, localPath)))
         {
-            if (StateValue.c(new PageFileInfo(credentials, options, bucket, key, localPath)))
-            {
-                return true;
-            }
-        }
-        catch (Exception ex)
-        {
-            AppLogger.LogError(string.Format("upload of {0} failed: {1}", key, ex));
-            return false;
+            return true;
         }
 
         AppLogger.LogWarning(string.Format("upload of {0} failed", key));

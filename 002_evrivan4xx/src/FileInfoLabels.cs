@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using evrivan_lib;
 
 /// <summary>
@@ -18,14 +19,7 @@ internal static class FileInfoLabels
     /// <summary>
     /// Name to class, strict: an unknown name throws KeyNotFoundException.
     /// </summary>
-    public static readonly Dictionary<string, StorageClass> StorageClasses = new Dictionary<string, StorageClass>()
-    {
-        { "STANDARD", StorageClass.STANDARD },
-        { "STANDARD_IA", StorageClass.STANDARD_IA },
-        { "ONEZONE_IA", StorageClass.ONEZONE_IA },
-        { "REDUCED_REDUNDANCY", StorageClass.REDUCED_REDUNDANCY },
-        { "UNKNOWN", StorageClass.UNKNOWN }
-    };
+    public static readonly Dictionary<string, StorageClass> StorageClasses = Names.ToDictionary(n => n.Value, n => n.Key);
 
     /// <summary>
     /// Both ways, lenient: an unknown class or name gives UNKNOWN.

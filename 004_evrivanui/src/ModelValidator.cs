@@ -37,14 +37,12 @@ public class ModelValidator
     public readonly ConfigKind Kind;
 
     /// <summary>
-    /// The model's own file name, without a folder.
+    /// fileName is the model's default file name; no caller reads it back, since load and save
+    /// are given the path.
     /// </summary>
-    public readonly string FileName;
-
     protected ModelValidator(ConfigKind kind, string fileName)
     {
         Kind = kind;
-        FileName = fileName;
         foreach (var field in Fields)
         {
             field.SetValue(this, Activator.CreateInstance(field.FieldType));
@@ -107,7 +105,7 @@ public class ModelValidator
     }
 
     /// <summary>
-    /// Writes the section header and every setting, replacing the whole file; a null text is
+    /// Writes the section header and every setting after the file's other lines; a null text is
     /// written as empty.
     /// </summary>
     public void save(string fileName)

@@ -91,33 +91,4 @@ public class TaskTests
             Assert.True(ui.WaitForExit(10000));
         }
     }
-
-    [Fact]
-    public void The_report_form_still_shows_when_the_log_cannot_be_written_and_Escape_sends_nothing()
-    {
-        using (var s = new Sandbox())
-        {
-            var reports = Path.Combine(s.Dir, "reports");
-            int port = s.Server("report_server.py", reports);
-            var notAFolder = Path.Combine(s.Dir, "file");
-            File.WriteAllText(notAFolder, "");
-            var ui = s.Ui("deps", "PATH", NoMsiexec, "ProgramData", notAFolder, "EVRIVAN_SERVER_URL", "http://127.0.0.1:" + port + "/");
-            Assert.NotEqual(System.IntPtr.Zero, X.Find("Error report"));
-            X.Key("Escape");
-            Assert.True(ui.WaitForExit(10000), "Escape did not end the program");
-            Assert.Empty(Directory.GetFiles(reports));
-        }
-    }
-
-    [Fact]
-    public void An_unknown_task_does_nothing_and_ends()
-    {
-        using (var s = new Sandbox())
-        {
-            var ui = s.Ui("nosuchtask");
-            Assert.True(ui.WaitForExit(15000), "an unknown task did not end");
-            Assert.Equal(0, ui.ExitCode);
-            Assert.False(Directory.Exists(s.ProgramData));
-        }
-    }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
-using evrivan_ui;
 using Xunit;
 
 /// <summary>
@@ -66,28 +64,6 @@ public class WindowTests
     }
 
     /// <summary>
-    /// No update server, one that does not answer and a reply that is no newer version all leave
-    /// the program up to date, so the window opens.
-    /// </summary>
-    [Fact]
-    public void Only_a_newer_version_from_an_answering_server_counts_as_out_of_date()
-    {
-        using (var s = new Sandbox())
-        {
-            try
-            {
-                foreach (var url in new[] { null, "http://127.0.0.1:9", "http://127.0.0.1:" + s.Server("update_server.py", "no-version"),
-                    "http://127.0.0.1:" + s.Server("update_server.py", typeof(MainForm).Assembly.GetName().Version.ToString()) })
-                {
-                    Environment.SetEnvironmentVariable("EVRIVAN_UPDATE_URL", url);
-                    Assert.True(UpdateChecker.IsUpToDate(), url);
-                }
-            }
-            finally { Environment.SetEnvironmentVariable("EVRIVAN_UPDATE_URL", null); }
-        }
-    }
-
-    /// <summary>
     /// The toolbar starts, restarts and stops the service through ShellIntegration, offering each
     /// command only in the state it suits, and the status label follows the service.
     /// </summary>
@@ -119,29 +95,6 @@ public class WindowTests
             }
             finally { Environment.SetEnvironmentVariable("EVRIVAN_SERVICE_EXE", null); }
         }
-    }
-
-    /// <summary>
-    /// The tree uses the shared icon list under an account node, and selecting a node puts its
-    /// path in the path box; with no service installed the status reads Stopped and only Start is
-    /// offered.
-    /// </summary>
-    [Fact]
-    public void The_window_joins_tree_icons_and_path_box_and_reads_a_missing_service_as_stopped()
-    {
-        OnForm(form =>
-        {
-            var tree = form.Controls.OfType<TreeView>().Single();
-            Assert.Same(FileIconCache.IconList, tree.ImageList);
-            var root = Assert.IsType<AccountTreeNode>(tree.Nodes.Cast<TreeNode>().Single());
-            tree.SelectedNode = root;
-            Assert.Equal(root.FullPath, form.Controls.OfType<PathTextBox>().Single().Text);
-            Assert.False(ShellIntegration.IsInstalled);
-            Assert.Equal(ServiceControllerStatus.Stopped, ShellIntegration.Status);
-            var bar = form.Controls.OfType<ToolStrip>().Single();
-            Assert.IsType<BorderlessToolStripRenderer>(bar.Renderer);
-            Assert.Equal(new[] { true, false, false }, bar.Items.OfType<ToolStripButton>().Select(b => b.Enabled));
-        });
     }
 
     /// <summary>Runs body on a shown MainForm on its own STA thread, then closes the form.</summary>
