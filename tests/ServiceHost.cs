@@ -49,14 +49,14 @@ public sealed class ServiceHost : IDisposable
     public static void WriteSettings(string folder, string s3, string drives)
     {
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "account1"), "<account><_19373>testkey</_19373><_19375>testsecret</_19375><_19386>" + s3 + "</_19386><_19388>us-east-1</_19388></account>");
+        File.WriteAllText(Path.Combine(folder, "account&1"), "<account><_19373>testkey</_19373><_19375>testsecret</_19375><_19386>" + s3 + "</_19386><_19388>us-east-1</_19388></account>");
         File.WriteAllText(Path.Combine(folder, "_10078"), "<LogList>" + drives + "</LogList>");
     }
 
-    /// <summary>One removable drive on a bucket of account1, with the entry cache on.</summary>
+    /// <summary>One removable drive on a bucket of the account "account&amp;1", with the entry cache on.</summary>
     public static string Drive(string id, string letter, string bucket, int timeoutSeconds, bool memoryCache)
     {
-        return "<objDrive><driveId>" + id + "</driveId><drivePath>account1</drivePath><driveSettings>" + bucket + "</driveSettings>"
+        return "<objDrive><driveId>" + id + "</driveId><drivePath>account&amp;1</drivePath><driveSettings>" + bucket + "</driveSettings>"
             + "<driveCacheSettings><_13635>STANDARD</_13635><_13637>False</_13637><_13639>False</_13639><_13036>False</_13036></driveCacheSettings>"
             + "<isReadOnly>False</isReadOnly><driveType>2</driveType><allowNetworkDrive>False</allowNetworkDrive><driveIcon>" + letter + "</driveIcon>"
             + "<driveLabel>label" + id + "</driveLabel><isStoragePresent>False</isStoragePresent><driverSettings><timeoutSeconds>" + timeoutSeconds + "</timeoutSeconds>"

@@ -95,7 +95,10 @@ public class ServiceTests
 
         drive.SetVolumeLabel("renamed");
         Assert.Equal("renamed", drive.GetVolumeLabel());
-        Assert.Contains("<driveLabel>renamed</driveLabel>", File.ReadAllText(Path.Combine(host.Settings, "_10078")));
+        string saved = File.ReadAllText(Path.Combine(host.Settings, "_10078"));
+        Assert.Contains("<driveLabel>renamed</driveLabel>", saved);
+        // The account's name holds an "&", which the saved container escapes.
+        new System.Xml.XmlDocument().LoadXml(saved);
     }
 
     // S4 and the folder rules of ResolveEntry: a key is a file, a marker or a key below makes a
@@ -148,6 +151,13 @@ public class ServiceTests
         Assert.Equal(31, ErrorOf(() => Mounted("M:").ReadAllBytes("\\read\\r.txt")));
         Assert.True(Eventually(() => host.Log.Contains("ChunkDownloader " + host.Bucket + "/read/r.txt")));
         Assert.Contains("FullDownload " + host.Bucket + "/read/r.txt: The remote server returned an error: (405)", host.Log);
+
+        // A read that runs past the remote end (the drive still holds the longer size) goes to the
+        // remote copy as well.
+        host.Put("read/shrunk.txt", "0123456789");
+        Assert.Equal(10, Mounted("M:").GetFileInfo("\\read\\shrunk.txt").Size);
+        host.Put("read/shrunk.txt", "01234");
+        Assert.Equal(31, ErrorOf(() => Mounted("M:").ReadAllBytes("\\read\\shrunk.txt")));
     }
 
     // S7: a written file is uploaded on close through the upload queue, and its entry takes the size.
@@ -159,6 +169,28 @@ public class ServiceTests
         Assert.True(Eventually(() => host.Get("up/w.txt") == "written"));
         // The finished upload gives its size to the cached entry.
         Assert.True(Eventually(() => drive.GetFileInfo("\\up\\w.txt").Size == 7));
+
+        // Writes of one handle on several threads at once each land at their own offset.
+        var data = new byte[512 * 1024];
+        new Random(7).NextBytes(data);
+        var handle = drive.OpenFile("\\up\\parallel.bin", FileMode.Create, FileAccess.Write);
+        System.Threading.Tasks.Parallel.For(0, 512, i => drive.WriteFile(handle, i * 1024, data, i * 1024, 1024));
+        drive.CloseFile(handle);
+        Assert.True(Eventually(() => host.Http("GET", "up/parallel.bin").Item2.SequenceEqual(data)));
+    }
+
+    // S7: a resize of a file whose upload still waits in the queue (behind a large one) keeps the
+    // queued content.
+    [Fact]
+    public void ResizeOfAQueuedFileKeepsItsContent()
+    {
+        var drive = Mounted("S:");
+        drive.WriteAllBytes("\\up\\large.bin", new byte[8 << 20]);
+        drive.WriteAllBytes("\\up\\queued.txt", Encoding.UTF8.GetBytes("hello world"));
+        var handle = drive.OpenFile("\\up\\queued.txt", FileMode.Open, FileAccess.ReadWrite);
+        drive.SetFileSize(handle, 5);
+        drive.CloseFile(handle);
+        Assert.True(Eventually(() => host.Get("up/queued.txt") == "hello"));
     }
 
     // S7: a failed upload drops the cached entry and notifies the folder's watchers (2: removed).

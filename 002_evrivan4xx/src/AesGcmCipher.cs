@@ -68,12 +68,15 @@ internal static class AesGcmCipher {
 		}
 	}
 
-	// Converts each character of the string into one byte
+	// Converts each character of the string into one byte; a string with a character above 255,
+	// which one byte cannot hold, is taken as UTF-8 instead.
 	private static byte[] ToByteArray(string text) {
 		byte[] result = new byte[text.Length];
 
 		for (int i = 0; i < text.Length; i++) {
-			// Convert.ToByte throws OverflowException for any character above 255.
+			if (text[i] > 255) {
+				return System.Text.Encoding.UTF8.GetBytes(text);
+			}
 			result[i] = Convert.ToByte(text[i]);
 		}
 		return result;

@@ -119,7 +119,7 @@ internal static class OAuthSigner
 		using (HMACSHA1 hmac = new HMACSHA1(uTF8Encoding.GetBytes(credentials.p)))
 		{
 			string text2 = Convert.ToBase64String(hmac.ComputeHash(uTF8Encoding.GetBytes(stringBuilder3.ToString().ToCharArray())));
-			result = "OAuth oauth_nonce=\"" + credentials.o + "\", oauth_signature=\"" + text2;
+			result = "OAuth oauth_nonce=\"" + credentials.o + "\", oauth_signature=\"" + text2 + "\"";
 		}
 		return result;
 	}

@@ -109,9 +109,8 @@ internal static class PathUtils
             return System.IO.File.Exists(normalizedPath);
         }
         uint dwAttrs = NativeFileApi.GetFileAttributes(GetExtendedPath(normalizedPath));
-        // Any existing entry counts here, including a directory, unlike File.Exists on the
-        // short-path branch.
-        return (dwAttrs != uint.MaxValue) && (dwAttrs != 0);
+        // A directory does not count, as with File.Exists on the short-path branch.
+        return (dwAttrs != uint.MaxValue) && (dwAttrs != 0) && ((dwAttrs & (uint)System.IO.FileAttributes.Directory) == 0);
     }
 
     public static bool HasLongPathPrefix(string path)
@@ -148,10 +147,10 @@ internal static class PathUtils
             return Path.GetExtension(normalizedPath);
         }
 
-        // Searches the whole path, so a dot in a directory name can be taken as the extension when
-        // the file name has none.
+        // Only a dot after the last separator starts the extension, so a dot in a directory name
+        // is not taken for one.
         int lastIndexOf = normalizedPath.LastIndexOf('.');
-        if (lastIndexOf <= 0)
+        if (lastIndexOf <= 0 || lastIndexOf < normalizedPath.LastIndexOf(Path.DirectorySeparatorChar))
             return String.Empty;
         return normalizedPath.Substring(lastIndexOf, normalizedPath.Length - lastIndexOf);
     }
@@ -234,9 +233,14 @@ internal static class PathUtils
             return System.IO.File.GetAttributes(normalizedPath);
         }
 
-        // On failure the native value uint.MaxValue becomes -1, so every flag appears set,
-        // including ReparsePoint.
-        return (System.IO.FileAttributes)(int)NativeFileApi.GetFileAttributes(GetExtendedPath(normalizedPath));
+        // On failure the native value is uint.MaxValue, which would read as every flag set; it is
+        // reported as an error instead, as File.GetAttributes does on the short-path branch.
+        uint dwAttrs = NativeFileApi.GetFileAttributes(GetExtendedPath(normalizedPath));
+        if (dwAttrs == uint.MaxValue)
+        {
+            throw new System.ComponentModel.Win32Exception("GetFileAttributes");
+        }
+        return (System.IO.FileAttributes)(int)dwAttrs;
     }
 
     public static FileStream CreateWriteStream(string file)
@@ -276,18 +280,19 @@ internal static class PathUtils
     }
 
     /// <summary>
-    /// Retries once after one second on IOException only. A second failure goes to the caller.
+    /// Retries once after one second on IOException, or when the native branch reports failure.
+    /// A second failure goes to the caller.
     /// </summary>
     public static void DeleteFileWithRetry(string file)
     {
         try
         {
-            PathUtils.TryDeleteFile(file);
+            if (!PathUtils.TryDeleteFile(file)) throw new IOException("DeleteFile " + file);
         }
         catch (IOException)
         {
             System.Threading.Thread.Sleep(1000);
-            PathUtils.TryDeleteFile(file);
+            if (!PathUtils.TryDeleteFile(file)) throw new IOException("DeleteFile " + file);
         }
     }
 
@@ -314,9 +319,11 @@ internal static class PathUtils
 
         if (normalizedPath.Length >= MaxShortPathLength || newPathNormalized.Length >= MaxShortPathLength)
         {
-            // The result of the native move is ignored, so a failed long-path move does not raise
-            // an error.
-            NativeFileApi.MoveFile(GetExtendedPath(normalizedPath), GetExtendedPath(newPathNormalized));
+            // A failed long-path move raises an error, as File.Move does on the short-path branch.
+            if (!NativeFileApi.MoveFile(GetExtendedPath(normalizedPath), GetExtendedPath(newPathNormalized)))
+            {
+                throw new System.ComponentModel.Win32Exception("MoveFile");
+            }
             return;
         }
 
@@ -355,12 +362,16 @@ internal static class PathUtils
         }
 
         // A single Replace pass collapses pairs only, so "///" becomes "//". A UNC path's leading
-        // "\\" also collapses to "\" here.
+        // "\\" collapses as well and is put back afterwards.
+        bool isNetworkPath = normalizedPath.StartsWith(NetworkPathPrefix);
         if (normalizedPath.Contains("//"))
             normalizedPath = normalizedPath.Replace("//", "/");
 
         if (normalizedPath.Contains(@"\\"))
             normalizedPath = normalizedPath.Replace(@"\\", @"\");
+
+        if (isNetworkPath && !normalizedPath.StartsWith(NetworkPathPrefix))
+            normalizedPath = normalizedPath.Insert(0, @"\");
 
         if (-1 == normalizedPath.IndexOfAny(Path.GetInvalidPathChars()))
             return normalize(normalizedPath);

@@ -1035,18 +1035,22 @@ internal sealed class VirtualDriveSession
 
             remote = file.HasRemote ? file.Size : -1;
 
-            file.LocalStream.Position = args.Size;
-            file.LocalStream.SetLength(args.Size);
-            file.LocalStream.Flush();
+            lock (file.WrittenRanges)
+            {
+                file.LocalStream.Position = args.Size;
+                file.LocalStream.SetLength(args.Size);
+                file.LocalStream.Flush();
+            }
 
             // remote holds the size before truncation when a remote copy exists, else -1. A resize
             // therefore counts as a change unless the final size equals that value; earlier changes
             // of the handle still count.
             file.IsModified |= file.Size != remote;
 
-            // Any queued upload for the path is dropped after a resize, so the upload built at
-            // close replaces it.
-            if (null != m_storage.Get(file.Path))
+            // A new file's handle holds all of its content, so a queued upload for the path is
+            // dropped and the upload built at close replaces it. An opened file keeps it: close
+            // takes it as the base that the resize and the writes apply to.
+            if (!file.IsExisting && null != m_storage.Get(file.Path))
             {
                 m_storage.Remove(file.Path);
             }
@@ -1183,6 +1187,12 @@ internal sealed class VirtualDriveSession
                 }
                 else
                 {
+                    // The folder keeps its name, so the queued uploads moved above go back under it.
+                    foreach (var item in m_storage.FindAll(newName))
+                    {
+                        int ignored;
+                        RenameFile(item.Path, normalized + item.Path.Substring(newName.Length), out ignored);
+                    }
                     args.ResultCode = 31;
                 }
 
@@ -1341,9 +1351,10 @@ internal sealed class VirtualDriveSession
 
             try
             {
-                // Any part of the request past the remote size can only come from this handle's
-                // written ranges. If none overlap, the read returns with zero bytes.
-                if ((args.Position + args.BytesToRead) > file.RemoteSize)
+                // A request that starts at or past the remote size can only come from this handle's
+                // written ranges. If none overlap, the read returns with zero bytes. One that only
+                // runs past it reads the remote part below.
+                if (args.Position >= file.RemoteSize)
                 {
                     if (GetFromLocalCache(buffer, args.Position, (int)args.BytesToRead, file))
                     {
@@ -1514,7 +1525,12 @@ internal sealed class VirtualDriveSession
             {
                 long localend = start + length;
 
-                foreach (ByteRange chunk in file.WrittenRanges)
+                // Writes of the handle on other threads add to the ranges, so a copy taken under
+                // the handle's lock is walked.
+                ByteRange[] ranges;
+                lock (file.WrittenRanges) ranges = file.WrittenRanges.ToArray();
+
+                foreach (ByteRange chunk in ranges)
                 {
                     long start_position_in_file = 0;
                     int available_space_to_read = 0;
@@ -1580,22 +1596,27 @@ internal sealed class VirtualDriveSession
         {
             OpenFileContext file = Wrap(args.FileContext);
 
-            // The stream position after the seek is the start offset, used below to count bytes
-            // actually written.
-            file.LocalStream.Seek(args.Position, SeekOrigin.Begin);
-            offset = file.LocalStream.Position;
+            // The driver calls on several threads at once, so the handle's seek, write and range
+            // list are used by one of them at a time.
+            lock (file.WrittenRanges)
+            {
+                // The stream position after the seek is the start offset, used below to count bytes
+                // actually written.
+                file.LocalStream.Seek(args.Position, SeekOrigin.Begin);
+                offset = file.LocalStream.Position;
 
-            //destination
-            buffer = new byte[args.BytesToWrite];
-            p = args.Buffer;
-            Marshal.Copy(new IntPtr(p.ToInt64()), buffer, 0, (int)args.BytesToWrite);
+                //destination
+                buffer = new byte[args.BytesToWrite];
+                p = args.Buffer;
+                Marshal.Copy(new IntPtr(p.ToInt64()), buffer, 0, (int)args.BytesToWrite);
 
-            file.LocalStream.Write(buffer, 0, (int)args.BytesToWrite);
-            args.BytesWritten = (int)(file.LocalStream.Position - offset);
-            file.LocalStream.Flush();
-            // Each write adds a range. These ranges drive both the merge on close and the overlay
-            // on read.
-            file.WrittenRanges.Add(new ByteRange(args.Position, (int)args.BytesWritten));
+                file.LocalStream.Write(buffer, 0, (int)args.BytesToWrite);
+                args.BytesWritten = (int)(file.LocalStream.Position - offset);
+                file.LocalStream.Flush();
+                // Each write adds a range. These ranges drive both the merge on close and the overlay
+                // on read.
+                file.WrittenRanges.Add(new ByteRange(args.Position, (int)args.BytesWritten));
+            }
 
             // A short write does not mark the file modified.
             file.IsModified |= args.BytesWritten == args.BytesToWrite;
@@ -1687,8 +1708,8 @@ internal sealed class VirtualDriveSession
 
         str.AppendFormat("<{0}>{1}</{0}>", "driveId", this.instanceId);
         str.AppendFormat("<{0}>{1}</{0}>", "driveGuid", this.sessionId);
-        str.AppendFormat("<{0}>{1}</{0}>", "drivePath", this.rootPath);
-        str.AppendFormat("<{0}>{1}</{0}>", "driveSettings", this.volumeSettings.Serialized);
+        str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.rootPath));
+        str.AppendFormat("<{0}>{1}</{0}>", "driveSettings", SecurityElement.Escape(this.volumeSettings.Serialized));
         str.Append(this.cacheOptions.Describe());
         str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.useSharedStorage);
         str.AppendFormat("<{0}>{1}</{0}>", "driveType", (int)this.driveKind);

@@ -71,6 +71,12 @@ internal static class AesGcmCipher
 		byte[] result = new byte[text.Length];
 		for (int i = 0; i < text.Length; i++)
 		{
+			// One byte a character; a character above 255 does not fit one, so such a string is
+			// taken as UTF-8.
+			if (text[i] > 255)
+			{
+				return Encoding.UTF8.GetBytes(text);
+			}
 			result[i] = Convert.ToByte(text[i]);
 		}
 		return result;

@@ -31,14 +31,13 @@ public class BucketNameValidator
             return BucketNameError.InvalidLength;
         }
 
-        // Only the first character has to be alphanumeric, while the last only has to differ from
-        // a hyphen, so a name may end with a dot.
+        // The first and the last character have to be a letter or a digit.
         if (!IsLetter(name[0]) && !IsDigit(name[0]))
         {
             return BucketNameError.InvalidStart;
         }
 
-        if (name[name.Length - 1] == '-')
+        if (!IsLetter(name[name.Length - 1]) && !IsDigit(name[name.Length - 1]))
         {
             return BucketNameError.InvalidEnd;
         }

@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Security.Principal;
 using System.Reflection;
 using System.ComponentModel;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 public static class ElevationHelper
 {
@@ -29,9 +31,9 @@ public static class ElevationHelper
                 var startInfo = new ProcessStartInfo();
                 startInfo.FileName = Assembly.GetExecutingAssembly().Location;
                 startInfo.Verb = "runas";
-                // Arguments are joined with spaces unquoted, so one containing spaces becomes
-                // several.
-                startInfo.Arguments = string.Join(" ", args);
+                // Each argument is quoted (inner quotes and the backslashes before them escaped), so
+                // one containing spaces stays one.
+                startInfo.Arguments = string.Join(" ", args.Select(arg => "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
                 Process.Start(startInfo);
             }
             catch (Win32Exception)

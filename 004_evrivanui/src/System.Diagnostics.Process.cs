@@ -25,13 +25,13 @@ public static class ProcessRelauncher
             return;
         }
         // Starts this same executable hidden with the task's arguments, without waiting for it to
-        // finish.
+        // finish; only the handle to it is released.
         System.Diagnostics.Process.Start(new ProcessStartInfo
         {
             FileName = System.Reflection.Assembly.GetExecutingAssembly().Location,
             Arguments = arguments,
             WindowStyle = ProcessWindowStyle.Hidden
-        });
+        })?.Dispose();
     }
     private static bool IsAnotherInstanceRunning()
     {
