@@ -1,8 +1,8 @@
 // Stand-in for callback.CBFSConnect.CBFS, the .NET class of the CBFS Connect file-system kernel driver, which
-// cannot be had here. It holds only the members 002 uses (VirtualDriveSession.cs, ServiceManager.cs), written
+// cannot be had here. It holds only the members evrivan4xx uses (VirtualDriveSession.cs, ServiceManager.cs), written
 // from those callers. There is no driver: a caller plays the operating system through the methods under
 // "Operating system side", which raise the events in the order Windows uses, with unmanaged buffers for data.
-// Failures are CallbackFS.ECBFSError (001) with a Win32 code. It takes the licence key it is given and makes none.
+// Failures are CallbackFS.ECBFSError with a Win32 code. It takes the licence key it is given and makes none.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -71,7 +71,7 @@ namespace callback.CBFSConnect
 
     public class CBFSCloseDirectoryEnumerationEventArgs : EventArgs { public string DirectoryName { get; set; } public IntPtr EnumerationContext { get; set; } }
 
-    /// <summary>002's handler reads nothing from it.</summary>
+    /// <summary>The service's handler reads nothing from it.</summary>
     public class CBFSSetAllocationSizeEventArgs : EventArgs { }
 
     public class CBFSSetFileSizeEventArgs : EventArgs { public string FileName { get; set; } public long Size { get; set; } public IntPtr FileContext { get; set; } }
@@ -592,7 +592,7 @@ namespace callback.CBFSConnect
 
         #region Helpers
 
-        bool ReadOnly { get { return (StorageCharacteristics & 2) != 0; } } // 18 when 002's drive is read-only
+        bool ReadOnly { get { return (StorageCharacteristics & 2) != 0; } } // 18 when the service's drive is read-only
 
         static ECBFSError Fail(int code, string text) => new ECBFSError(text, (uint)code);
 

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the EvriVan update server (the vendor's server, not reachable here).
 
-The desktop program (004 UpdateChecker) finds it through the EVRIVAN_UPDATE_URL environment
+The desktop program's UpdateChecker finds it through the EVRIVAN_UPDATE_URL environment
 variable, e.g. EVRIVAN_UPDATE_URL=http://127.0.0.1:8765, and asks:
   GET /version  the latest version, as text (the VERSION argument)
   GET /setup    the installer for it (the bytes of the INSTALLER file, read at each request)
