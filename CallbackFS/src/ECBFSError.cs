@@ -81,14 +81,13 @@ public class ECBFSError: System.ComponentModel.Win32Exception, IDisposable {
     }
     
     // No result: use .NET engine to try convert code into error description:
-    System.ComponentModel.Win32Exception  ex1 = new System.ComponentModel.Win32Exception((int)ErrorCode);
-    return ex1.Message;
+    return new System.ComponentModel.Win32Exception((int)ErrorCode).Message;
   }
   
   /// <summary>
   /// Holds no resources; overrides may release their own.
   /// </summary>
-  protected virtual void Dispose(bool s) {
+  protected virtual void Dispose(bool disposing) {
   } // Dispose
 
   public void Dispose() {
