@@ -3,7 +3,7 @@ using Xunit;
 
 public class CallbackFSTests
 {
-    // L1: the driver reports its failures as ECBFSError; a caller reads the code and the message.
+    // The driver reports its failures as ECBFSError; a caller reads the code and the message.
     [Fact]
     public void ErrorReportsCodeAndMessage()
     {
