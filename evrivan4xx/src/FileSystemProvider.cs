@@ -155,7 +155,7 @@ internal sealed class FileSystemProvider : EntryIndex
         // size is strictly above the threshold. A size equal to the threshold uses FullDownload.
         if ((((AppConfig.ba.s.k == true)) && ((size > AppConfig.ba.t.j))))
         {
-            request = new cp(this.ace, this.acf, this.acg, path, size, contentType, 0);
+            request = new ParallelDownload(this.ace, this.acf, this.acg, path, size, contentType, 0);
         }
         else
         {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 /// Downloads a whole object into localPath as parallel ranged GETs (RangeDownload), one partial
 /// file per range, then joins the partial files in order.
 /// </summary>
-internal sealed class cp : ClientBase
+internal sealed class ParallelDownload : ClientBase
 {
     private readonly long size;
 
@@ -17,7 +17,7 @@ internal sealed class cp : ClientBase
     /// <summary>
     /// ranges is the number of parallel ranges; 0 takes one per processor.
     /// </summary>
-    public cp(ClientCredentials credentials, StorageOptions options, string bucket, string key, long size, string localPath, int ranges) : base(credentials, options)
+    public ParallelDownload(ClientCredentials credentials, StorageOptions options, string bucket, string key, long size, string localPath, int ranges) : base(credentials, options)
     {
         Bucket = bucket;
         Key = key;
