@@ -175,7 +175,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if (((string.IsNullOrEmpty(source) == false)) && ((string.IsNullOrEmpty(target) == false)))
         {
-            return this.RunRequest(new dm(this.ace, this.acf, this.acg, source, this.acg, target));
+            return this.RunRequest(new MoveRequest(this.ace, this.acf, this.acg, source, this.acg, target));
         }
         return 31;
     }

@@ -2,7 +2,7 @@
 /// Moves an object: copies the source to the target (S3 PUT with x-amz-copy-source), then deletes
 /// the source.
 /// </summary>
-internal sealed class dm : ClientBase
+internal sealed class MoveRequest : ClientBase
 {
     private readonly string sourceBucket;
 
@@ -12,7 +12,7 @@ internal sealed class dm : ClientBase
 
     private readonly string targetKey;
 
-    public dm(ClientCredentials credentials, StorageOptions options, string sourceBucket, string sourceKey, string targetBucket, string targetKey) : base(credentials, options)
+    public MoveRequest(ClientCredentials credentials, StorageOptions options, string sourceBucket, string sourceKey, string targetBucket, string targetKey) : base(credentials, options)
     {
         this.sourceBucket = sourceBucket;
         this.sourceKey = sourceKey;
