@@ -3,16 +3,16 @@ internal abstract class DownloadBase : FileTransfer
 		protected DownloadBase(
 			  ClientCredentials credentials
 			, StorageOptions options
-			, string strTeNANT_SCRATCH_FOLDER
-			, string strTENANT_REPOSITORY_DATA_FOLDER
+			, string bucket
+			, string key
 			, long size
 			, string filePath
 		)
 			: base(
 				  credentials
 				, options
-				, strTeNANT_SCRATCH_FOLDER
-				, strTENANT_REPOSITORY_DATA_FOLDER
+				, bucket
+				, key
 				, size
 			)
 		{
@@ -33,8 +33,8 @@ internal abstract class DownloadBase : FileTransfer
 			// The transfer can run for as long as the body takes to stream; no request timeout
 			// applies.
 			http.Timeout = System.Threading.Timeout.Infinite;
-			using (System.Net.HttpWebResponse asChunkedResponse = this.GetResponse(http))
-			using (BufferedResponseStream bufferedStream = new BufferedResponseStream(asChunkedResponse.GetResponseStream(), ByteLimit))
+			using (System.Net.HttpWebResponse response = this.GetResponse(http))
+			using (BufferedResponseStream bufferedStream = new BufferedResponseStream(response.GetResponseStream(), ByteLimit))
 			using (System.IO.FileStream fsWritable = PathUtils.CreateWriteStream(this.RangeHeader))
 			{
 			// The file is sized to Length before any bytes arrive, so the seek and write below
@@ -64,16 +64,16 @@ internal sealed class FullDownload : DownloadBase
 		public FullDownload(
 			  ClientCredentials credentials
 			, StorageOptions options
-			, string strTeNANT_SCRATCH_FOLDER
-			, string strTENANT_REPOSITORY_DATA_FOLDER
+			, string bucket
+			, string key
 			, long size
 			, string filePath
 		)
 			: base(
 				  credentials
 				, options
-				, strTeNANT_SCRATCH_FOLDER
-				, strTENANT_REPOSITORY_DATA_FOLDER
+				, bucket
+				, key
 				, size
 				, filePath
 			)
@@ -128,8 +128,8 @@ internal sealed class RangeDownload : DownloadBase
 		public RangeDownload(
 			  ClientCredentials credentials
 			, StorageOptions options
-			, string strTeNANT_SCRATCH_FOLDER
-			, string strTENANT_REPOSITORY_DATA_FOLDER
+			, string bucket
+			, string key
 			, long size
 			, string filePath
 			, long offset
@@ -138,8 +138,8 @@ internal sealed class RangeDownload : DownloadBase
 			: base(
 				  credentials
 				, options
-				, strTeNANT_SCRATCH_FOLDER
-				, strTENANT_REPOSITORY_DATA_FOLDER
+				, bucket
+				, key
 				, size
 				, filePath
 			)
