@@ -35,7 +35,7 @@ internal abstract class DownloadBase : FileTransfer
 			http.Timeout = System.Threading.Timeout.Infinite;
 			using (System.Net.HttpWebResponse response = this.GetResponse(http))
 			using (BufferedResponseStream bufferedStream = new BufferedResponseStream(response.GetResponseStream(), ByteLimit))
-			using (System.IO.FileStream fsWritable = PathUtils.CreateWriteStream(this.RangeHeader))
+			using (System.IO.FileStream fsWritable = PathUtils.CreateWriteStream(this.PartialPath))
 			{
 			// The file is sized to Length before any bytes arrive, so the seek and write below
 			// land inside its bounds.
@@ -95,8 +95,8 @@ internal sealed class FullDownload : DownloadBase
 
 			// The hash is checked on the partial file before it is moved, so FilePath only ever
 			// receives a verified file.
-			this.VerifyHash(this.ExpectedHash, this.RangeHeader, this.Length, true);
-			PathUtils.MoveFile(this.RangeHeader, this.FilePath);
+			this.VerifyHash(this.ExpectedHash, this.PartialPath, this.Length, true);
+			PathUtils.MoveFile(this.PartialPath, this.FilePath);
 			this.LogInfo(string.Format(
 				  StringTable.Get(23840)
 				, this.RequestMethod
@@ -107,8 +107,8 @@ internal sealed class FullDownload : DownloadBase
 		}
 		public override void RemovePartialFile()
 		{
-			if (PathUtils.FileExists(RangeHeader)) {
-				PathUtils.DeleteFileWithRetry(RangeHeader);
+			if (PathUtils.FileExists(PartialPath)) {
+				PathUtils.DeleteFileWithRetry(PartialPath);
 			}
 			base.RemovePartialFile();
 		}
@@ -147,7 +147,7 @@ internal sealed class RangeDownload : DownloadBase
 			this.Offset = offset;
 			this.Length = length;
 		}
-		protected override string RangeHeader
+		protected override string PartialPath
 		{
 			get
 			{

@@ -4,7 +4,7 @@ using System.Net;
 
 /// <summary>
 /// A GET of Length bytes from Offset of an object into a local file. The bytes first go to a
-/// partial file (RangeHeader), which the subclasses check and move into place.
+/// partial file (PartialPath), which the subclasses check and move into place.
 /// </summary>
 internal abstract class FileTransfer : FileTransferBase
 {
@@ -31,7 +31,7 @@ internal abstract class FileTransfer : FileTransferBase
     /// <summary>
     /// The partial file the bytes are written to before they are checked and moved.
     /// </summary>
-    protected virtual string RangeHeader
+    protected virtual string PartialPath
     {
         get
         {
