@@ -10,7 +10,7 @@ using System.Xml;
 /// One S3 request: the account, the bucket and key it is about, its headers and query values.
 /// Execute runs it; CreateRequest builds the signed HttpWebRequest, path-style or virtual-host,
 /// over http or https as the credentials say; GetResponse sends it and keeps the S3 error code of
-/// a failed request in xj.
+/// a failed request in ErrorCode.
 /// </summary>
 internal abstract class ClientBase
 {
@@ -29,7 +29,7 @@ internal abstract class ClientBase
     /// <summary>
     /// The S3 error code of the last failed request ("AccessDenied", "NoSuchKey", ...), or null.
     /// </summary>
-    public string xj;
+    public string ErrorCode;
 
     protected long _totalBytesTransferred;
 
@@ -77,7 +77,7 @@ internal abstract class ClientBase
     /// </summary>
     protected void Prepare()
     {
-        xj = null;
+        ErrorCode = null;
     }
 
     protected void AddHeader(string name, string value)
@@ -155,7 +155,7 @@ internal abstract class ClientBase
     }
 
     /// <summary>
-    /// Sends the request. A failure answered by the server keeps its S3 error code in xj, is
+    /// Sends the request. A failure answered by the server keeps its S3 error code in ErrorCode, is
     /// logged and thrown on.
     /// </summary>
     protected HttpWebResponse GetResponse(HttpWebRequest request)
@@ -170,11 +170,11 @@ internal abstract class ClientBase
             {
                 using (StreamReader reader = new StreamReader(e.Response.GetResponseStream()))
                 {
-                    xj = ReadErrorCode(reader.ReadToEnd());
+                    ErrorCode = ReadErrorCode(reader.ReadToEnd());
                 }
                 e.Response.Close();
             }
-            LogDebug(Describe() + ": " + e.Message + " " + xj);
+            LogDebug(Describe() + ": " + e.Message + " " + ErrorCode);
             throw;
         }
     }

@@ -87,7 +87,7 @@ internal sealed class CodeTable : ClientBase
         }
         catch (Exception e)
         {
-            aj_ = xj ?? e.Message;
+            aj_ = ErrorCode ?? e.Message;
             throw;
         }
     }

@@ -18,7 +18,7 @@ internal sealed class FileSystemProvider : EntryIndex
         {
             return 0;
         }
-        if (StringTable.bi(13313) == request.xj)
+        if (StringTable.bi(13313) == request.ErrorCode)
         {
             return 5;
         }

@@ -169,7 +169,7 @@ internal sealed class PageSyncOperation : FileJob
         catch (Exception ex)
         {
             // A hash error is recorded and logged but not thrown; the caller then sees xi.
-            this.xj = StringTable.bi(21285);
+            this.ErrorCode = StringTable.bi(21285);
             this.xk = string.Format(StringTable.bi(21300), this.xd, ex);
             this.@as(this.xk);
         }
@@ -188,7 +188,7 @@ internal sealed class PageSyncOperation : FileJob
         // uploaded again.
         if (!StateValue.c(request))
         {
-            this.xj = request.xj;
+            this.ErrorCode = request.ErrorCode;
             this.xk = request.xk;
             return new FileRecord[0];
         }
@@ -263,7 +263,7 @@ internal sealed class PageSyncOperation : FileJob
         }
         catch (Exception ex)
         {
-            this.xj = StringTable.bi(21033);
+            this.ErrorCode = StringTable.bi(21033);
             this.xk = string.Format(StringTable.bi(21048), this.wy, this.wz, ex);
             this.@as(this.xk);
             return false;

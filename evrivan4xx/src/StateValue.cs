@@ -6,7 +6,7 @@ using System;
 internal static class StateValue
 {
     /// <summary>
-    /// False when the request threw; its S3 error code, if the server gave one, is in xj.
+    /// False when the request threw; its S3 error code, if the server gave one, is in ErrorCode.
     /// </summary>
     public static bool c(ClientBase r)
     {
