@@ -6,7 +6,7 @@ using System.Net;
 using System.Xml;
 
 /// <summary>
-/// Lists a bucket's keys under a prefix (S3 ListObjects), page by page into an_. A page holds up
+/// Lists a bucket's keys under a prefix (S3 ListObjects), page by page into Pages. A page holds up
 /// to maxKeys items (0: the server's page size); at most maxPages pages are read (0: all). With
 /// useDelimiter the listing stops at "/": below a folder form prefix ("a/") the items are the
 /// folder's direct children and its subfolders come back as placeholders; a plain prefix ("a")
@@ -27,20 +27,20 @@ internal sealed class CodeTable : ClientBase
     /// <summary>
     /// The prefix listed, which the items are relative to.
     /// </summary>
-    public string c;
+    public string Prefix;
 
-    public FolderListing[] an_ = new FolderListing[0];
+    public FolderListing[] Pages = new FolderListing[0];
 
     /// <summary>
     /// What a failed listing shows: the S3 error code, or the failure's message.
     /// </summary>
-    public string aj_;
+    public string ErrorText;
 
     public CodeTable(ClientCredentials credentials, StorageOptions options, string bucket, string prefix, string marker, int maxKeys, int maxPages, bool useDelimiter) : base(credentials, options)
     {
         Bucket = bucket;
         Key = string.Empty;
-        c = prefix ?? string.Empty;
+        Prefix = prefix ?? string.Empty;
         this.marker = marker;
         this.maxKeys = maxKeys;
         this.maxPages = maxPages;
@@ -61,7 +61,7 @@ internal sealed class CodeTable : ClientBase
             while (truncated && (maxPages == 0 || pages.Count < maxPages))
             {
                 Prepare();
-                AddQueryValue("prefix", c);
+                AddQueryValue("prefix", Prefix);
                 if (!string.IsNullOrEmpty(next))
                 {
                     AddQueryValue("marker", next);
@@ -82,12 +82,12 @@ internal sealed class CodeTable : ClientBase
                 }
                 pages.Add(ReadPage(document, out truncated, out next));
             }
-            an_ = pages.ToArray();
-            LogDebug("Listed " + Bucket + "/" + c + ": " + an_.Length + " page(s)");
+            Pages = pages.ToArray();
+            LogDebug("Listed " + Bucket + "/" + Prefix + ": " + Pages.Length + " page(s)");
         }
         catch (Exception e)
         {
-            aj_ = ErrorCode ?? e.Message;
+            ErrorText = ErrorCode ?? e.Message;
             throw;
         }
     }
@@ -124,10 +124,10 @@ internal sealed class CodeTable : ClientBase
         truncated = (isTruncated != null) && (isTruncated.InnerText == "true");
         XmlNode nextMarker = root.SelectSingleNode("s3:NextMarker", names);
         next = (nextMarker != null) ? nextMarker.InnerText : ((items.Count > 0) ? items[items.Count - 1].Name : null);
-        XmlNode title = root.SelectSingleNode("s3:Prefix", names);
+        XmlNode listedPrefix = root.SelectSingleNode("s3:Prefix", names);
         return new FolderListing()
         {
-            Title = (title != null) ? title.InnerText : string.Empty,
+            Prefix = (listedPrefix != null) ? listedPrefix.InnerText : string.Empty,
             Items = items.ToArray()
         };
     }

@@ -72,7 +72,7 @@ internal sealed class FileSystemProvider : EntryIndex
             {
                 return null;
             }
-            FolderListing listing = request.an_.FirstOrDefault<FolderListing>();
+            FolderListing listing = request.Pages.FirstOrDefault<FolderListing>();
             if ((((listing != null)) && ((listing.Items != null))) && (listing.Items.Any<FileItem>() == true))
             {
                 FileItem[] items = listing.Items;
@@ -100,7 +100,7 @@ internal sealed class FileSystemProvider : EntryIndex
                     // Any item with a non-empty name relative to the listing title means the path
                     // has content beneath it. It then counts as a folder even though no marker
                     // object exists.
-                    if (((hasChildren == false)) && ((string.IsNullOrEmpty(item.RelativeTo(listing.Title)) == false)))
+                    if (((hasChildren == false)) && ((string.IsNullOrEmpty(item.RelativeTo(listing.Prefix)) == false)))
                     {
                         hasChildren = true;
                     }
@@ -203,15 +203,15 @@ internal sealed class FileSystemProvider : EntryIndex
         CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.b(path), null, 0, 0, true);
         if (StateValue.c(request) == false)
         {
-            result.Label = request.aj_;
+            result.Label = request.ErrorText;
             return result;
         }
         IEnumerable<FileEntry> entries =
             from items in
-                (from listing in request.an_
+                (from listing in request.Pages
                  select listing.Items)
             from item in items
-            let relative = item.RelativeTo(request.c)
+            let relative = item.RelativeTo(request.Prefix)
             where string.IsNullOrEmpty((relative == null) ? null : relative.Trim(new char[] { '/' })) == false
             select new FileEntry()
             {
@@ -247,12 +247,12 @@ internal sealed class FileSystemProvider : EntryIndex
                 AppLogger.LogWarning(StringTable.bi(13192));
                 return false;
             }
-            if ((request.an_.Length == 0x0))
+            if ((request.Pages.Length == 0x0))
             {
                 AppLogger.LogWarning(StringTable.bi(13258));
                 return false;
             }
-            FolderListing[] listings = request.an_;
+            FolderListing[] listings = request.Pages;
             for (int listingIndex = 0; (listingIndex < listings.Length); listingIndex++)
             {
                 FileItem[] items = listings[listingIndex].Items;
@@ -293,12 +293,12 @@ internal sealed class FileSystemProvider : EntryIndex
         // The check returns true only when the listing has no items, or exactly one item whose
         // name equals the normalized path. More than one item, or a single item with a different
         // name, makes it return false.
-        bool hasOtherEntries = ((request.an_.Length > 0x0) && (request.an_[0].Items.Length > 1));
+        bool hasOtherEntries = ((request.Pages.Length > 0x0) && (request.Pages[0].Items.Length > 1));
         if (((hasOtherEntries == false))
-            && (request.an_.Length > 0x0)
-            && ((request.an_[0].Items.Length == 1)))
+            && (request.Pages.Length > 0x0)
+            && ((request.Pages[0].Items.Length == 1)))
         {
-            hasOtherEntries = (request.an_[0].Items[0].Name != path);
+            hasOtherEntries = (request.Pages[0].Items[0].Name != path);
         }
         return (hasOtherEntries == false);
     }

@@ -1,9 +1,9 @@
 /// <summary>
-/// One page of a listing: its prefix (Title) and the keys and folder prefixes on it.
+/// One page of a listing: its Prefix and the keys and folder prefixes on it.
 /// </summary>
 internal sealed class FolderListing
 {
-    public string Title;
+    public string Prefix;
 
     public FileItem[] Items;
 }
