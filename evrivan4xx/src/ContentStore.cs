@@ -232,8 +232,8 @@ internal sealed class ContentStore
 
     private bool Upload(string key, string localPath)
     {
-        // StateValue.c catches and logs the request's failure.
-        if (StateValue.c(new PageFileInfo(credentials, options, bucket, key, localPath)))
+        // StateValue.TryExecute catches and logs the request's failure.
+        if (StateValue.TryExecute(new PageFileInfo(credentials, options, bucket, key, localPath)))
         {
             return true;
         }

@@ -14,7 +14,7 @@ internal sealed class FileSystemProvider : EntryIndex
     /// </summary>
     private int RunRequest(ClientBase request)
     {
-        if (StateValue.c(request) == true)
+        if (StateValue.TryExecute(request) == true)
         {
             return 0;
         }
@@ -68,7 +68,7 @@ internal sealed class FileSystemProvider : EntryIndex
             // This is a listing scoped to the path. It is only reached when neither probe
             // succeeded.
             CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, true);
-            if (StateValue.c(request) == false)
+            if (StateValue.TryExecute(request) == false)
             {
                 return null;
             }
@@ -116,7 +116,7 @@ internal sealed class FileSystemProvider : EntryIndex
     private bool TryProbe(string path, out HeaderProbe probe)
     {
         probe = new HeaderProbe(this.ace, this.acf, this.acg, path);
-        return StateValue.c(probe);
+        return StateValue.TryExecute(probe);
     }
     private FileEntry FromProbe(string path, HeaderProbe probe)
     {
@@ -184,7 +184,7 @@ internal sealed class FileSystemProvider : EntryIndex
         if ((string.IsNullOrEmpty(path) == false))
         {
             ChunkDownloader downloader = new ChunkDownloader(this.ace, this.acf, this.acg, path, offset, count, buffer, session);
-            bool succeeded = StateValue.c(downloader);
+            bool succeeded = StateValue.TryExecute(downloader);
             // bytesRead is reported even on failure, so callers can see partial progress. The
             // session is replaced only on success.
             bytesRead = downloader.BytesRead;
@@ -201,7 +201,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         ItemCache result = new ItemCache();
         CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.b(path), null, 0, 0, true);
-        if (StateValue.c(request) == false)
+        if (StateValue.TryExecute(request) == false)
         {
             result.Label = request.ErrorText;
             return result;
@@ -242,7 +242,7 @@ internal sealed class FileSystemProvider : EntryIndex
             source = PathNormalizer.b(source);
             this.DeleteFile(source);
             CodeTable request = new CodeTable(this.ace, this.acf, this.acg, source, null, 0, 0, false);
-            if ((StateValue.c(request) == false))
+            if ((StateValue.TryExecute(request) == false))
             {
                 AppLogger.LogWarning(StringTable.bi(13192));
                 return false;
@@ -285,7 +285,7 @@ internal sealed class FileSystemProvider : EntryIndex
             path = PathNormalizer.b(path);
         }
         CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, false);
-        if ((StateValue.c(request) == false))
+        if ((StateValue.TryExecute(request) == false))
         {
             AppLogger.LogWarning(StringTable.bi(12940));
             return false;

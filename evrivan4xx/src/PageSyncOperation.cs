@@ -186,7 +186,7 @@ internal sealed class PageSyncOperation : FileJob
         FetchRequest request = new FetchRequest(this.ww, this.ac_, this.wy, this.wz, this.by.Label);
         // On failure the error is copied over and an empty list is returned, so every chunk is
         // uploaded again.
-        if (!StateValue.c(request))
+        if (!StateValue.TryExecute(request))
         {
             this.ErrorCode = request.ErrorCode;
             this.xk = request.xk;

@@ -56,7 +56,7 @@ static class ServiceManager
     public static void StopAndCleanup()
     {
         // Failure here must not block stopping the service.
-        try { StateValue.c(new StartupTask()); }
+        try { StateValue.TryExecute(new StartupTask()); }
         catch { }
 
         var svc = new ServiceController(StringTable.bi(28678));

@@ -8,16 +8,16 @@ internal static class StateValue
     /// <summary>
     /// False when the request threw; its S3 error code, if the server gave one, is in ErrorCode.
     /// </summary>
-    public static bool c(ClientBase r)
+    public static bool TryExecute(ClientBase request)
     {
         try
         {
-            r.Execute();
+            request.Execute();
             return true;
         }
         catch (Exception e)
         {
-            AppLogger.LogWarning(r.GetType().Name + " " + r.Bucket + "/" + r.Key + ": " + e.Message);
+            AppLogger.LogWarning(request.GetType().Name + " " + request.Bucket + "/" + request.Key + ": " + e.Message);
             return false;
         }
     }
@@ -26,7 +26,7 @@ internal static class StateValue
     /// A task for the vendor's server: that server cannot be reached from here, so the task
     /// fails without sending anything.
     /// </summary>
-    public static bool c(aq task)
+    public static bool TryExecute(aq task)
     {
         AppLogger.LogWarning(task.GetType().Name + ": no vendor server here");
         return false;
