@@ -2,20 +2,20 @@ using System.IO;
 using System.Net;
 
 /// <summary>
-/// A PUT of one object whose body is the local file xd, or empty when there is none; the base of
-/// the requests that write an object (not an EventArgs, despite its name).
+/// A PUT of one object whose body is the local file LocalPath, or empty when there is none; the
+/// base of the requests that write an object.
 /// </summary>
 internal abstract class ChangeEventArgs : FileTransferBase
 {
     /// <summary>
     /// The local file sent as the body; null sends an empty object.
     /// </summary>
-    public string xd;
+    public string LocalPath;
 
     /// <summary>
     /// Describe gives the short form (the local file only).
     /// </summary>
-    public bool bq;
+    public bool ShortDescription;
 
     public bool IsDone;
 
@@ -43,7 +43,7 @@ internal abstract class ChangeEventArgs : FileTransferBase
     /// </summary>
     protected void OpenSource()
     {
-        source = (xd == null) ? (Stream)new MemoryStream() : PathUtils.CreateReadStream(xd);
+        source = (LocalPath == null) ? (Stream)new MemoryStream() : PathUtils.CreateReadStream(LocalPath);
         ContentLength = source.Length;
     }
 

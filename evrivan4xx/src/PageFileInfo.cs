@@ -2,16 +2,16 @@ internal sealed class PageFileInfo : ChangeEventArgs
 {
     protected override string Describe()
     {
-        if (!this.bq)
+        if (!this.ShortDescription)
         {
-            return StringTable.bi(22009) + this.xd + StringTable.bi(21769) + this.Bucket + StringTable.bi(21774) + this.Key;
+            return StringTable.bi(22009) + this.LocalPath + StringTable.bi(21769) + this.Bucket + StringTable.bi(21774) + this.Key;
         }
-        return StringTable.bi(21760) + this.xd;
+        return StringTable.bi(21760) + this.LocalPath;
     }
 
     public PageFileInfo(ClientCredentials a, StorageOptions b, string c, string d, string e): base(a, b, c, d)
     {
-        this.xd = e;
+        this.LocalPath = e;
         // A failed length read is ignored here because Process reads the length again before any
         // work.
         try
@@ -30,18 +30,18 @@ internal sealed class PageFileInfo : ChangeEventArgs
         this.OpenSource();
         // The length is re-read so a file that changed since construction is sent at its current
         // size.
-        this.ContentLength = PathUtils.GetFileLength(this.xd);
+        this.ContentLength = PathUtils.GetFileLength(this.LocalPath);
         this.AddHeader(StringTable.bi(21785), AliasResolver.Resolve(this.Key));
         this.ResetProgress();
         base.Execute();
         if (!this.IsCancelled)
         {
-            this.LogDebug(StringTable.bi(21782) + this.xd + StringTable.bi(21821) + this.Bucket + StringTable.bi(21813) + this.Key);
+            this.LogDebug(StringTable.bi(21782) + this.LocalPath + StringTable.bi(21821) + this.Bucket + StringTable.bi(21813) + this.Key);
         }
     }
 
     public override string ToString()
     {
-        return StringTable.bi(21815) + this.xd + StringTable.bi(21848) + this.Bucket + StringTable.bi(21850) + this.Key;
+        return StringTable.bi(21815) + this.LocalPath + StringTable.bi(21848) + this.Bucket + StringTable.bi(21850) + this.Key;
     }
 }

@@ -14,25 +14,25 @@ internal sealed class PageSyncOperation : FileJob
     {
         if (this.isHashing)
         {
-            return StringTable.bi(21684) + this.xd;
+            return StringTable.bi(21684) + this.LocalPath;
         }
-        if (!this.bq)
+        if (!this.ShortDescription)
         {
             return string.Format(StringTable.bi(21725), new object[]
             {
                 this.bw,
                 this.bx,
-                this.xd,
+                this.LocalPath,
                 this.wy,
                 this.wz
             });
         }
-        return string.Format(StringTable.bi(21747), this.bw, this.bx, this.xd);
+        return string.Format(StringTable.bi(21747), this.bw, this.bx, this.LocalPath);
     }
 
     public PageSyncOperation(ClientCredentials a, StorageOptions b, string c, string d, string e, long f, long g, long h, long i, long j) : base(a, b, c, d)
     {
-        this.xd = e;
+        this.LocalPath = e;
         this.bs = f;
         this.al_ = g;
         this.bw = h;
@@ -107,7 +107,7 @@ internal sealed class PageSyncOperation : FileJob
             {
                 this.bw,
                 this.bx,
-                this.xd,
+                this.LocalPath,
                 this.wy,
                 this.wz
             }));
@@ -123,7 +123,7 @@ internal sealed class PageSyncOperation : FileJob
             this.by.Index = this.xa;
             return;
         }
-        MetadataRequest request = new MetadataRequest(this.ww, this.ac_, this.wy, this.wz, this.xd, this.al_, hash)
+        MetadataRequest request = new MetadataRequest(this.ww, this.ac_, this.wy, this.wz, this.LocalPath, this.al_, hash)
         {
             wv = this.wv
         };
@@ -149,11 +149,11 @@ internal sealed class PageSyncOperation : FileJob
         // al_ holds the full file length only while hashing so progress covers the whole file; it
         // is put back afterwards.
         long savedLength = this.al_;
-        this.al_ = PathUtils.GetFileLength(this.xd);
+        this.al_ = PathUtils.GetFileLength(this.LocalPath);
         this.isHashing = true;
         try
         {
-            FileStream fileStream = PathUtils.CreateReadStream(this.xd);
+            FileStream fileStream = PathUtils.CreateReadStream(this.LocalPath);
             try
             {
                 return this.e(AppConfig.ba.@as, fileStream, fileStream.Length);
@@ -170,7 +170,7 @@ internal sealed class PageSyncOperation : FileJob
         {
             // A hash error is recorded and logged but not thrown; the caller then sees xi.
             this.ErrorCode = StringTable.bi(21285);
-            this.xk = string.Format(StringTable.bi(21300), this.xd, ex);
+            this.xk = string.Format(StringTable.bi(21300), this.LocalPath, ex);
             this.@as(this.xk);
         }
         finally
@@ -197,9 +197,9 @@ internal sealed class PageSyncOperation : FileJob
 
     private void OnChanged(object sender, EventArgs e)
     {
-        ChangeEventArgs changeArgs = sender as ChangeEventArgs;
+        ChangeEventArgs upload = sender as ChangeEventArgs;
         // ae_ is passed on to listeners through bu and records no chunk.
-        if (changeArgs.ae_)
+        if (upload.ae_)
         {
             System.EventHandler handler = this.bu;
             if (handler != null)
@@ -208,7 +208,7 @@ internal sealed class PageSyncOperation : FileJob
             }
             return;
         }
-        if (!changeArgs.ad_)
+        if (!upload.ad_)
         {
             return;
         }
@@ -223,7 +223,7 @@ internal sealed class PageSyncOperation : FileJob
             {
                 return;
             }
-            this.by.AddChunk(new FileRecord(this.bw, this.al_, changeArgs.be));
+            this.by.AddChunk(new FileRecord(this.bw, this.al_, upload.be));
             if (!this.by.IsComplete)
             {
                 return;

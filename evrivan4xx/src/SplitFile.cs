@@ -23,7 +23,7 @@ sealed class SplitFile : FileJob {
             // 2*4 = 2.
             var slice  = (chunkIndex == chunkCountLong) ? this.al_ - (chunkIndex - 1) * chunkSize : chunkSize;
             
-            yield return new PageSyncOperation(this.ww, this.ac_, this.wy, this.wz, this.xd, offset, slice, chunkIndex, chunkCountLong, chunkSize) {
+            yield return new PageSyncOperation(this.ww, this.ac_, this.wy, this.wz, this.LocalPath, offset, slice, chunkIndex, chunkCountLong, chunkSize) {
                 by = this.by,
                 wv = this.wv,
                 bv = this.RelayPrimaryEvent,
@@ -54,7 +54,7 @@ sealed class SplitFile : FileJob {
     public bool     HasFinishedParts => this.xa == 2 || this.Parts.Any(a => a.xa == 2);
     
     public SplitFile(ClientCredentials credentials, StorageOptions options, string sourceName, string targetName, string filePath, string label) : base(credentials, options, sourceName, targetName) {
-        this.xd = filePath;
+        this.LocalPath = filePath;
         this.al_ = PathUtils.GetFileLength(filePath);
         this.by = new FileTransfer2(this.al_) {
             Label = label
