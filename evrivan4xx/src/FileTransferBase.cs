@@ -5,7 +5,7 @@ using System.Threading;
 
 internal abstract class FileTransferBase : ClientBase
 {
-    protected ControlFlowF Timer;
+    protected IntervalTimer Timer;
 
     public string Label;
     protected long SampleCount = 1;
@@ -16,7 +16,7 @@ internal abstract class FileTransferBase : ClientBase
 
         Key = localFilePath;
 
-        Timer = new ControlFlowF
+        Timer = new IntervalTimer
         {
             Interval = 1000,
             Tick = OnTimerTick

@@ -4,7 +4,7 @@ using System.Threading;
 /// <summary>
 /// A timer that calls Tick every Interval milliseconds while it is enabled.
 /// </summary>
-internal sealed class ControlFlowF
+internal sealed class IntervalTimer
 {
     public int Interval = 100;
 
