@@ -1,16 +1,16 @@
 using System;
 
 /// <summary>
-/// The account a request is built with: access key (o), secret (p), region (z), and where the
+/// The account a request is built with: access key, secret, region, and where the
 /// endpoint is reached (host, SSL, path-style addressing).
 /// </summary>
 internal class ClientCredentials
 {
-    public string o = string.Empty;
+    public string AccessKey = string.Empty;
 
-    public string p = string.Empty;
+    public string SecretKey = string.Empty;
 
-    public string z = string.Empty;
+    public string Region = string.Empty;
 
     public bool UseExtraHeader;
 
@@ -31,9 +31,9 @@ internal class ClientCredentials
     public static ClientCredentials FromProfile(ServerProfile profile)
     {
         ClientCredentials credentials = new ClientCredentials();
-        credentials.o = profile.AccountName;
-        credentials.p = profile.AccountKey;
-        credentials.z = profile.Region;
+        credentials.AccessKey = profile.AccountName;
+        credentials.SecretKey = profile.AccountKey;
+        credentials.Region = profile.Region;
         string endpoint = profile.Endpoint.Trim().TrimEnd('/');
         if (endpoint.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
         {

@@ -31,7 +31,7 @@ internal abstract class HttpRequestBase : ClientBase
 		m("Authorization");
 		DateTime dateTime = ClockOffset.ApplyOffset(DateTime.Now);
 		j("X-Goog-Date", ClockOffset.FormatUtcPrecise(dateTime));
-		string fileId = ww.z;
+		string region = ww.Region;
 		k("url", CollectionExtensions.HostWithPort(new Uri(RequestUrl)));
 		k("headers", ClientConstants.AgentVendor);
 		if (!string.IsNullOrEmpty(ww.q))
@@ -40,7 +40,7 @@ internal abstract class HttpRequestBase : ClientBase
 		}
 		// The signature is computed while "url" and "headers" are still in the collection, so they
 		// count toward it.
-		j("Authorization", SigV4Signer.CreateSignature(ww, fileId, RequestPath, method, null, wr, dateTime, ws, ClientBase.wt));
+		j("Authorization", SigV4Signer.CreateSignature(ww, region, RequestPath, method, null, wr, dateTime, ws, ClientBase.wt));
 		// These two entries are removed after signing, so they are never sent as request headers.
 		m("url");
 		m("headers");

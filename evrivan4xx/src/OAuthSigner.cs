@@ -114,12 +114,12 @@ internal static class OAuthSigner
 		stringBuilder3.Append(stringBuilder);
 		UTF8Encoding uTF8Encoding = new UTF8Encoding();
 		string result;
-		// The HMAC key is the UTF-8 bytes of credentials.p; the header carries credentials.o as
-		// the nonce and the Base64 digest.
-		using (HMACSHA1 hmac = new HMACSHA1(uTF8Encoding.GetBytes(credentials.p)))
+		// The HMAC key is the UTF-8 bytes of credentials.SecretKey; the header carries
+		// credentials.AccessKey as the nonce and the Base64 digest.
+		using (HMACSHA1 hmac = new HMACSHA1(uTF8Encoding.GetBytes(credentials.SecretKey)))
 		{
 			string text2 = Convert.ToBase64String(hmac.ComputeHash(uTF8Encoding.GetBytes(stringBuilder3.ToString().ToCharArray())));
-			result = "OAuth oauth_nonce=\"" + credentials.o + "\", oauth_signature=\"" + text2 + "\"";
+			result = "OAuth oauth_nonce=\"" + credentials.AccessKey + "\", oauth_signature=\"" + text2 + "\"";
 		}
 		return result;
 	}

@@ -86,13 +86,13 @@ internal static class SigV4Signer
 	}
 
 	/// <summary>
-	/// credentials.o goes into the header as the access key, and credentials.p derives the signing
+	/// credentials.AccessKey goes into the header, and credentials.SecretKey derives the signing
 	/// key.
 	/// </summary>
 	public static string CreateSignature(ClientCredentials credentials, string region, string service, string method, Uri uri, SortedDictionary<string, string> parameters, DateTime date, SortedDictionary<string, string> headers, string payloadHash)
 	{
 		string signature = SigV4Signer.BuildCanonicalRequest(credentials, region, service, method, uri, parameters, date, headers, payloadHash);
-		return SigV4Signer.BuildAuthorizationHeader(date, signature, credentials.o, region, service, headers);
+		return SigV4Signer.BuildAuthorizationHeader(date, signature, credentials.AccessKey, region, service, headers);
 	}
 
 	/// <summary>
@@ -114,7 +114,7 @@ internal static class SigV4Signer
 		stringToSign.Append(ClockOffset.FormatUtcPrecise(date) + "\n");
 		stringToSign.Append(SigV4Signer.CredentialScope(date, region, service) + "\n");
 		stringToSign.Append(HashUtil.ComputeSha256Hex(stringBuilder.ToString()));
-		byte[] key = SigV4Signer.DeriveSigningKey(date, credentials.p, region, service);
+		byte[] key = SigV4Signer.DeriveSigningKey(date, credentials.SecretKey, region, service);
 		return HexConverter.ToHexString(HashUtil.ComputeHmacSha256(Encoding.ASCII.GetBytes(stringToSign.ToString()), key));
 	}
 }
