@@ -59,7 +59,7 @@ internal sealed class FileSystemProvider : EntryIndex
             }
             // A folder can exist as its own marker object under the normalized folder path, so a
             // second probe is made on that form.
-            string folder = PathNormalizer.b(path);
+            string folder = PathNormalizer.ToFolderKey(path);
             HeaderProbe folderProbe = null;
             if (this.TryProbe(folder, out folderProbe) == true)
             {
@@ -200,7 +200,7 @@ internal sealed class FileSystemProvider : EntryIndex
     public override ItemCache ListDirectory(string path)
     {
         ItemCache result = new ItemCache();
-        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.b(path), null, 0, 0, true);
+        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.ToFolderKey(path), null, 0, 0, true);
         if (StateValue.TryExecute(request) == false)
         {
             result.Label = request.ErrorText;
@@ -239,7 +239,7 @@ internal sealed class FileSystemProvider : EntryIndex
             // Order matters: the target folder is created first, then the source marker is
             // removed, and then each listed item is renamed under the target.
             this.CreateDirectory(target);
-            source = PathNormalizer.b(source);
+            source = PathNormalizer.ToFolderKey(source);
             this.DeleteFile(source);
             CodeTable request = new CodeTable(this.ace, this.acf, this.acg, source, null, 0, 0, false);
             if ((StateValue.TryExecute(request) == false))
@@ -267,7 +267,7 @@ internal sealed class FileSystemProvider : EntryIndex
                         targetPath = targetPath.Insert(0x0, string.Concat(target, PathNormalizer.Separator));
                         if ((item.IsPlaceholder == true))
                         {
-                            targetPath = PathNormalizer.b(targetPath);
+                            targetPath = PathNormalizer.ToFolderKey(targetPath);
                         }
                         this.RenameEntry(item.Name, targetPath);
                     }
@@ -282,7 +282,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if ((string.IsNullOrEmpty(path) == false))
         {
-            path = PathNormalizer.b(path);
+            path = PathNormalizer.ToFolderKey(path);
         }
         CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, false);
         if ((StateValue.TryExecute(request) == false))

@@ -26,7 +26,7 @@ internal static class PathNormalizer
     /// <summary>
     /// The folder form of a path: its key with one trailing separator; the root stays empty.
     /// </summary>
-    public static string b(string p)
+    public static string ToFolderKey(string p)
     {
         string key = Normalize(p);
         return key.Length == 0 ? key : key + Separator;

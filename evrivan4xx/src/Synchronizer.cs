@@ -8,7 +8,7 @@ internal sealed class Synchronizer : ChangeEventArgs
 		return StringTable.Get(19583) + Bucket + StringTable.Get(19333) + Key;
 	}
 
-	public Synchronizer(ClientCredentials credentials, StorageOptions options, string bucket, string key) : base(credentials, options, bucket, PathNormalizer.b(key))
+	public Synchronizer(ClientCredentials credentials, StorageOptions options, string bucket, string key) : base(credentials, options, bucket, PathNormalizer.ToFolderKey(key))
 	{
 	}
 
