@@ -109,7 +109,7 @@ internal sealed class CodeTable : ClientBase
                 Name = content.SelectSingleNode("s3:Key", names).InnerText,
                 Size = long.Parse(content.SelectSingleNode("s3:Size", names).InnerText, CultureInfo.InvariantCulture),
                 Modified = DateTime.Parse(content.SelectSingleNode("s3:LastModified", names).InnerText, CultureInfo.InvariantCulture),
-                Class = (storageClass == null) ? evrivan_lib.StorageClass.STANDARD : FileInfoLabels.e[storageClass.InnerText]
+                Class = (storageClass == null) ? evrivan_lib.StorageClass.STANDARD : FileInfoLabels.Lookup[storageClass.InnerText]
             });
         }
         foreach (XmlNode prefix in root.SelectNodes("s3:CommonPrefixes/s3:Prefix", names))

@@ -24,14 +24,14 @@ internal static class FileInfoLabels
     /// <summary>
     /// Both ways, lenient: an unknown class or name gives UNKNOWN.
     /// </summary>
-    public static readonly TypedLookup<StorageClass> e = new TypedLookup<StorageClass>(Names, StorageClass.UNKNOWN, "UNKNOWN");
+    public static readonly TypedLookup<StorageClass> Lookup = new TypedLookup<StorageClass>(Names, StorageClass.UNKNOWN, "UNKNOWN");
 
     /// <summary>
     /// True for an archive tier, whose objects cannot be read until restored: any class outside
     /// the online ones named above.
     /// </summary>
-    public static bool a(StorageClass c)
+    public static bool IsArchived(StorageClass storageClass)
     {
-        return !Names.ContainsKey(c);
+        return !Names.ContainsKey(storageClass);
     }
 }

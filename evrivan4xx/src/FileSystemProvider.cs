@@ -94,7 +94,7 @@ internal sealed class FileSystemProvider : EntryIndex
                             Path = path,
                             Size = item.Size,
                             Created = item.Modified,
-                            IsReadOnly = FileInfoLabels.a(item.Class)
+                            IsReadOnly = FileInfoLabels.IsArchived(item.Class)
                         };
                     }
                     // Any item with a non-empty name relative to the listing title means the path
@@ -120,7 +120,7 @@ internal sealed class FileSystemProvider : EntryIndex
     }
     private FileEntry FromProbe(string path, HeaderProbe probe)
     {
-        bool isArchived = FileInfoLabels.a(probe.StorageTier);
+        bool isArchived = FileInfoLabels.IsArchived(probe.StorageTier);
         // If any header value carries the hidden prefix, the read-only flag is cleared even for an
         // archived tier.
         bool hasHiddenValue = probe.Headers.Any<KeyValuePair<string, string>>(header => PrefixChecks.HasHiddenPrefix(header.Value) == true);

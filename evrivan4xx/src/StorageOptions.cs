@@ -23,7 +23,7 @@ internal sealed class StorageOptions
         stringBuilder.AppendFormat(StringTable.bi(13800), StringTable.bi(13817), Compressed);
         // The storage class is written by its name from the label lookup, not its numeric value,
         // so output round-trips through FromXml.
-        stringBuilder.AppendFormat(StringTable.bi(13800), StringTable.bi(13599), FileInfoLabels.e[Storage]);
+        stringBuilder.AppendFormat(StringTable.bi(13800), StringTable.bi(13599), FileInfoLabels.Lookup[Storage]);
         stringBuilder.AppendFormat(StringTable.bi(13800), StringTable.bi(13610), Deduplicated);
         stringBuilder.Append(StringTable.bi(13619));
         return stringBuilder.ToString();
@@ -35,7 +35,7 @@ internal sealed class StorageOptions
         StorageOptions storageOptions = new StorageOptions();
         // Unlike the other readers here, a missing child throws NullReferenceException, and
         // bool.Parse accepts only "True" or "False" in any case, ignoring surrounding whitespace.
-        storageOptions.Storage = FileInfoLabels.e[rootElement[StringTable.bi(13635)].InnerText];
+        storageOptions.Storage = FileInfoLabels.Lookup[rootElement[StringTable.bi(13635)].InnerText];
         storageOptions.Encrypted = bool.Parse(rootElement[StringTable.bi(13637)].InnerText);
         storageOptions.Compressed = bool.Parse(rootElement[StringTable.bi(13639)].InnerText);
         storageOptions.Deduplicated = bool.Parse(rootElement[StringTable.bi(13036)].InnerText);
