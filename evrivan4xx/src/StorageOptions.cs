@@ -15,7 +15,7 @@ internal sealed class StorageOptions
 
     public bool Deduplicated;
 
-    public string Describe()
+    public string ToXml()
     {
         StringBuilder stringBuilder = new StringBuilder();
         stringBuilder.Append(StringTable.bi(13785));

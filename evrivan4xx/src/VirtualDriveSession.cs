@@ -1710,7 +1710,7 @@ internal sealed class VirtualDriveSession
         str.AppendFormat("<{0}>{1}</{0}>", "driveGuid", this.sessionId);
         str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.rootPath));
         str.AppendFormat("<{0}>{1}</{0}>", "driveSettings", SecurityElement.Escape(this.volumeSettings.Serialized));
-        str.Append(this.cacheOptions.Describe());
+        str.Append(this.cacheOptions.ToXml());
         str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.useSharedStorage);
         str.AppendFormat("<{0}>{1}</{0}>", "driveType", (int)this.driveKind);
         str.AppendFormat("<{0}>{1}</{0}>", "allowNetworkDrive", this.allowNetworkShare);
