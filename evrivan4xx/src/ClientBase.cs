@@ -150,7 +150,7 @@ internal abstract class ClientBase
             request.Headers[header.Key] = header.Value;
         }
         signed["host"] = uri.Authority;
-        request.Headers["Authorization"] = SigV4Signer.CreateSignature(Credentials, Credentials.Region, "s3", method, uri, query, date, signed, "UNSIGNED-PAYLOAD");
+        request.Headers["Authorization"] = SigV4Signer.CreateAuthorizationHeader(Credentials, Credentials.Region, "s3", method, uri, query, date, signed, "UNSIGNED-PAYLOAD");
         return request;
     }
 

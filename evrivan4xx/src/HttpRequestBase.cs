@@ -40,7 +40,7 @@ internal abstract class HttpRequestBase : ClientBase
 		}
 		// The signature is computed while "url" and "headers" are still in the collection, so they
 		// count toward it.
-		j("Authorization", SigV4Signer.CreateSignature(ww, region, RequestPath, method, null, wr, dateTime, ws, ClientBase.wt));
+		j("Authorization", SigV4Signer.CreateAuthorizationHeader(ww, region, RequestPath, method, null, wr, dateTime, ws, ClientBase.wt));
 		// These two entries are removed after signing, so they are never sent as request headers.
 		m("url");
 		m("headers");

@@ -67,11 +67,11 @@ internal static class SigV4Signer
 	/// </summary>
 	private static byte[] DeriveSigningKey(DateTime date, string secret, string region, string service)
 	{
-		ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
-		byte[] data = HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes(ClockOffset.FormatUtcAlt(date)), aSCIIEncoding.GetBytes("AWS4" + secret));
-		byte[] data2 = HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes(region), data);
-		byte[] data3 = HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes(service), data2);
-		return HashUtil.ComputeHmacSha256(aSCIIEncoding.GetBytes("aws4_request"), data3);
+		ASCIIEncoding ascii = new ASCIIEncoding();
+		byte[] dateKey = HashUtil.ComputeHmacSha256(ascii.GetBytes(ClockOffset.FormatUtcAlt(date)), ascii.GetBytes("AWS4" + secret));
+		byte[] regionKey = HashUtil.ComputeHmacSha256(ascii.GetBytes(region), dateKey);
+		byte[] serviceKey = HashUtil.ComputeHmacSha256(ascii.GetBytes(service), regionKey);
+		return HashUtil.ComputeHmacSha256(ascii.GetBytes("aws4_request"), serviceKey);
 	}
 
 	private static string BuildAuthorizationHeader(DateTime date, string signature, string accessKey, string region, string service, SortedDictionary<string, string> headers)
@@ -89,9 +89,9 @@ internal static class SigV4Signer
 	/// credentials.AccessKey goes into the header, and credentials.SecretKey derives the signing
 	/// key.
 	/// </summary>
-	public static string CreateSignature(ClientCredentials credentials, string region, string service, string method, Uri uri, SortedDictionary<string, string> parameters, DateTime date, SortedDictionary<string, string> headers, string payloadHash)
+	public static string CreateAuthorizationHeader(ClientCredentials credentials, string region, string service, string method, Uri uri, SortedDictionary<string, string> parameters, DateTime date, SortedDictionary<string, string> headers, string payloadHash)
 	{
-		string signature = SigV4Signer.BuildCanonicalRequest(credentials, region, service, method, uri, parameters, date, headers, payloadHash);
+		string signature = SigV4Signer.ComputeSignature(credentials, region, service, method, uri, parameters, date, headers, payloadHash);
 		return SigV4Signer.BuildAuthorizationHeader(date, signature, credentials.AccessKey, region, service, headers);
 	}
 
@@ -99,7 +99,7 @@ internal static class SigV4Signer
 	/// Returns the hex signature, not the canonical text. The same date feeds both the timestamp
 	/// line and the scope, and they use different formats.
 	/// </summary>
-	public static string BuildCanonicalRequest(ClientCredentials credentials, string region, string service, string method, Uri uri, SortedDictionary<string, string> parameters, DateTime date, SortedDictionary<string, string> headers, string payloadHash)
+	public static string ComputeSignature(ClientCredentials credentials, string region, string service, string method, Uri uri, SortedDictionary<string, string> parameters, DateTime date, SortedDictionary<string, string> headers, string payloadHash)
 	{
 		StringBuilder stringBuilder = new StringBuilder();
 		stringBuilder.Append(method + "\n");
