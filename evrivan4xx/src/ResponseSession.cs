@@ -20,7 +20,7 @@ internal sealed class ResponseSession : IDisposable
         }
     }
     private int workerID;
-    private static int workerCounter0;
+    private static int workerCounter;
     long requestedPosition;
     BufferedResponseStream m_responseBuffered;
     public object syncRoot = new object();
@@ -28,14 +28,14 @@ internal sealed class ResponseSession : IDisposable
     {
         // Interlocked keeps ids unique when sessions are created on several threads at once; the
         // first session gets 1, and the counter is shared by every session in the process.
-        this.Id = Interlocked.Increment(ref workerCounter0);
+        this.Id = Interlocked.Increment(ref workerCounter);
 
         AppLogger.LogDebug("Created worker " + (this.Id));
     }
 
-    public static ResponseSession Create(WebResponse o, int bufferLength)
+    public static ResponseSession Create(WebResponse response, int bytesPerSecond)
     {
-        return new ResponseSession() { m_response = o, m_responseBuffered = new BufferedResponseStream(o.GetResponseStream(), bufferLength) };
+        return new ResponseSession() { m_response = response, m_responseBuffered = new BufferedResponseStream(response.GetResponseStream(), bytesPerSecond) };
     }
 
 
