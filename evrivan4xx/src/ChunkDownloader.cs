@@ -118,8 +118,7 @@ internal sealed class ChunkDownloader : FileTransferBase
 			do
 			{
 				int remaining = this.count - BytesRead;
-				object syncRoot = Response.syncRoot;
-				lock (syncRoot)
+				lock (Response.syncRoot)
 				{
 					read = Response.ResponseStream.Read(this.buffer, BytesRead, remaining);
 				}

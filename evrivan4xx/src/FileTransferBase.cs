@@ -10,11 +10,11 @@ internal abstract class FileTransferBase : ClientBase
     public string Label;
     protected long SampleCount = 1;
 
-    public FileTransferBase(ClientCredentials credentials, StorageOptions options, string filePath, string localFilePath) : base(credentials, options)
+    public FileTransferBase(ClientCredentials credentials, StorageOptions options, string bucket, string key) : base(credentials, options)
     {
-        Bucket = filePath;
+        Bucket = bucket;
 
-        Key = localFilePath;
+        Key = key;
 
         Timer = new IntervalTimer
         {
@@ -123,10 +123,9 @@ internal abstract class FileTransferBase : ClientBase
         return GetHash(MD5.Create(), stream, offset);
     }
 
-    protected HashDigest ComputeVersionedHash(int command, FileStream stream, long offset)
+    protected HashDigest ComputeVersionedHash(int algorithmId, FileStream stream, long offset)
     {
-        HashDigest longfileHash = new HashDigest(command, GetHash(HashDigest.CreateAlgorithm(command), stream, offset));
-        return longfileHash; 
+        return new HashDigest(algorithmId, GetHash(HashDigest.CreateAlgorithm(algorithmId), stream, offset));
     }
 
     private byte[] GetHash(HashAlgorithm hasher, FileStream stream, long offset)
@@ -195,7 +194,7 @@ internal abstract class FileTransferBase : ClientBase
             finally
             {
                 if (hash != null)
-                    ((IDisposable)hash).Dispose();
+                    hash.Dispose();
             }
         }
         finally

@@ -62,7 +62,7 @@ internal sealed class HeaderProbe : ClientBase
 		{
 			if (response != null)
 			{
-				((IDisposable)response).Dispose();
+				response.Dispose();
 			}
 		}
 		// The digest is read from the copied headers.
