@@ -130,12 +130,12 @@ internal sealed class ChunkDownloader : FileTransferBase
 		{
 			// After a failed read the response position is unknown, so the session is dropped and
 			// the next access starts a fresh request.
-			this.ResetProgress();
+			this.ReleaseSession();
 			throw;
 		}
 	}
 
-	public void ResetProgress()
+	public void ReleaseSession()
 	{
 		ResponseSession current = this.session;
 		if (current != null)
@@ -147,13 +147,13 @@ internal sealed class ChunkDownloader : FileTransferBase
 
 	public override void Pause()
 	{
-		this.ResetProgress();
+		this.ReleaseSession();
 		base.Pause();
 	}
 
 	public override void Stop()
 	{
-		this.ResetProgress();
+		this.ReleaseSession();
 		base.Stop();
 	}
 }

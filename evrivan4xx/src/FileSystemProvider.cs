@@ -193,7 +193,7 @@ internal sealed class FileSystemProvider : EntryIndex
                 session = downloader.Response;
                 return succeeded;
             }
-            downloader.ResetProgress();
+            downloader.ReleaseSession();
         }
         return false;
     }
