@@ -30,14 +30,14 @@ internal sealed class PageSyncOperation : FileJob
         return string.Format(StringTable.bi(21747), this.bw, this.bx, this.LocalPath);
     }
 
-    public PageSyncOperation(ClientCredentials a, StorageOptions b, string c, string d, string e, long f, long g, long h, long i, long j) : base(a, b, c, d)
+    public PageSyncOperation(ClientCredentials credentials, StorageOptions options, string bucket, string key, string localPath, long offset, long length, long chunkIndex, long chunkCount, long chunkSize) : base(credentials, options, bucket, key)
     {
-        this.LocalPath = e;
-        this.bs = f;
-        this.al_ = g;
-        this.bw = h;
-        this.bx = i;
-        this.bk = j;
+        this.LocalPath = localPath;
+        this.bs = offset;
+        this.al_ = length;
+        this.bw = chunkIndex;
+        this.bx = chunkCount;
+        this.bk = chunkSize;
         wq += new System.EventHandler(this.OnChanged);
     }
 
@@ -285,8 +285,8 @@ internal sealed class PageSyncOperation : FileJob
         base.b();
     }
 
-    private void AddRecord(FileRecord a)
+    private void AddRecord(FileRecord record)
     {
-        this.by.AddChunk(a);
+        this.by.AddChunk(record);
     }
 }
