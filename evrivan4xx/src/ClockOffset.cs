@@ -89,9 +89,7 @@ internal static class ClockOffset
     {
         // The offset is applied before converting to UTC. The built DateTime has Kind Unspecified,
         // so ToUniversalTime treats it as local time.
-        var @do = ApplyOffset(time);
-        var @if = @do.ToUniversalTime();
-        return @if.ToString(utcFormat, CultureInfo.InvariantCulture);
+        return ApplyOffset(time).ToUniversalTime().ToString(utcFormat, CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -103,9 +101,8 @@ internal static class ClockOffset
     {
         // Rebuilding the value with Kind Local makes ToUniversalTime always convert from local
         // time, even when the input is already UTC. Milliseconds are kept.
-        var @do = new DateTime(time.Year, time.Month, time.Day, time.Hour, time.Minute, time.Second, time.Millisecond, DateTimeKind.Local);
-        var @if = @do.ToUniversalTime();
-        return @if.ToString(StringTable.bi(15754), CultureInfo.InvariantCulture);
+        var local = new DateTime(time.Year, time.Month, time.Day, time.Hour, time.Minute, time.Second, time.Millisecond, DateTimeKind.Local);
+        return local.ToUniversalTime().ToString(StringTable.bi(15754), CultureInfo.InvariantCulture);
     }
 
     /// <summary>
