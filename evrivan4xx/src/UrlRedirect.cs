@@ -23,21 +23,17 @@ internal sealed class UrlRedirect
         }
         set
         {
-            string @if;
             if (string.IsNullOrEmpty(value))
             {
-                @if = StringTable.bi(15593);
+                source = StringTable.bi(15593);
             }
             else
             {
-                @if = value;
+                source = value;
             }
             // The filter is rebuilt on every assignment, so it always follows the current Source.
             // A null or empty value falls back to a fixed text first.
-            source = @if;
-            var @do = source;
-            var @add = @do.ToLower();
-            sourceFilter = new NameFilter(@add);
+            sourceFilter = new NameFilter(source.ToLower());
         }
     }
 
@@ -50,8 +46,7 @@ internal sealed class UrlRedirect
     {
         // A null name throws here. The pattern was lower-cased in the setter, so both sides are
         // compared in lower case.
-        var @do = name.ToLower();
-        return sourceFilter.a(@do);
+        return sourceFilter.a(name.ToLower());
     }
 
     /// <summary>
@@ -65,21 +60,17 @@ internal sealed class UrlRedirect
         }
         set
         {
-            string @do;
             if (string.IsNullOrEmpty(value))
             {
-                @do = StringTable.bi(15590);
+                target = StringTable.bi(15590);
             }
             else
             {
-                @do = value;
+                target = value;
             }
             // This mirrors Source: the fallback is applied on empty input, and then the filter is
             // rebuilt from the lower-cased target.
-            target = @do;
-            var @if = target;
-            var on = @if.ToLower();
-            targetFilter = new NameFilter(on);
+            targetFilter = new NameFilter(target.ToLower());
         }
     }
 
@@ -90,8 +81,7 @@ internal sealed class UrlRedirect
     /// <returns></returns>
     public bool MatchesTarget(string name)
     {
-        var @do = name.ToLower();
-        return targetFilter.a(@do);
+        return targetFilter.a(name.ToLower());
     }
 
     /// <summary>
@@ -100,19 +90,19 @@ internal sealed class UrlRedirect
     /// <returns></returns>
     public string ToXml()
     {
-        var @do = new StringBuilder();
-        @do.Append(StringTable.bi(15372));
+        var builder = new StringBuilder();
+        builder.Append(StringTable.bi(15372));
         // Enabled is formatted with bool.ToString, which gives "True" or "False". bool.Parse in
         // FromXml accepts that back.
-        @do.AppendFormat(StringTable.bi(15378), Enabled);
+        builder.AppendFormat(StringTable.bi(15378), Enabled);
         // These values are escaped so that characters such as & and < in user text keep the XML
         // well-formed.
-        @do.AppendFormat(StringTable.bi(15417), SecurityElement.Escape(Source));
-        @do.AppendFormat(StringTable.bi(15430), SecurityElement.Escape(Target));
-        @do.AppendFormat(StringTable.bi(15469), SecurityElement.Escape(Mapping.Key));
-        @do.AppendFormat(StringTable.bi(15244), SecurityElement.Escape(Mapping.Value));
-        @do.Append(StringTable.bi(15275));
-        return @do.ToString();
+        builder.AppendFormat(StringTable.bi(15417), SecurityElement.Escape(Source));
+        builder.AppendFormat(StringTable.bi(15430), SecurityElement.Escape(Target));
+        builder.AppendFormat(StringTable.bi(15469), SecurityElement.Escape(Mapping.Key));
+        builder.AppendFormat(StringTable.bi(15244), SecurityElement.Escape(Mapping.Value));
+        builder.Append(StringTable.bi(15275));
+        return builder.ToString();
     }
 
     /// <summary>
@@ -124,27 +114,26 @@ internal sealed class UrlRedirect
     {
         // The source, target and mapping elements are required. A missing one throws
         // NullReferenceException.
-        var @do = new UrlRedirect
+        var rule = new UrlRedirect
         {
             Source = node[StringTable.bi(15280)].InnerText,
             Target = node[StringTable.bi(15307)].InnerText,
             Mapping = new KeyValuePair<string, string>(node[StringTable.bi(15325)].InnerText, node[StringTable.bi(15346)].InnerText)
         };
-        var @if = @do;
-        bool on;
-        // The enabled element is optional. When it is absent, `on` is true and the ||
+        bool absent;
+        // The enabled element is optional. When it is absent, `absent` is true and the ||
         // short-circuits, so the parse is skipped and the rule defaults to enabled. When it is
         // present, its text decides.
         if (node[StringTable.bi(15118)] != null)
         {
-            on = false;
+            absent = false;
         }
         else
         {
-            on = true;
+            absent = true;
         }
-        @if.Enabled = on || bool.Parse(node[StringTable.bi(15118)].InnerText);
-        return @do;
+        rule.Enabled = absent || bool.Parse(node[StringTable.bi(15118)].InnerText);
+        return rule;
     }
 
     public override bool Equals(object obj)
