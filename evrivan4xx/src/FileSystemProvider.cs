@@ -14,11 +14,11 @@ internal sealed class FileSystemProvider : EntryIndex
     /// </summary>
     private int RunRequest(ClientBase request)
     {
-        if (StateValue.c(request) == true)
+        if (StateValue.TryExecute(request) == true)
         {
             return 0;
         }
-        if (StringTable.bi(13313) == request.xj)
+        if (StringTable.bi(13313) == request.ErrorCode)
         {
             return 5;
         }
@@ -59,7 +59,7 @@ internal sealed class FileSystemProvider : EntryIndex
             }
             // A folder can exist as its own marker object under the normalized folder path, so a
             // second probe is made on that form.
-            string folder = PathNormalizer.b(path);
+            string folder = PathNormalizer.ToFolderKey(path);
             HeaderProbe folderProbe = null;
             if (this.TryProbe(folder, out folderProbe) == true)
             {
@@ -68,11 +68,11 @@ internal sealed class FileSystemProvider : EntryIndex
             // This is a listing scoped to the path. It is only reached when neither probe
             // succeeded.
             CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, true);
-            if (StateValue.c(request) == false)
+            if (StateValue.TryExecute(request) == false)
             {
                 return null;
             }
-            FolderListing listing = request.an_.FirstOrDefault<FolderListing>();
+            FolderListing listing = request.Pages.FirstOrDefault<FolderListing>();
             if ((((listing != null)) && ((listing.Items != null))) && (listing.Items.Any<FileItem>() == true))
             {
                 FileItem[] items = listing.Items;
@@ -94,13 +94,13 @@ internal sealed class FileSystemProvider : EntryIndex
                             Path = path,
                             Size = item.Size,
                             Created = item.Modified,
-                            IsReadOnly = FileInfoLabels.a(item.Class)
+                            IsReadOnly = FileInfoLabels.IsArchived(item.Class)
                         };
                     }
                     // Any item with a non-empty name relative to the listing title means the path
                     // has content beneath it. It then counts as a folder even though no marker
                     // object exists.
-                    if (((hasChildren == false)) && ((string.IsNullOrEmpty(item.RelativeTo(listing.Title)) == false)))
+                    if (((hasChildren == false)) && ((string.IsNullOrEmpty(item.RelativeTo(listing.Prefix)) == false)))
                     {
                         hasChildren = true;
                     }
@@ -116,11 +116,11 @@ internal sealed class FileSystemProvider : EntryIndex
     private bool TryProbe(string path, out HeaderProbe probe)
     {
         probe = new HeaderProbe(this.ace, this.acf, this.acg, path);
-        return StateValue.c(probe);
+        return StateValue.TryExecute(probe);
     }
     private FileEntry FromProbe(string path, HeaderProbe probe)
     {
-        bool isArchived = FileInfoLabels.a(probe.StorageTier);
+        bool isArchived = FileInfoLabels.IsArchived(probe.StorageTier);
         // If any header value carries the hidden prefix, the read-only flag is cleared even for an
         // archived tier.
         bool hasHiddenValue = probe.Headers.Any<KeyValuePair<string, string>>(header => PrefixChecks.HasHiddenPrefix(header.Value) == true);
@@ -155,7 +155,7 @@ internal sealed class FileSystemProvider : EntryIndex
         // size is strictly above the threshold. A size equal to the threshold uses FullDownload.
         if ((((AppConfig.ba.s.k == true)) && ((size > AppConfig.ba.t.j))))
         {
-            request = new cp(this.ace, this.acf, this.acg, path, size, contentType, 0);
+            request = new ParallelDownload(this.ace, this.acf, this.acg, path, size, contentType, 0);
         }
         else
         {
@@ -175,7 +175,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if (((string.IsNullOrEmpty(source) == false)) && ((string.IsNullOrEmpty(target) == false)))
         {
-            return this.RunRequest(new dm(this.ace, this.acf, this.acg, source, this.acg, target));
+            return this.RunRequest(new MoveRequest(this.ace, this.acf, this.acg, source, this.acg, target));
         }
         return 31;
     }
@@ -184,7 +184,7 @@ internal sealed class FileSystemProvider : EntryIndex
         if ((string.IsNullOrEmpty(path) == false))
         {
             ChunkDownloader downloader = new ChunkDownloader(this.ace, this.acf, this.acg, path, offset, count, buffer, session);
-            bool succeeded = StateValue.c(downloader);
+            bool succeeded = StateValue.TryExecute(downloader);
             // bytesRead is reported even on failure, so callers can see partial progress. The
             // session is replaced only on success.
             bytesRead = downloader.BytesRead;
@@ -193,25 +193,25 @@ internal sealed class FileSystemProvider : EntryIndex
                 session = downloader.Response;
                 return succeeded;
             }
-            downloader.ResetProgress();
+            downloader.ReleaseSession();
         }
         return false;
     }
     public override ItemCache ListDirectory(string path)
     {
         ItemCache result = new ItemCache();
-        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.b(path), null, 0, 0, true);
-        if (StateValue.c(request) == false)
+        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.ToFolderKey(path), null, 0, 0, true);
+        if (StateValue.TryExecute(request) == false)
         {
-            result.Label = request.aj_;
+            result.Label = request.ErrorText;
             return result;
         }
         IEnumerable<FileEntry> entries =
             from items in
-                (from listing in request.an_
+                (from listing in request.Pages
                  select listing.Items)
             from item in items
-            let relative = item.RelativeTo(request.c)
+            let relative = item.RelativeTo(request.Prefix)
             where string.IsNullOrEmpty((relative == null) ? null : relative.Trim(new char[] { '/' })) == false
             select new FileEntry()
             {
@@ -239,20 +239,20 @@ internal sealed class FileSystemProvider : EntryIndex
             // Order matters: the target folder is created first, then the source marker is
             // removed, and then each listed item is renamed under the target.
             this.CreateDirectory(target);
-            source = PathNormalizer.b(source);
+            source = PathNormalizer.ToFolderKey(source);
             this.DeleteFile(source);
             CodeTable request = new CodeTable(this.ace, this.acf, this.acg, source, null, 0, 0, false);
-            if ((StateValue.c(request) == false))
+            if ((StateValue.TryExecute(request) == false))
             {
                 AppLogger.LogWarning(StringTable.bi(13192));
                 return false;
             }
-            if ((request.an_.Length == 0x0))
+            if ((request.Pages.Length == 0x0))
             {
                 AppLogger.LogWarning(StringTable.bi(13258));
                 return false;
             }
-            FolderListing[] listings = request.an_;
+            FolderListing[] listings = request.Pages;
             for (int listingIndex = 0; (listingIndex < listings.Length); listingIndex++)
             {
                 FileItem[] items = listings[listingIndex].Items;
@@ -267,7 +267,7 @@ internal sealed class FileSystemProvider : EntryIndex
                         targetPath = targetPath.Insert(0x0, string.Concat(target, PathNormalizer.Separator));
                         if ((item.IsPlaceholder == true))
                         {
-                            targetPath = PathNormalizer.b(targetPath);
+                            targetPath = PathNormalizer.ToFolderKey(targetPath);
                         }
                         this.RenameEntry(item.Name, targetPath);
                     }
@@ -282,10 +282,10 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if ((string.IsNullOrEmpty(path) == false))
         {
-            path = PathNormalizer.b(path);
+            path = PathNormalizer.ToFolderKey(path);
         }
         CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, false);
-        if ((StateValue.c(request) == false))
+        if ((StateValue.TryExecute(request) == false))
         {
             AppLogger.LogWarning(StringTable.bi(12940));
             return false;
@@ -293,12 +293,12 @@ internal sealed class FileSystemProvider : EntryIndex
         // The check returns true only when the listing has no items, or exactly one item whose
         // name equals the normalized path. More than one item, or a single item with a different
         // name, makes it return false.
-        bool hasOtherEntries = ((request.an_.Length > 0x0) && (request.an_[0].Items.Length > 1));
+        bool hasOtherEntries = ((request.Pages.Length > 0x0) && (request.Pages[0].Items.Length > 1));
         if (((hasOtherEntries == false))
-            && (request.an_.Length > 0x0)
-            && ((request.an_[0].Items.Length == 1)))
+            && (request.Pages.Length > 0x0)
+            && ((request.Pages[0].Items.Length == 1)))
         {
-            hasOtherEntries = (request.an_[0].Items[0].Name != path);
+            hasOtherEntries = (request.Pages[0].Items[0].Name != path);
         }
         return (hasOtherEntries == false);
     }

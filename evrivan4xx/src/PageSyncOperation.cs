@@ -14,30 +14,30 @@ internal sealed class PageSyncOperation : FileJob
     {
         if (this.isHashing)
         {
-            return StringTable.bi(21684) + this.xd;
+            return StringTable.bi(21684) + this.LocalPath;
         }
-        if (!this.bq)
+        if (!this.ShortDescription)
         {
             return string.Format(StringTable.bi(21725), new object[]
             {
                 this.bw,
                 this.bx,
-                this.xd,
+                this.LocalPath,
                 this.wy,
                 this.wz
             });
         }
-        return string.Format(StringTable.bi(21747), this.bw, this.bx, this.xd);
+        return string.Format(StringTable.bi(21747), this.bw, this.bx, this.LocalPath);
     }
 
-    public PageSyncOperation(ClientCredentials a, StorageOptions b, string c, string d, string e, long f, long g, long h, long i, long j) : base(a, b, c, d)
+    public PageSyncOperation(ClientCredentials credentials, StorageOptions options, string bucket, string key, string localPath, long offset, long length, long chunkIndex, long chunkCount, long chunkSize) : base(credentials, options, bucket, key)
     {
-        this.xd = e;
-        this.bs = f;
-        this.al_ = g;
-        this.bw = h;
-        this.bx = i;
-        this.bk = j;
+        this.LocalPath = localPath;
+        this.bs = offset;
+        this.al_ = length;
+        this.bw = chunkIndex;
+        this.bx = chunkCount;
+        this.bk = chunkSize;
         wq += new System.EventHandler(this.OnChanged);
     }
 
@@ -107,7 +107,7 @@ internal sealed class PageSyncOperation : FileJob
             {
                 this.bw,
                 this.bx,
-                this.xd,
+                this.LocalPath,
                 this.wy,
                 this.wz
             }));
@@ -123,7 +123,7 @@ internal sealed class PageSyncOperation : FileJob
             this.by.Index = this.xa;
             return;
         }
-        MetadataRequest request = new MetadataRequest(this.ww, this.ac_, this.wy, this.wz, this.xd, this.al_, hash)
+        MetadataRequest request = new MetadataRequest(this.ww, this.ac_, this.wy, this.wz, this.LocalPath, this.al_, hash)
         {
             wv = this.wv
         };
@@ -149,11 +149,11 @@ internal sealed class PageSyncOperation : FileJob
         // al_ holds the full file length only while hashing so progress covers the whole file; it
         // is put back afterwards.
         long savedLength = this.al_;
-        this.al_ = PathUtils.GetFileLength(this.xd);
+        this.al_ = PathUtils.GetFileLength(this.LocalPath);
         this.isHashing = true;
         try
         {
-            FileStream fileStream = PathUtils.CreateReadStream(this.xd);
+            FileStream fileStream = PathUtils.CreateReadStream(this.LocalPath);
             try
             {
                 return this.e(AppConfig.ba.@as, fileStream, fileStream.Length);
@@ -169,8 +169,8 @@ internal sealed class PageSyncOperation : FileJob
         catch (Exception ex)
         {
             // A hash error is recorded and logged but not thrown; the caller then sees xi.
-            this.xj = StringTable.bi(21285);
-            this.xk = string.Format(StringTable.bi(21300), this.xd, ex);
+            this.ErrorCode = StringTable.bi(21285);
+            this.xk = string.Format(StringTable.bi(21300), this.LocalPath, ex);
             this.@as(this.xk);
         }
         finally
@@ -186,9 +186,9 @@ internal sealed class PageSyncOperation : FileJob
         FetchRequest request = new FetchRequest(this.ww, this.ac_, this.wy, this.wz, this.by.Label);
         // On failure the error is copied over and an empty list is returned, so every chunk is
         // uploaded again.
-        if (!StateValue.c(request))
+        if (!StateValue.TryExecute(request))
         {
-            this.xj = request.xj;
+            this.ErrorCode = request.ErrorCode;
             this.xk = request.xk;
             return new FileRecord[0];
         }
@@ -197,9 +197,9 @@ internal sealed class PageSyncOperation : FileJob
 
     private void OnChanged(object sender, EventArgs e)
     {
-        ChangeEventArgs changeArgs = sender as ChangeEventArgs;
+        ChangeEventArgs upload = sender as ChangeEventArgs;
         // ae_ is passed on to listeners through bu and records no chunk.
-        if (changeArgs.ae_)
+        if (upload.ae_)
         {
             System.EventHandler handler = this.bu;
             if (handler != null)
@@ -208,7 +208,7 @@ internal sealed class PageSyncOperation : FileJob
             }
             return;
         }
-        if (!changeArgs.ad_)
+        if (!upload.ad_)
         {
             return;
         }
@@ -223,7 +223,7 @@ internal sealed class PageSyncOperation : FileJob
             {
                 return;
             }
-            this.by.AddChunk(new FileRecord(this.bw, this.al_, changeArgs.be));
+            this.by.AddChunk(new FileRecord(this.bw, this.al_, upload.be));
             if (!this.by.IsComplete)
             {
                 return;
@@ -263,7 +263,7 @@ internal sealed class PageSyncOperation : FileJob
         }
         catch (Exception ex)
         {
-            this.xj = StringTable.bi(21033);
+            this.ErrorCode = StringTable.bi(21033);
             this.xk = string.Format(StringTable.bi(21048), this.wy, this.wz, ex);
             this.@as(this.xk);
             return false;
@@ -285,8 +285,8 @@ internal sealed class PageSyncOperation : FileJob
         base.b();
     }
 
-    private void AddRecord(FileRecord a)
+    private void AddRecord(FileRecord record)
     {
-        this.by.AddChunk(a);
+        this.by.AddChunk(record);
     }
 }
