@@ -2,22 +2,22 @@ using System.IO;
 
 /// <summary>
 /// The drive's view of its bucket: every file operation of a mounted drive that needs the server
-/// goes through here. ace, acf and acg are the account, the upload options and the bucket each
-/// request is built with.
+/// goes through here. Each request is built with the account (credentials), the upload options and
+/// the bucket.
 /// </summary>
 internal abstract class EntryIndex
 {
-    protected readonly ClientCredentials ace;
+    protected readonly ClientCredentials credentials;
 
-    protected readonly StorageOptions acf;
+    protected readonly StorageOptions options;
 
-    protected readonly string acg;
+    protected readonly string bucket;
 
-    protected EntryIndex(ClientCredentials credentials, StorageOptions options, string location)
+    protected EntryIndex(ClientCredentials credentials, StorageOptions options, string bucket)
     {
-        ace = credentials;
-        acf = options;
-        acg = location;
+        this.credentials = credentials;
+        this.options = options;
+        this.bucket = bucket;
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ internal abstract class EntryIndex
 
     public abstract FileEntry ResolveEntry(string path);
 
-    public abstract int ValidateName(string path);
+    public abstract int CreateEmptyFile(string path);
 
     public abstract int Download(string path, long size, string localPath);
 

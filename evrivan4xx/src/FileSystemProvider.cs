@@ -4,7 +4,7 @@ using System.Linq;
 
 internal sealed class FileSystemProvider : EntryIndex
 {
-    public FileSystemProvider(ClientCredentials credentials, StorageOptions options, string location) : base(credentials, options, location)
+    public FileSystemProvider(ClientCredentials credentials, StorageOptions options, string bucket) : base(credentials, options, bucket)
     {
     }
 
@@ -67,7 +67,7 @@ internal sealed class FileSystemProvider : EntryIndex
             }
             // This is a listing scoped to the path. It is only reached when neither probe
             // succeeded.
-            CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, true);
+            CodeTable request = new CodeTable(this.credentials, this.options, this.bucket, path, null, 2, 1, true);
             if (StateValue.c(request) == false)
             {
                 return null;
@@ -115,7 +115,7 @@ internal sealed class FileSystemProvider : EntryIndex
     }
     private bool TryProbe(string path, out HeaderProbe probe)
     {
-        probe = new HeaderProbe(this.ace, this.acf, this.acg, path);
+        probe = new HeaderProbe(this.credentials, this.options, this.bucket, path);
         return StateValue.c(probe);
     }
     private FileEntry FromProbe(string path, HeaderProbe probe)
@@ -140,26 +140,26 @@ internal sealed class FileSystemProvider : EntryIndex
             IsDirectory = true
         };
     }
-    public override int ValidateName(string path)
+    public override int CreateEmptyFile(string path)
     {
         if ((string.IsNullOrEmpty(path) == false))
         {
-            return this.RunRequest(new Cleaner(this.ace, this.acf, this.acg, path));
+            return this.RunRequest(new Cleaner(this.credentials, this.options, this.bucket, path));
         }
         return 31;
     }
-    public override int Download(string path, long size, string contentType)
+    public override int Download(string path, long size, string localPath)
     {
         ClientBase request = null;
         // Large files go through the other request type only when the setting is enabled and the
         // size is strictly above the threshold. A size equal to the threshold uses FullDownload.
         if ((((AppConfig.ba.s.k == true)) && ((size > AppConfig.ba.t.j))))
         {
-            request = new cp(this.ace, this.acf, this.acg, path, size, contentType, 0);
+            request = new cp(this.credentials, this.options, this.bucket, path, size, localPath, 0);
         }
         else
         {
-            request = new FullDownload(this.ace, this.acf, this.acg, path, size, contentType);
+            request = new FullDownload(this.credentials, this.options, this.bucket, path, size, localPath);
         }
         return this.RunRequest(request);
     }
@@ -167,7 +167,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if ((string.IsNullOrEmpty(path) == false))
         {
-            return this.RunRequest(new Listing(this.ace, this.acf, this.acg, path));
+            return this.RunRequest(new Listing(this.credentials, this.options, this.bucket, path));
         }
         return 31;
     }
@@ -175,7 +175,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if (((string.IsNullOrEmpty(source) == false)) && ((string.IsNullOrEmpty(target) == false)))
         {
-            return this.RunRequest(new dm(this.ace, this.acf, this.acg, source, this.acg, target));
+            return this.RunRequest(new dm(this.credentials, this.options, this.bucket, source, this.bucket, target));
         }
         return 31;
     }
@@ -183,7 +183,7 @@ internal sealed class FileSystemProvider : EntryIndex
     {
         if ((string.IsNullOrEmpty(path) == false))
         {
-            ChunkDownloader downloader = new ChunkDownloader(this.ace, this.acf, this.acg, path, offset, count, buffer, session);
+            ChunkDownloader downloader = new ChunkDownloader(this.credentials, this.options, this.bucket, path, offset, count, buffer, session);
             bool succeeded = StateValue.c(downloader);
             // bytesRead is reported even on failure, so callers can see partial progress. The
             // session is replaced only on success.
@@ -200,7 +200,7 @@ internal sealed class FileSystemProvider : EntryIndex
     public override ItemCache ListDirectory(string path)
     {
         ItemCache result = new ItemCache();
-        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, PathNormalizer.b(path), null, 0, 0, true);
+        CodeTable request = new CodeTable(this.credentials, this.options, this.bucket, PathNormalizer.b(path), null, 0, 0, true);
         if (StateValue.c(request) == false)
         {
             result.Label = request.aj_;
@@ -225,11 +225,11 @@ internal sealed class FileSystemProvider : EntryIndex
     }
     public override int CreateDirectory(string path)
     {
-        return this.RunRequest(new Synchronizer(this.ace, this.acf, this.acg, path));
+        return this.RunRequest(new Synchronizer(this.credentials, this.options, this.bucket, path));
     }
     public override int DeleteDirectory(string path)
     {
-        return this.RunRequest(new EncodedListing(this.ace, this.acf, this.acg, path));
+        return this.RunRequest(new EncodedListing(this.credentials, this.options, this.bucket, path));
     }
     public override bool RenameDirectory(string source, string target)
     {
@@ -241,7 +241,7 @@ internal sealed class FileSystemProvider : EntryIndex
             this.CreateDirectory(target);
             source = PathNormalizer.b(source);
             this.DeleteFile(source);
-            CodeTable request = new CodeTable(this.ace, this.acf, this.acg, source, null, 0, 0, false);
+            CodeTable request = new CodeTable(this.credentials, this.options, this.bucket, source, null, 0, 0, false);
             if ((StateValue.c(request) == false))
             {
                 AppLogger.LogWarning(StringTable.bi(13192));
@@ -284,7 +284,7 @@ internal sealed class FileSystemProvider : EntryIndex
         {
             path = PathNormalizer.b(path);
         }
-        CodeTable request = new CodeTable(this.ace, this.acf, this.acg, path, null, 2, 1, false);
+        CodeTable request = new CodeTable(this.credentials, this.options, this.bucket, path, null, 2, 1, false);
         if ((StateValue.c(request) == false))
         {
             AppLogger.LogWarning(StringTable.bi(12940));
