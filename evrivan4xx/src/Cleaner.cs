@@ -14,7 +14,7 @@ internal sealed class Cleaner : ChangeEventArgs
 
 	public override void Execute()
 	{
-		if (((ClientBase)this).IsCancelled)
+		if (IsCancelled)
 		{
 			return;
 		}

@@ -9,14 +9,14 @@ internal sealed class PageFileInfo : ChangeEventArgs
         return StringTable.bi(21760) + this.xd;
     }
 
-    public PageFileInfo(ClientCredentials a, StorageOptions b, string c, string d, string e): base(a, b, c, d)
+    public PageFileInfo(ClientCredentials credentials, StorageOptions options, string bucket, string key, string localFile): base(credentials, options, bucket, key)
     {
-        this.xd = e;
-        // A failed length read is ignored here because Process reads the length again before any
+        this.xd = localFile;
+        // A failed length read is ignored here because Execute reads the length again before any
         // work.
         try
         {
-            this.ContentLength = PathUtils.GetFileLength(e);
+            this.ContentLength = PathUtils.GetFileLength(localFile);
         }
         catch
         {

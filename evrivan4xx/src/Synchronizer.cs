@@ -1,5 +1,6 @@
 /// <summary>
-/// Sends one request for the normalized key; a cancelled job sends nothing.
+/// Puts an empty object under the folder form of the key, the marker of a folder; a cancelled job
+/// sends nothing.
 /// </summary>
 internal sealed class Synchronizer : ChangeEventArgs
 {
@@ -14,7 +15,7 @@ internal sealed class Synchronizer : ChangeEventArgs
 
 	public override void Execute()
 	{
-		if (((ClientBase)this).IsCancelled)
+		if (IsCancelled)
 		{
 			return;
 		}
