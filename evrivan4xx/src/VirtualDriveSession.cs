@@ -17,7 +17,7 @@ internal sealed class VirtualDriveSession
     private const long GenericReadAccess = 0x120089L;
     private const long GenericWriteAccess = 0x120116L;
 
-    private EntryIndex m_file_list_manager;
+    private EntryIndex m_index;
     private FileCache m_caches;
     private ContentStore m_storage;
     private CBFS m_driver;
@@ -176,7 +176,7 @@ internal sealed class VirtualDriveSession
 
     private void LoadIndex()
     {
-        m_file_list_manager = EntryIndex.Create(rootPath, cacheOptions, volumeSettings.DrivePrefix);
+        m_index = EntryIndex.Create(rootPath, cacheOptions, volumeSettings.DrivePrefix);
     }
 
     public string VolumeLocation
@@ -560,7 +560,7 @@ internal sealed class VirtualDriveSession
 
             // Directories are created in the index at once. Files exist only as a local temp file
             // until close queues them.
-            var result = isdir ? m_file_list_manager.CreateDirectory(normalized_name) : 0;
+            var result = isdir ? m_index.CreateDirectory(normalized_name) : 0;
 
             if (result != 0)
             {
@@ -709,14 +709,14 @@ internal sealed class VirtualDriveSession
             // -1 means the remote size has not been looked up yet for this handle.
             if (-1L == file.RemoteSize)
             {
-                FileEntry remote = m_file_list_manager.ResolveEntry(file.Path);
+                FileEntry remote = m_index.ResolveEntry(file.Path);
                 if (null != remote)
                 {
                     file.RemoteSize = remote.Size;
                 }
             }
 
-            m_file_list_manager.Download(file.Path, file.RemoteSize, cache);
+            m_index.Download(file.Path, file.RemoteSize, cache);
         }
 
         using (var cachedStream = new FileStream(cache, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
@@ -838,7 +838,7 @@ internal sealed class VirtualDriveSession
             return result;
         }
 
-        FileEntry entry = m_file_list_manager.ResolveEntry(normalized);
+        FileEntry entry = m_index.ResolveEntry(normalized);
         if (null == entry)
         {
             // Missing paths get an invalid placeholder. It is cached like real entries, so
@@ -900,7 +900,7 @@ internal sealed class VirtualDriveSession
                 {
                     FileEntry[] cached = files.Items;
 
-                    files = m_file_list_manager.ListDirectory(normalized);
+                    files = m_index.ListDirectory(normalized);
 
                     for (int i = 0; i < cached.Length; i++)
                     {
@@ -1120,8 +1120,8 @@ internal sealed class VirtualDriveSession
             normalized = NormalizePath(args.FileName);
 
             int uploadResult = file.IsDirectory
-                ? m_file_list_manager.DeleteDirectory(normalized)
-                : m_file_list_manager.DeleteFile(normalized);
+                ? m_index.DeleteDirectory(normalized)
+                : m_index.DeleteFile(normalized);
 
             // A queued upload for the path is dropped whether or not the index delete succeeded.
             m_storage.Remove(normalized);
@@ -1178,7 +1178,7 @@ internal sealed class VirtualDriveSession
                     RenameFile(item.Path, item_new_name, out ignored);
                 }
 
-                if (m_file_list_manager.RenameDirectory(normalized, newName))
+                if (m_index.RenameDirectory(normalized, newName))
                 {
                     if (cachePolicy.IsActive)
                     {
@@ -1232,7 +1232,7 @@ internal sealed class VirtualDriveSession
                     pathFound.Transfer.Key = newName;
                 }
 
-                m_file_list_manager.DeleteFile(oldPath);
+                m_index.DeleteFile(oldPath);
 
                 if (cachePolicy.IsActive)
                 {
@@ -1244,7 +1244,7 @@ internal sealed class VirtualDriveSession
 
             // An upload in progress is renamed through the store. The old index entry is deleted
             // through the callback the store is given.
-            if (m_storage.Rename(oldPath, newName, () => m_file_list_manager.DeleteFile(oldPath)))
+            if (m_storage.Rename(oldPath, newName, () => m_index.DeleteFile(oldPath)))
             {
                 if (cachePolicy.IsActive)
                 {
@@ -1257,7 +1257,7 @@ internal sealed class VirtualDriveSession
 
         // Reached when there is no queued upload or the store rename failed. The rename then goes
         // to the index, and its non-zero status is handed back to the driver.
-        int status = m_file_list_manager.RenameEntry(oldPath, newName);
+        int status = m_index.RenameEntry(oldPath, newName);
         if (status == 0)
         {
             if (cachePolicy.IsActive)
@@ -1298,7 +1298,7 @@ internal sealed class VirtualDriveSession
             {
                 if (-1L == file.RemoteSize)
                 {
-                    var remote = m_file_list_manager.ResolveEntry(file.Path);
+                    var remote = m_index.ResolveEntry(file.Path);
                     if (null != remote)
                     {
                         file.RemoteSize = remote.Size;
@@ -1396,7 +1396,7 @@ internal sealed class VirtualDriveSession
                             {
                                 tempPath = CreateTempFilePath();
 
-                                downloadResult = m_file_list_manager.Download(file.Path, file.RemoteSize, tempPath);
+                                downloadResult = m_index.Download(file.Path, file.RemoteSize, tempPath);
 
                                 // A failed download returns its code to the driver with zero bytes
                                 // read.
@@ -1452,7 +1452,7 @@ internal sealed class VirtualDriveSession
                     int readbytes = 0;
                     // The index read may create or replace RangeCache through the ref argument,
                     // which is why it is used right after the call.
-                    if (m_file_list_manager.TransferData(file.Path, args.Position, buffer, (int)args.BytesToRead, ref readbytes, ref file.RangeCache))
+                    if (m_index.TransferData(file.Path, args.Position, buffer, (int)args.BytesToRead, ref readbytes, ref file.RangeCache))
                     {
                         args.BytesRead = readbytes;
 
@@ -1651,7 +1651,7 @@ internal sealed class VirtualDriveSession
                 }
             }
 
-            args.IsEmpty = m_file_list_manager.IsEmpty(normalized);
+            args.IsEmpty = m_index.IsEmpty(normalized);
         }
         catch (Exception ex)
         {
