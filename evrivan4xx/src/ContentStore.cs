@@ -35,12 +35,12 @@ internal sealed class ContentStore
     /// True while the queue runs: its entries are then the only temp files of the data folder that
     /// are still needed.
     /// </summary>
-    public bool IsSynchronized
+    public bool IsRunning
     {
         get { lock (queue) return running; }
     }
 
-    public IEnumerable<string> Enumerate()
+    public IEnumerable<string> TempFilePaths()
     {
         lock (queue)
         {

@@ -89,9 +89,9 @@ internal sealed class VirtualDriveSession
                 return;
             }
 
-            // Without synchronization the store's file list cannot be trusted, so nothing is
+            // While the queue is not running its file list cannot be trusted, so nothing is
             // deleted.
-            if (!Store.IsSynchronized)
+            if (!Store.IsRunning)
             {
                 AppLogger.LogInfo("Failed to Monitor Cache Folder for " + instanceId + ". Cache Persistence is Disabled");
 
@@ -100,7 +100,7 @@ internal sealed class VirtualDriveSession
 
             // Only files the store still references are kept. The match ignores case, so
             // differences in path casing do not cause deletions.
-            HashSet<string> allowed_files = new HashSet<string>(Store.Enumerate(), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> allowed_files = new HashSet<string>(Store.TempFilePaths(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var file in Directory.EnumerateFiles(ServiceDataFolder))
             {
