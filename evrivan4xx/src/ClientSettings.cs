@@ -2,11 +2,12 @@ using System.Text;
 using System.Xml;
 
 /// <summary>
-/// The cache policy of one drive, kept in the drive XML under the element driverSettings. The names
-/// do not all tell the use: IsEnabled turns on the driver's caches and the entry cache, AllowOverride
-/// the folder-listing cache, Compress the memory content cache for files of at most MaxItems MB,
-/// Persist the whole-file fill of that cache for files of at most RetryCount MB; TimeoutSeconds is
-/// how long cached metadata counts as fresh and MaxSizeKb the size of the memory content cache.
+/// The cache policy of one drive, kept in the drive XML under the element driverSettings, whose
+/// child elements keep their own names: IsEnabled turns on the driver's caches and the entry cache,
+/// ListingCacheEnabled the folder-listing cache, MemoryCacheEnabled the memory content cache for
+/// files of at most MemoryCacheMaxFileMb MB, LoadWholeFiles the whole-file fill of that cache for
+/// files of at most WholeFileMaxMb MB; TimeoutSeconds is how long cached metadata counts as fresh
+/// and MaxSizeKb the size of the memory content cache.
 /// </summary>
 internal sealed class ClientSettings
 {
@@ -16,22 +17,22 @@ internal sealed class ClientSettings
 
     public bool IsEnabled;
 
-    public bool AllowOverride;
+    public bool ListingCacheEnabled;
 
-    public bool Compress;
+    public bool MemoryCacheEnabled;
 
-    public long MaxItems;
+    public long MemoryCacheMaxFileMb;
 
-    public bool Persist;
+    public bool LoadWholeFiles;
 
-    public long RetryCount;
+    public long WholeFileMaxMb;
 
     /// <summary>
     /// The metadata cache is kept in step with changes whenever either of its parts is on.
     /// </summary>
     public bool IsActive
     {
-        get { return IsEnabled || AllowOverride; }
+        get { return IsEnabled || ListingCacheEnabled; }
     }
 
     public string ToReport()
@@ -42,11 +43,11 @@ internal sealed class ClientSettings
         str.AppendFormat("<{0}>{1}</{0}>", "timeoutSeconds", TimeoutSeconds);
         str.AppendFormat("<{0}>{1}</{0}>", "maxSizeKb", MaxSizeKb);
         str.AppendFormat("<{0}>{1}</{0}>", "isEnabled", IsEnabled);
-        str.AppendFormat("<{0}>{1}</{0}>", "allowOverride", AllowOverride);
-        str.AppendFormat("<{0}>{1}</{0}>", "compress", Compress);
-        str.AppendFormat("<{0}>{1}</{0}>", "maxItems", MaxItems);
-        str.AppendFormat("<{0}>{1}</{0}>", "persist", Persist);
-        str.AppendFormat("<{0}>{1}</{0}>", "retryCount", RetryCount);
+        str.AppendFormat("<{0}>{1}</{0}>", "allowOverride", ListingCacheEnabled);
+        str.AppendFormat("<{0}>{1}</{0}>", "compress", MemoryCacheEnabled);
+        str.AppendFormat("<{0}>{1}</{0}>", "maxItems", MemoryCacheMaxFileMb);
+        str.AppendFormat("<{0}>{1}</{0}>", "persist", LoadWholeFiles);
+        str.AppendFormat("<{0}>{1}</{0}>", "retryCount", WholeFileMaxMb);
         str.Append("</driverSettings>");
 
         return str.ToString();
@@ -64,11 +65,11 @@ internal sealed class ClientSettings
             TimeoutSeconds = int.Parse(doc["timeoutSeconds"].InnerText),
             MaxSizeKb = long.Parse(doc["maxSizeKb"].InnerText),
             IsEnabled = bool.Parse(doc["isEnabled"].InnerText),
-            AllowOverride = bool.Parse(doc["allowOverride"].InnerText),
-            Compress = bool.Parse(doc["compress"].InnerText),
-            MaxItems = long.Parse(doc["maxItems"].InnerText),
-            Persist = bool.Parse(doc["persist"].InnerText),
-            RetryCount = long.Parse(doc["retryCount"].InnerText)
+            ListingCacheEnabled = bool.Parse(doc["allowOverride"].InnerText),
+            MemoryCacheEnabled = bool.Parse(doc["compress"].InnerText),
+            MemoryCacheMaxFileMb = long.Parse(doc["maxItems"].InnerText),
+            LoadWholeFiles = bool.Parse(doc["persist"].InnerText),
+            WholeFileMaxMb = long.Parse(doc["retryCount"].InnerText)
         };
     }
 }

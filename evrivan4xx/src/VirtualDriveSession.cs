@@ -888,7 +888,7 @@ internal sealed class VirtualDriveSession
             {
                 LogCallback("dispatch callback: OnEnumerateDirectory" + string.Format(" FN: {0}, Mask: {1}, Restart: {2}", args.FileName, args.Mask, args.Restart));
 
-                if (cachePolicy.AllowOverride)
+                if (cachePolicy.ListingCacheEnabled)
                 {
                     files = m_caches.GetEntry(normalized);
                 }
@@ -911,7 +911,7 @@ internal sealed class VirtualDriveSession
                         }
                     }
 
-                    if (cachePolicy.AllowOverride)
+                    if (cachePolicy.ListingCacheEnabled)
                     {
                         m_caches.SetEntry(normalized, files);
                     }
@@ -1372,9 +1372,9 @@ internal sealed class VirtualDriveSession
                 throw;
             }
 
-            // The in-memory cache is used only when compression is on and the remote size is at
-            // most MaxItems megabytes. Example: MaxItems 10 allows up to 10,485,760 bytes.
-            bool usememcache = cachePolicy.Compress && !(file.RemoteSize > cachePolicy.MaxItems * 1024 * 1024);
+            // The in-memory cache is used only when it is enabled and the remote size is at most
+            // MemoryCacheMaxFileMb megabytes. Example: 10 allows up to 10,485,760 bytes.
+            bool usememcache = cachePolicy.MemoryCacheEnabled && !(file.RemoteSize > cachePolicy.MemoryCacheMaxFileMb * 1024 * 1024);
 
             try
             {
@@ -1384,15 +1384,15 @@ internal sealed class VirtualDriveSession
 
                     // The cache is read again under the per-file lock, so only one thread
                     // downloads and loads the file into the memory cache while others wait.
-                    if (readbytes <= 0 && cachePolicy.Persist)
+                    if (readbytes <= 0 && cachePolicy.LoadWholeFiles)
                     {
                         lock (file.MemorySync)
                         {
                             readbytes = m_caches.Store.Read(file.Path, args.Position, (int)args.BytesToRead, buffer);
 
-                            // The whole file is downloaded only if it is at most RetryCount
+                            // The whole file is downloaded only if it is at most WholeFileMaxMb
                             // megabytes. Larger files fall through to ranged reads.
-                            if (readbytes <= 0 && !(file.RemoteSize > cachePolicy.RetryCount * 1024 * 1024))
+                            if (readbytes <= 0 && !(file.RemoteSize > cachePolicy.WholeFileMaxMb * 1024 * 1024))
                             {
                                 tempPath = CreateTempFilePath();
 
@@ -1639,7 +1639,7 @@ internal sealed class VirtualDriveSession
 
             normalized = NormalizePath(args.DirectoryName);
 
-            if (cachePolicy.AllowOverride)
+            if (cachePolicy.ListingCacheEnabled)
             {
                 files = m_caches.GetEntry(normalized);
                 if (files.IsDirty)
@@ -1769,12 +1769,12 @@ internal sealed class VirtualDriveSession
         str.AppendLine(string.Format(StringTable.Get(688), cacheOptions.Deduplicated));
         str.AppendLine(StringTable.Get(711));
         str.AppendLine(string.Format(StringTable.Get(722), cachePolicy.IsEnabled));
-        str.AppendLine(string.Format(StringTable.Get(761), cachePolicy.AllowOverride));
-        str.AppendLine(string.Format(StringTable.Get(515), cachePolicy.Compress));
-        str.AppendLine(string.Format(StringTable.Get(558), cachePolicy.MaxItems));
+        str.AppendLine(string.Format(StringTable.Get(761), cachePolicy.ListingCacheEnabled));
+        str.AppendLine(string.Format(StringTable.Get(515), cachePolicy.MemoryCacheEnabled));
+        str.AppendLine(string.Format(StringTable.Get(558), cachePolicy.MemoryCacheMaxFileMb));
         str.AppendLine(string.Format(StringTable.Get(577), cachePolicy.MaxSizeKb));
-        str.AppendLine(string.Format(StringTable.Get(613), cachePolicy.Persist));
-        str.AppendLine(string.Format(StringTable.Get(398), cachePolicy.RetryCount));
+        str.AppendLine(string.Format(StringTable.Get(613), cachePolicy.LoadWholeFiles));
+        str.AppendLine(string.Format(StringTable.Get(398), cachePolicy.WholeFileMaxMb));
         str.AppendLine(string.Format(StringTable.Get(420), cachePolicy.TimeoutSeconds));
 
         return str.ToString();
