@@ -23,11 +23,11 @@ internal sealed class ContentStore
 
     public EventHandler<StoreChangedArgs> Changed;
 
-    public ContentStore(string rootPath, StorageOptions options, string drivePrefix, string instanceId)
+    public ContentStore(string accountPath, StorageOptions options, string bucket, string instanceId)
     {
-        this.credentials = EntryIndex.LoadCredentials(rootPath);
+        this.credentials = EntryIndex.LoadCredentials(accountPath);
         this.options = options;
-        this.bucket = drivePrefix;
+        this.bucket = bucket;
         this.instanceId = instanceId;
     }
 

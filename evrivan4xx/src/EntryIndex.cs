@@ -21,21 +21,21 @@ internal abstract class EntryIndex
     }
 
     /// <summary>
-    /// rootPath names the drive's account (the drive XML's drivePath); drivePrefix is the bucket.
+    /// accountPath names the drive's account (the drive XML's drivePath).
     /// </summary>
-    public static EntryIndex Create(string rootPath, StorageOptions options, string drivePrefix)
+    public static EntryIndex Create(string accountPath, StorageOptions options, string bucket)
     {
-        return new FileSystemProvider(LoadCredentials(rootPath), options, drivePrefix);
+        return new FileSystemProvider(LoadCredentials(accountPath), options, bucket);
     }
 
     /// <summary>
     /// The account is a ServerProfile kept as XML in a file of the settings folder named by the
-    /// account, the folder the drives container is in. A rootPath that is a full path names the
+    /// account, the folder the drives container is in. An accountPath that is a full path names the
     /// file itself.
     /// </summary>
-    public static ClientCredentials LoadCredentials(string rootPath)
+    public static ClientCredentials LoadCredentials(string accountPath)
     {
-        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.ba.t_, rootPath))));
+        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.ba.t_, accountPath))));
     }
 
     public abstract FileEntry ResolveEntry(string path);

@@ -6,7 +6,7 @@ using System.IO;
 /// One open handle of a drive file, kept in a GCHandle while the driver holds it; once closed with
 /// changes, the same object is the queued upload of that file. Path is the key in the bucket, and
 /// TempFilePath the local file in the drive's data folder that holds what the handle wrote (after
-/// the merge on close, the whole content to upload). rootPath and drivePrefix name the account and
+/// the merge on close, the whole content to upload). accountPath and bucket name the account and
 /// bucket the file lives in; the upload queue knows them already, so they are not kept.
 /// </summary>
 internal sealed class OpenFileContext
@@ -47,7 +47,7 @@ internal sealed class OpenFileContext
 
     private FileStream localStream;
 
-    public OpenFileContext(string rootPath, string drivePrefix, string path, string tempFilePath)
+    public OpenFileContext(string accountPath, string bucket, string path, string tempFilePath)
     {
         Path = path;
         TempFilePath = tempFilePath;

@@ -24,9 +24,9 @@ internal sealed class VirtualDriveSession
     private bool m_driver_initialized;
     private bool m_driver_mounted;
 
-    public string rootPath;
-    public bool useSharedStorage;
-    public string volumeName;
+    public string accountPath;
+    public bool isReadOnly;
+    public string driveLetter;
     public bool allowNetworkShare;
 
     public bool IsMounted { get { return m_driver_mounted; } private set { m_driver_mounted = value; } }
@@ -131,11 +131,11 @@ internal sealed class VirtualDriveSession
 
         m_caches = new FileCache(cachePolicy.TimeoutSeconds, instanceId, cachePolicy.MaxSizeKb);
         // The store's Changed callback keeps the caches in step with finished or failed uploads.
-        Store = new ContentStore(rootPath, cacheOptions, volumeSettings.DrivePrefix, instanceId) { Changed = OnStoreChanged };
+        Store = new ContentStore(accountPath, cacheOptions, volumeSettings.Bucket, instanceId) { Changed = OnStoreChanged };
 
         m_driver = new CBFS(StringTable.Get(11073))
         {
-            StorageCharacteristics = useSharedStorage ? 18 : 16,
+            StorageCharacteristics = isReadOnly ? 18 : 16,
             FileSystemName = StringTable.Get(10971),
             FileCache = cachePolicy.IsEnabled ? CBFSFileCaches.fcWinCache : CBFSFileCaches.fcNone,
             FireAllOpenCloseEvents = false,
@@ -176,7 +176,7 @@ internal sealed class VirtualDriveSession
 
     private void LoadIndex()
     {
-        m_index = EntryIndex.Create(rootPath, cacheOptions, volumeSettings.DrivePrefix);
+        m_index = EntryIndex.Create(accountPath, cacheOptions, volumeSettings.Bucket);
     }
 
     public string VolumeLocation
@@ -185,12 +185,12 @@ internal sealed class VirtualDriveSession
         {
             if (DriveType.Removable == driveKind)
             {
-                return volumeName;
+                return driveLetter;
             }
 
             if (DriveType.Network == driveKind)
             {
-                return volumeName + StringTable.Get(10419) + Environment.MachineName + StringTable.Get(10419) + VolumeLabel;
+                return driveLetter + StringTable.Get(10419) + Environment.MachineName + StringTable.Get(10419) + VolumeLabel;
             }
 
             AppLogger.LogError(StringTable.Get(10472));
@@ -556,7 +556,7 @@ internal sealed class VirtualDriveSession
             var normalized_name = NormalizePath(args.FileName);
 
             //create file context for this request
-            fileContext = new OpenFileContext(rootPath, volumeSettings.DrivePrefix, normalized_name, CreateTempFilePath());
+            fileContext = new OpenFileContext(accountPath, volumeSettings.Bucket, normalized_name, CreateTempFilePath());
 
             // Directories are created in the index at once. Files exist only as a local temp file
             // until close queues them.
@@ -618,7 +618,7 @@ internal sealed class VirtualDriveSession
 
             // IsExisting marks files opened from the index, so PersistOnClose knows to merge with
             // remote content.
-            file = new OpenFileContext(rootPath, volumeSettings.DrivePrefix, normalized, CreateTempFilePath()) { IsExisting = true };
+            file = new OpenFileContext(accountPath, volumeSettings.Bucket, normalized, CreateTempFilePath()) { IsExisting = true };
 
             args.FileContext = GCHandle.ToIntPtr(GCHandle.Alloc(file));
         }
@@ -1673,13 +1673,13 @@ internal sealed class VirtualDriveSession
             {
                 return drive_label_;
             }
-            // With no drive prefix the label is a short hash of instanceId, so it stays the same
+            // With no bucket the label is a short hash of instanceId, so it stays the same
             // for this instance.
-            if (string.IsNullOrEmpty(volumeSettings.DrivePrefix))
+            if (string.IsNullOrEmpty(volumeSettings.Bucket))
             {
                 return HashHelper.ComputeShortHash(instanceId);
             }
-            string path = volumeSettings.DrivePrefix + (string.IsNullOrEmpty(volumeSettings.VirtualRoot) ? string.Empty : StringTable.Get(1356) + volumeSettings.VirtualRoot.Replace(PathNormalizer.Separator, StringTable.Get(1356)));
+            string path = volumeSettings.Bucket + (string.IsNullOrEmpty(volumeSettings.VirtualRoot) ? string.Empty : StringTable.Get(1356) + volumeSettings.VirtualRoot.Replace(PathNormalizer.Separator, StringTable.Get(1356)));
 
             // Derived labels are cut to at most 31 characters.
             return path.Substring(0, Math.Min(31, path.Length));
@@ -1708,13 +1708,13 @@ internal sealed class VirtualDriveSession
 
         str.AppendFormat("<{0}>{1}</{0}>", "driveId", this.instanceId);
         str.AppendFormat("<{0}>{1}</{0}>", "driveGuid", this.sessionId);
-        str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.rootPath));
+        str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.accountPath));
         str.AppendFormat("<{0}>{1}</{0}>", "driveSettings", SecurityElement.Escape(this.volumeSettings.Serialized));
         str.Append(this.cacheOptions.Describe());
-        str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.useSharedStorage);
+        str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.isReadOnly);
         str.AppendFormat("<{0}>{1}</{0}>", "driveType", (int)this.driveKind);
         str.AppendFormat("<{0}>{1}</{0}>", "allowNetworkDrive", this.allowNetworkShare);
-        str.AppendFormat("<{0}>{1}</{0}>", "driveIcon", SecurityElement.Escape(this.volumeName));
+        str.AppendFormat("<{0}>{1}</{0}>", "driveIcon", SecurityElement.Escape(this.driveLetter));
         str.AppendFormat("<{0}>{1}</{0}>", "driveLabel", SecurityElement.Escape(this.VolumeLabel));
         str.AppendFormat("<{0}>{1}</{0}>", "isStoragePresent", this.verboseLogging);
 
@@ -1733,11 +1733,11 @@ internal sealed class VirtualDriveSession
         VirtualDriveSession result = new VirtualDriveSession { instanceId = doc["driveId"].InnerText };
 
         result.sessionId = doc["driveGuid"] == null ? Guid.NewGuid() : Guid.Parse(doc["driveGuid"].InnerText);
-        result.rootPath = doc["drivePath"].InnerText;
+        result.accountPath = doc["drivePath"].InnerText;
         result.volumeSettings = VolumeSettings.Parse(doc["driveSettings"].InnerText);
         result.cacheOptions = StorageOptions.FromXml(doc["driveCacheSettings"].OuterXml);
-        result.useSharedStorage = bool.Parse(doc["isReadOnly"].InnerText);
-        result.volumeName = doc["driveIcon"].InnerText;
+        result.isReadOnly = bool.Parse(doc["isReadOnly"].InnerText);
+        result.driveLetter = doc["driveIcon"].InnerText;
         // Setting the label here makes it the explicit label, even when the stored text was
         // derived.
         result.VolumeLabel = doc["driveLabel"].InnerText;
@@ -1753,12 +1753,12 @@ internal sealed class VirtualDriveSession
     {
         StringBuilder str = new StringBuilder();
 
-        str.AppendLine(StringTable.Get(949) + rootPath);
+        str.AppendLine(StringTable.Get(949) + accountPath);
         str.AppendLine(StringTable.Get(967) + volumeSettings.Serialized);
         str.AppendLine(StringTable.Get(976) + instanceId);
-        str.AppendLine(string.Format(StringTable.Get(993), useSharedStorage));
+        str.AppendLine(string.Format(StringTable.Get(993), isReadOnly));
         str.AppendLine(StringTable.Get(1009) + SettingsStore.Instance[driveKind]);
-        str.AppendLine(StringTable.Get(783) + volumeName);
+        str.AppendLine(StringTable.Get(783) + driveLetter);
         str.AppendLine(StringTable.Get(799) + VolumeLabel);
         str.AppendLine(string.Format(StringTable.Get(814), verboseLogging));
         str.AppendLine(string.Format(StringTable.Get(829), allowNetworkShare));

@@ -1,5 +1,5 @@
 /// <summary>
-/// Where a drive points inside its account: the bucket (DrivePrefix) and the folder inside it that
+/// Where a drive points inside its account: the bucket and the folder inside it that
 /// the drive shows as its root (VirtualRoot, empty for the whole bucket). Serialized writes both as
 /// one key path, "bucket" or "bucket/folder/sub", and Parse reads that form back.
 /// </summary>
@@ -7,19 +7,19 @@ internal sealed class VolumeSettings
 {
     public static readonly VolumeSettings Default = new VolumeSettings(string.Empty, string.Empty);
 
-    public readonly string DrivePrefix;
+    public readonly string Bucket;
 
     public readonly string VirtualRoot;
 
-    public VolumeSettings(string drivePrefix, string virtualRoot)
+    public VolumeSettings(string bucket, string virtualRoot)
     {
-        DrivePrefix = drivePrefix;
+        Bucket = bucket;
         VirtualRoot = virtualRoot;
     }
 
     public string Serialized
     {
-        get { return string.IsNullOrEmpty(VirtualRoot) ? DrivePrefix : DrivePrefix + PathNormalizer.Separator + VirtualRoot; }
+        get { return string.IsNullOrEmpty(VirtualRoot) ? Bucket : Bucket + PathNormalizer.Separator + VirtualRoot; }
     }
 
     /// <summary>
