@@ -93,8 +93,8 @@ internal sealed class FileSystemProvider : EntryIndex
                         {
                             Path = path,
                             Size = item.Size,
-                            Created = item.Modified,
-                            IsReadOnly = FileInfoLabels.a(item.Class)
+                            LastWriteTime = item.Modified,
+                            IsUnavailable = FileInfoLabels.a(item.Class)
                         };
                     }
                     // Any item with a non-empty name relative to the listing title means the path
@@ -121,15 +121,15 @@ internal sealed class FileSystemProvider : EntryIndex
     private FileEntry FromProbe(string path, HeaderProbe probe)
     {
         bool isArchived = FileInfoLabels.a(probe.StorageTier);
-        // If any header value carries the hidden prefix, the read-only flag is cleared even for an
+        // If any header value carries the hidden prefix, the unavailable flag is cleared even for an
         // archived tier.
         bool hasHiddenValue = probe.Headers.Any<KeyValuePair<string, string>>(header => PrefixChecks.HasHiddenPrefix(header.Value) == true);
         return new FileEntry()
         {
             Path = path,
             Size = probe.ContentLength,
-            Created = probe.LastModified,
-            IsReadOnly = ((isArchived == true) && (hasHiddenValue == false))
+            LastWriteTime = probe.LastModified,
+            IsUnavailable = ((isArchived == true) && (hasHiddenValue == false))
         };
     }
     private static FileEntry CreateFolderEntry(string path)
@@ -218,7 +218,7 @@ internal sealed class FileSystemProvider : EntryIndex
                 Path = relative.Trim(new char[] { '/' }),
                 IsDirectory = item.IsPlaceholder,
                 Size = item.Size,
-                Created = (item.IsPlaceholder == true) ? DateTime.Now : item.Modified
+                LastWriteTime = (item.IsPlaceholder == true) ? DateTime.Now : item.Modified
             };
         CollectionExtensions.ForEach<FileEntry>(entries, entry => result.Put(entry));
         return result;

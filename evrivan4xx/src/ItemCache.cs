@@ -74,7 +74,7 @@ internal sealed class ItemCache
         }
     }
     /// <summary>
-    /// Returns null both when the key is absent and when the entry's Modified time falls outside
+    /// Returns null both when the key is absent and when the entry's CachedAt time falls outside
     /// the validator's window; only the stale case is logged. The entry is kept either way.
     /// </summary>
     public FileEntry TryGetValid(string key, ClockSkewValidator validator)
@@ -86,7 +86,7 @@ internal sealed class ItemCache
             System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
-                if (validator.IsWithinWindow(entries[key].Modified))
+                if (validator.IsWithinWindow(entries[key].CachedAt))
                 {
                     return entries[key];
                 }

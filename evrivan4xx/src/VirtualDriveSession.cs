@@ -808,7 +808,7 @@ internal sealed class VirtualDriveSession
                 args.FileExists = true;
                 args.Size = fileInfo.Size;
                 args.AllocationSize = fileInfo.Size;
-                args.LastWriteTime = fileInfo.Created;
+                args.LastWriteTime = fileInfo.LastWriteTime;
                 args.Attributes = fileInfo.IsDirectory ? (long)FileAttributes.Directory : (long)FileAttributes.Normal;
                 args.FileId = 0;
             }
@@ -968,7 +968,7 @@ internal sealed class VirtualDriveSession
                 }
                 args.Size = fileToReturn.Size;
                 args.AllocationSize = fileToReturn.Size;
-                args.LastWriteTime = fileToReturn.Created;
+                args.LastWriteTime = fileToReturn.LastWriteTime;
                 args.Attributes = fileToReturn.IsDirectory ? (long)FileAttributes.Directory : (long)FileAttributes.Normal;
                 args.FileName = fileToReturn.Path;
             }
@@ -1302,11 +1302,11 @@ internal sealed class VirtualDriveSession
                     if (null != remote)
                     {
                         file.RemoteSize = remote.Size;
-                        file.IsUnavailable = remote.IsReadOnly;
+                        file.IsUnavailable = remote.IsUnavailable;
                     }
                 }
 
-                // A remote entry flagged read-only is treated as not ready. The read returns no
+                // A remote entry flagged unavailable is treated as not ready. The read returns no
                 // data and no error code.
                 if (file.IsUnavailable)
                 {
