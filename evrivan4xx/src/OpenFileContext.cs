@@ -57,7 +57,7 @@ internal sealed class OpenFileContext
     /// True once the handle has opened its temp file (at its first write or resize): its own writes
     /// are then there to be read back and merged.
     /// </summary>
-    public bool HasRemote
+    public bool IsTempFileOpen
     {
         get { return null != localStream; }
     }

@@ -759,7 +759,7 @@ internal sealed class VirtualDriveSession
 
     /// <summary>
     /// Decides whether the remote content must be fetched before local writes are merged on close.
-    /// No download is needed for new files, files without a remote copy, empty files, or remote
+    /// No download is needed for new files, files whose temp file is not open, empty files, or remote
     /// entries that are missing or empty. Otherwise a size mismatch forces one. When sizes match,
     /// the download is skipped only if the written ranges, taken in order, cover the file from 0
     /// with no gap. Example: remote size 100 and ranges (0,60),(60,40) give covered = 100, so no
@@ -769,7 +769,7 @@ internal sealed class VirtualDriveSession
     {
         if (!file.IsExisting) return false;
 
-        if (!file.HasRemote) return false;
+        if (!file.IsTempFileOpen) return false;
 
         if (file.Size == 0L) return false;
 
@@ -1033,7 +1033,7 @@ internal sealed class VirtualDriveSession
             // ranges.
             file.SizeChanged = true;
 
-            remote = file.HasRemote ? file.Size : -1;
+            remote = file.IsTempFileOpen ? file.Size : -1;
 
             lock (file.WrittenRanges)
             {
@@ -1042,7 +1042,7 @@ internal sealed class VirtualDriveSession
                 file.LocalStream.Flush();
             }
 
-            // remote holds the size before truncation when a remote copy exists, else -1. A resize
+            // remote holds the size before truncation when the temp file is open, else -1. A resize
             // therefore counts as a change unless the final size equals that value; earlier changes
             // of the handle still count.
             file.IsModified |= file.Size != remote;
@@ -1503,7 +1503,7 @@ internal sealed class VirtualDriveSession
     /// <summary>
     /// Overlays bytes this handle has written onto a buffer already filled from elsewhere, so reads
     /// see unsaved writes. Returns true only if at least one written range overlapped the request.
-    /// The source is the handle's own temp file when it has a remote copy, otherwise the temp file
+    /// The source is the handle's own temp file when it is open, otherwise the temp file
     /// of the queued upload for the same path. With neither, nothing is copied. Example: request
     /// start 100, length 50, and a written range at offset 80 with length 40. Only the second test
     /// matches, so 20 bytes are read from file offset 100 into buffer index 0.
@@ -1512,14 +1512,14 @@ internal sealed class VirtualDriveSession
     {
         bool result = false;
 
-        if (!file.HasRemote && null == m_storage.Get(file.Path))
+        if (!file.IsTempFileOpen && null == m_storage.Get(file.Path))
         {
             return result;
         }
 
         try
         {
-            string source = file.HasRemote ? file.TempFilePath : m_storage.Get(file.Path).TempFilePath;
+            string source = file.IsTempFileOpen ? file.TempFilePath : m_storage.Get(file.Path).TempFilePath;
 
             using (var localStream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
