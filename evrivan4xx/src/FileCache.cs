@@ -12,11 +12,11 @@ internal sealed class FileCache
     private readonly ClockSkewValidator validator;
 
     //Each instance of a shared drive creates its own unique metadata cache
-    public FileCache(int id, string storagePath, long maxCacheSize)
+    public FileCache(int maxAgeSeconds, string instanceId, long maxSizeKb)
     {
-        // Expiry of listings and entries is judged by this validator for this drive id.
-        validator = new ClockSkewValidator(id);
-        Store = new FileStore(id, storagePath, maxCacheSize);
+        // Listings and entries expire maxAgeSeconds after they are cached.
+        validator = new ClockSkewValidator(maxAgeSeconds);
+        Store = new FileStore(maxAgeSeconds, instanceId, maxSizeKb);
     }
 
     //acquire entries lock
@@ -230,7 +230,7 @@ internal sealed class FileCache
     }
 
     //acquire entries lock
-    public ItemCache GetEntry(string path)
+    public ItemCache GetListing(string path)
     {
         string pathkey = PathNormalizer.Normalize(path);
         AppLogger.LogDebug("get_write (pathkey): " + pathkey);
@@ -300,7 +300,7 @@ internal sealed class FileCache
         }
     }
 
-    public void SetEntry(string in_path, ItemCache items)
+    public void SetListing(string in_path, ItemCache items)
     {
         string path = PathNormalizer.Normalize(in_path);
         AppLogger.LogDebug("move_write, path: " + path);
@@ -336,7 +336,7 @@ internal sealed class FileCache
 
             lock (entries)
             {
-                // Unlike GetEntry, a lookup here never creates a listing for an unknown folder.
+                // Unlike GetListing, a lookup here never creates a listing for an unknown folder.
                 if (entries.ContainsKey(parent_path) == false)
                 {
                     return null;

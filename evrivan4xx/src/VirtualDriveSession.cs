@@ -890,7 +890,7 @@ internal sealed class VirtualDriveSession
 
                 if (cachePolicy.ListingCacheEnabled)
                 {
-                    files = m_caches.GetEntry(normalized);
+                    files = m_caches.GetListing(normalized);
                 }
 
                 // IsDirty marks a listing already merged with the index. A clean one is rebuilt
@@ -913,7 +913,7 @@ internal sealed class VirtualDriveSession
 
                     if (cachePolicy.ListingCacheEnabled)
                     {
-                        m_caches.SetEntry(normalized, files);
+                        m_caches.SetListing(normalized, files);
                     }
 
                     files.IsDirty = true;
@@ -1641,7 +1641,7 @@ internal sealed class VirtualDriveSession
 
             if (cachePolicy.ListingCacheEnabled)
             {
-                files = m_caches.GetEntry(normalized);
+                files = m_caches.GetListing(normalized);
                 if (files.IsDirty)
                 {
                     // A merged listing in the cache decides emptiness without querying the index.
