@@ -75,13 +75,13 @@ static class SettingsFile
         SettingsFile.Save(SettingsFile.Load().Concat(new []{log}).ToArray());
     }
 
-    public static void Remove(VirtualDriveSession log)
+    public static void Update(VirtualDriveSession log)
     {
-        // Entries with the same instanceId are replaced by the given entry rather than removed.
+        // Entries with the same instanceId are replaced by the given entry.
         SettingsFile.Save(SettingsFile.Load().Select((i) => { if (i.instanceId == log.instanceId) return log; return i; }).ToArray());
     }
 
-    public static void RemoveByName(string id)
+    public static void RemoveById(string id)
     {
         // Every entry with this id is dropped. An unknown id rewrites the file unchanged.
         SettingsFile.Save(SettingsFile.Load().Where((i) => i.instanceId != id).ToArray());

@@ -506,7 +506,7 @@ internal sealed class VirtualDriveSession
 
             VolumeLabel = e.VolumeLabel;
 
-            SettingsFile.Remove(this);
+            SettingsFile.Update(this);
         }
         catch (Exception ex)
         {
