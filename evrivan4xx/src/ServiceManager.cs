@@ -23,12 +23,12 @@ static class ServiceManager
         }
     }
     /// <summary>
-    /// Passing a stored option before the assembly path changes the installer action; an
+    /// An installer option passed before the assembly path changes the installer action; an
     /// InvalidOperationException, such as the service already being registered, is ignored.
     /// </summary>
-    static void f_installSVC(string a_cStoredConfig = null)
+    static void f_installSVC(string a_cInstallerOption = null)
     {
-        var args = string.IsNullOrEmpty(a_cStoredConfig) ? new string[] { assemblyPath } : new string[] { a_cStoredConfig, assemblyPath };
+        var args = string.IsNullOrEmpty(a_cInstallerOption) ? new string[] { assemblyPath } : new string[] { a_cInstallerOption, assemblyPath };
         try
         {
             ManagedInstallerClass.InstallHelper(args);
@@ -71,7 +71,7 @@ static class ServiceManager
         Directory.GetFiles(Path.GetDirectoryName(assemblyPath), StringTable.bi(28748)).
             ForEach(file => File.Delete(file));
     }
-    static string stk_cbtPath
+    static string driverCabPath
     {
         get
         {
@@ -82,25 +82,20 @@ static class ServiceManager
     public static bool TryInstallDriver(out bool a_bNeedsReboot, out string a_cStatus)
     {
         // The flags are combined with bitwise OR, 2 | 65536 = 65538.
-        var retval = _DriverControl(
-            d => d.Install(stk_cbtPath, ClientConstants.DefaultType, string.Empty,
+        return _DriverControl(
+            d => d.Install(driverCabPath, ClientConstants.DefaultType, string.Empty,
                            2 | 65536, 20),
             s => s != 0,
             out a_bNeedsReboot,
             out a_cStatus);
-
-
-        return retval;
     }
     public static bool TryUninstallDriver(out bool a_bNeedsReboot, out string a_cStatus)
     {
-        var retval = _DriverControl(
-            d => d.Uninstall(stk_cbtPath, ClientConstants.DefaultType, string.Empty, 3),
+        return _DriverControl(
+            d => d.Uninstall(driverCabPath, ClientConstants.DefaultType, string.Empty, 3),
             s => s == 0,
             out a_bNeedsReboot,
             out a_cStatus);
-
-        return retval;
 
     }
     static bool _DriverControl(Func<CBFS, int> a_cControlMethod, Func<int, bool> a_cSuccessCheck,
@@ -111,11 +106,11 @@ static class ServiceManager
         a_cMessage = StringTable.bi(28515);
         try
         {
-            var cbt = new CBFS(StringTable.bi(28340));
+            var driver = new CBFS(StringTable.bi(28340));
             // Any nonzero return from the install or uninstall call is treated as a required
             // reboot.
-            needsReboot = a_cControlMethod(cbt) != 0;
-            status = a_cSuccessCheck(cbt.GetDriverStatus(ClientConstants.DefaultType, 2));
+            needsReboot = a_cControlMethod(driver) != 0;
+            status = a_cSuccessCheck(driver.GetDriverStatus(ClientConstants.DefaultType, 2));
         }
         catch (Exception ex)
         {
