@@ -55,7 +55,7 @@ internal static class PathUtils
     /// recursively and then the directory itself is tried again. An exception thrown by
     /// Directory.CreateDirectory is not caught here and goes to the caller.
     /// </summary>
-    public static bool DirectoryCanBeCreated(string path)
+    public static bool CreateDirectoryTree(string path)
     {
         if (DirectoryExists(path))
         {
@@ -69,7 +69,7 @@ internal static class PathUtils
         int lastIndexOf = path.LastIndexOf(Path.DirectorySeparatorChar);
         if (lastIndexOf <= 0)
             return false;
-        if (!DirectoryCanBeCreated(path.Substring(0, lastIndexOf))) return false;
+        if (!CreateDirectoryTree(path.Substring(0, lastIndexOf))) return false;
 
         return CreateDirectory(path);
     }
@@ -113,7 +113,7 @@ internal static class PathUtils
         return (dwAttrs != uint.MaxValue) && (dwAttrs != 0) && ((dwAttrs & (uint)System.IO.FileAttributes.Directory) == 0);
     }
 
-    public static bool HasLongPathPrefix(string path)
+    public static bool IsNetworkPath(string path)
     {
         return path.StartsWith(NetworkPathPrefix);
     }
@@ -374,7 +374,7 @@ internal static class PathUtils
             normalizedPath = normalizedPath.Insert(0, @"\");
 
         if (-1 == normalizedPath.IndexOfAny(Path.GetInvalidPathChars()))
-            return normalize(normalizedPath);
+            return ToLongPathName(normalizedPath);
 
         foreach (char c in Path.GetInvalidPathChars())
         {
@@ -388,14 +388,14 @@ internal static class PathUtils
             }
         }
 
-        return normalize(normalizedPath);
+        return ToLongPathName(normalizedPath);
     }
 
     /// <summary>
     /// Expands short 8.3 names through GetLongPathName when the path has a separator. If the call
     /// returns 0 (no such path, or any other failure), the input comes back unchanged.
     /// </summary>
-    private static string normalize(string normalizedPath)
+    private static string ToLongPathName(string normalizedPath)
     {
         if (!normalizedPath.Contains(Path.DirectorySeparatorChar)) return normalizedPath;
         // A capacity of 32767 is the largest path length that extended-length paths allow, so the
@@ -410,7 +410,7 @@ internal static class PathUtils
     {
         // A UNC path drops its leading separators and gets the UNC extended prefix instead of the
         // plain one.
-        if (HasLongPathPrefix(path))
+        if (IsNetworkPath(path))
             return NativeFileApi.UncLongPathPrefix + path.TrimStart(PathNormalizer.UncPrefix[0]);
         return NativeFileApi.LongPathPrefix + path;
     }

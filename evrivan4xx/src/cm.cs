@@ -26,7 +26,7 @@ internal abstract class DownloadBase : FileTransfer
 
 			string strDirectory = PathUtils.GetParentDirectory(this.FilePath);
 			if (!PathUtils.DirectoryExists(strDirectory)) {
-				PathUtils.DirectoryCanBeCreated(strDirectory);
+				PathUtils.CreateDirectoryTree(strDirectory);
 			}
 
 			System.Net.HttpWebRequest http = this.CreateRequest(StringTable.Get(24918), null);
