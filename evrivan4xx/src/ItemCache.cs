@@ -23,14 +23,14 @@ internal sealed class ItemCache
             {
                 // Enter with lockTaken ensures Exit runs only if the lock was really acquired,
                 // even if Enter throws.
-                System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+                System.Threading.Monitor.Enter(lockObject, ref lockTaken);
                 return System.Linq.Enumerable.ToArray(entries.Values);
             }
             finally
             {
                 if (lockTaken)
                 {
-                    System.Threading.Monitor.Exit((object)lockObject);
+                    System.Threading.Monitor.Exit(lockObject);
                 }
             }
         }
@@ -47,7 +47,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(entry.Path))
             {
                 FileEntry existing = entries[entry.Path];
@@ -69,7 +69,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
     }
@@ -83,7 +83,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
                 if (validator.IsWithinWindow(entries[key].CachedAt))
@@ -97,7 +97,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
         return null;
@@ -108,7 +108,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
                 return entries[key];
@@ -118,7 +118,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
         return null;
@@ -132,7 +132,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
                 entries.Remove(key);
@@ -142,7 +142,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
     }

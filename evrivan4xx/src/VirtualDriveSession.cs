@@ -379,11 +379,9 @@ internal sealed class VirtualDriveSession
     {
         // Paths under the virtual root lose that prefix before resolving. Other paths are resolved
         // relative to the root as they are.
-        string comparisonName = !virtualPath.StartsWith(volumeSettings.VirtualRoot)
+        return !virtualPath.StartsWith(volumeSettings.VirtualRoot)
             ? PathNormalizer.ResolveFullPath(PathNormalizer.RelativeTo(volumeSettings.VirtualRoot, virtualPath))
             : PathNormalizer.ResolveFullPath(PathNormalizer.RelativeTo(volumeSettings.VirtualRoot, virtualPath.Substring(volumeSettings.VirtualRoot.Length)));
-
-        return comparisonName;
     }
 
     private OpenFileContext Wrap(IntPtr fileContext)
@@ -1338,7 +1336,7 @@ internal sealed class VirtualDriveSession
 
                     // Only the bytes actually read are copied out. A read near end of file can
                     // return fewer than requested.
-                    Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+                    Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
 
                     return;
                 }
@@ -1360,7 +1358,7 @@ internal sealed class VirtualDriveSession
                     {
                         args.BytesRead = args.BytesToRead;
 
-                        Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+                        Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
                     }
 
                     return;
@@ -1424,7 +1422,7 @@ internal sealed class VirtualDriveSession
                             args.BytesRead = args.BytesToRead;
                         }
 
-                        Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+                        Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
 
                         return;
                     }
@@ -1478,7 +1476,7 @@ internal sealed class VirtualDriveSession
                 throw;
             }
 
-            Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+            Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
         }
         catch (Exception ex)
         {
@@ -1608,7 +1606,7 @@ internal sealed class VirtualDriveSession
                 //destination
                 buffer = new byte[args.BytesToWrite];
                 p = args.Buffer;
-                Marshal.Copy(new IntPtr(p.ToInt64()), buffer, 0, (int)args.BytesToWrite);
+                Marshal.Copy(p, buffer, 0, (int)args.BytesToWrite);
 
                 file.LocalStream.Write(buffer, 0, (int)args.BytesToWrite);
                 args.BytesWritten = (int)(file.LocalStream.Position - offset);
