@@ -25,10 +25,10 @@ internal static class EntryStore
     /// <returns>Configuration entries</returns>
     public static ConfigEntry[] ParseEntries(string xml)
     {
-        IEnumerable<XmlNode> @do = XmlSettingsDocument.Create(xml).Children;
+        IEnumerable<XmlNode> nodes = XmlSettingsDocument.Create(xml).Children;
         // Any malformed entry throws from FromXml and aborts the whole parse. No partial array is
         // returned.
-        return @do.Select(node => ConfigEntry.FromXml(node)).ToArray();
+        return nodes.Select(node => ConfigEntry.FromXml(node)).ToArray();
     }
 
     /// <summary>
@@ -37,11 +37,11 @@ internal static class EntryStore
     /// <returns></returns>
     public static ConfigEntry[] LoadEntries()
     {
-        object @do = syncRoot;
-        bool @if = false;
+        object lockObject = syncRoot;
+        bool lockTaken = false;
         try
         {
-            Monitor.Enter(@do, ref @if);
+            Monitor.Enter(lockObject, ref lockTaken);
             // The first call fixes the result. A missing file caches an empty array, and a file
             // created later is not read.
             if (entries == null)
@@ -60,9 +60,9 @@ internal static class EntryStore
         }
         finally
         {
-            if (@if)
+            if (lockTaken)
             {
-                Monitor.Exit(@do);
+                Monitor.Exit(lockObject);
             }
         }
     }

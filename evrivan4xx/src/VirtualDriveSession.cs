@@ -1117,7 +1117,7 @@ internal sealed class VirtualDriveSession
 
             normalized = NormalizePath(args.FileName);
 
-            int uploadResult = file.IsDirectory
+            int deleteResult = file.IsDirectory
                 ? m_index.DeleteDirectory(normalized)
                 : m_index.DeleteFile(normalized);
 
@@ -1126,7 +1126,7 @@ internal sealed class VirtualDriveSession
 
             // The cache entry is removed only when the index delete succeeded. Otherwise the
             // status goes back to the driver.
-            if (uploadResult == 0)
+            if (deleteResult == 0)
             {
                 if (cachePolicy.IsActive)
                 {
@@ -1135,7 +1135,7 @@ internal sealed class VirtualDriveSession
             }
             else
             {
-                args.ResultCode = uploadResult;
+                args.ResultCode = deleteResult;
             }
         }
         catch (Exception ex)
