@@ -17,9 +17,4 @@ internal sealed class NameFilter
     {
         return pattern.IsMatch(name);
     }
-
-    public bool a(string name)
-    {
-        return IsMatch(name);
-    }
 }

@@ -51,7 +51,7 @@ internal sealed class UrlRedirect
         // A null name throws here. The pattern was lower-cased in the setter, so both sides are
         // compared in lower case.
         var @do = name.ToLower();
-        return sourceFilter.a(@do);
+        return sourceFilter.IsMatch(@do);
     }
 
     /// <summary>
@@ -91,7 +91,7 @@ internal sealed class UrlRedirect
     public bool MatchesTarget(string name)
     {
         var @do = name.ToLower();
-        return targetFilter.a(@do);
+        return targetFilter.IsMatch(@do);
     }
 
     /// <summary>
