@@ -657,7 +657,7 @@ namespace callback.CBFSConnect
             return Raise(OnGetFileInfo, new CBFSGetFileInfoEventArgs { FileName = name });
         }
 
-        bool Allowed(Tuple<string, int, bool, int> rule, int access)
+        bool Matches(Tuple<string, int, bool, int> rule, int access)
         {
             return (rule.Item4 & access) != 0
                 && (string.IsNullOrEmpty(rule.Item1) || string.Equals(Path.GetFileNameWithoutExtension(rule.Item1), GetOriginatorProcessName(), StringComparison.OrdinalIgnoreCase))
@@ -678,7 +678,7 @@ namespace callback.CBFSConnect
             int access = ((mask & 1) != 0 ? 1 : 0) | ((mask & Modifying) != 0 ? 2 : 0);
             lock (gate)
             {
-                if (ProcessRestrictionsEnabled && (denied.Any(r => Allowed(r, access)) || !granted.Any(r => Allowed(r, access)))) throw Fail(5, "Access is denied to this process");
+                if (ProcessRestrictionsEnabled && (denied.Any(r => Matches(r, access)) || !granted.Any(r => Matches(r, access)))) throw Fail(5, "Access is denied to this process");
             }
 
             CBFSGetFileInfoEventArgs info = Stat(name);
