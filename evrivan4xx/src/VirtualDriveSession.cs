@@ -384,7 +384,7 @@ internal sealed class VirtualDriveSession
             : PathNormalizer.ResolveFullPath(PathNormalizer.RelativeTo(volumeSettings.VirtualRoot, virtualPath.Substring(volumeSettings.VirtualRoot.Length)));
     }
 
-    private OpenFileContext Wrap(IntPtr fileContext)
+    private OpenFileContext Unwrap(IntPtr fileContext)
     {
         // Turns the driver's context pointer back into the OpenFileContext allocated in create or
         // open.
@@ -638,8 +638,8 @@ internal sealed class VirtualDriveSession
             if (args.FileName.Equals(StringTable.Get(4996)))
                 return;
 
-            // Wrap throws if the context is zero or no longer holds a handle object.
-            var file = Wrap(args.FileContext);
+            // Unwrap throws if the context is zero or no longer holds a handle object.
+            var file = Unwrap(args.FileContext);
 
             LogCallback(string.Format("dispatch callback: OnCloseFile {0}, N: {1}", args.FileName, file.IsModified));
 
@@ -1020,7 +1020,7 @@ internal sealed class VirtualDriveSession
         {
             LogCallback("dispatch callback: OnSetFileSize" + string.Format(" FN: {0}, Size: {1}", args.FileName, args.Size));
 
-            file = Wrap(args.FileContext);
+            file = Unwrap(args.FileContext);
 
             if (cachePolicy.IsActive)
             {
@@ -1069,7 +1069,7 @@ internal sealed class VirtualDriveSession
             LogCallback("dispatch callback: OnSetFileAttributes" + string.Format(" FN: {0}, CreationTime: {1}", args.FileName, args.CreationTime) +
                         string.Format(", LastAccessTime: {0}, LastWriteTime: {1}, Attributes: {2}", args.LastAccessTime, args.LastWriteTime, args.Attributes));
 
-            file = Wrap(args.FileContext);
+            file = Unwrap(args.FileContext);
 
             file.LastWriteTime = args.LastWriteTime;
 
@@ -1284,7 +1284,7 @@ internal sealed class VirtualDriveSession
         {
             try
             {
-                file = Wrap(args.FileContext);
+                file = Unwrap(args.FileContext);
             }
             catch (Exception ex)
             {
@@ -1592,7 +1592,7 @@ internal sealed class VirtualDriveSession
         IntPtr p = default(IntPtr);
         try
         {
-            OpenFileContext file = Wrap(args.FileContext);
+            OpenFileContext file = Unwrap(args.FileContext);
 
             // The driver calls on several threads at once, so the handle's seek, write and range
             // list are used by one of them at a time.
