@@ -45,7 +45,7 @@ internal sealed class VirtualDriveSession
 
     public VolumeSettings volumeSettings = VolumeSettings.Default;
 
-    public StorageOptions cacheOptions = new StorageOptions();
+    public StorageOptions storageOptions = new StorageOptions();
 
     public bool verboseLogging = true;
 
@@ -131,7 +131,7 @@ internal sealed class VirtualDriveSession
 
         m_caches = new FileCache(cachePolicy.TimeoutSeconds, instanceId, cachePolicy.MaxSizeKb);
         // The store's Changed callback keeps the caches in step with finished or failed uploads.
-        Store = new ContentStore(accountPath, cacheOptions, volumeSettings.Bucket, instanceId) { Changed = OnStoreChanged };
+        Store = new ContentStore(accountPath, storageOptions, volumeSettings.Bucket, instanceId) { Changed = OnStoreChanged };
 
         m_driver = new CBFS(StringTable.Get(11073))
         {
@@ -176,7 +176,7 @@ internal sealed class VirtualDriveSession
 
     private void LoadIndex()
     {
-        m_index = EntryIndex.Create(accountPath, cacheOptions, volumeSettings.Bucket);
+        m_index = EntryIndex.Create(accountPath, storageOptions, volumeSettings.Bucket);
     }
 
     public string VolumeLocation
@@ -1708,7 +1708,7 @@ internal sealed class VirtualDriveSession
         str.AppendFormat("<{0}>{1}</{0}>", "driveGuid", this.sessionId);
         str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.accountPath));
         str.AppendFormat("<{0}>{1}</{0}>", "driveSettings", SecurityElement.Escape(this.volumeSettings.Serialized));
-        str.Append(this.cacheOptions.Describe());
+        str.Append(this.storageOptions.Describe());
         str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.isReadOnly);
         str.AppendFormat("<{0}>{1}</{0}>", "driveType", (int)this.driveKind);
         str.AppendFormat("<{0}>{1}</{0}>", "allowNetworkDrive", this.allowNetworkShare);
@@ -1733,7 +1733,7 @@ internal sealed class VirtualDriveSession
         result.sessionId = doc["driveGuid"] == null ? Guid.NewGuid() : Guid.Parse(doc["driveGuid"].InnerText);
         result.accountPath = doc["drivePath"].InnerText;
         result.volumeSettings = VolumeSettings.Parse(doc["driveSettings"].InnerText);
-        result.cacheOptions = StorageOptions.FromXml(doc["driveCacheSettings"].OuterXml);
+        result.storageOptions = StorageOptions.FromXml(doc["driveCacheSettings"].OuterXml);
         result.isReadOnly = bool.Parse(doc["isReadOnly"].InnerText);
         result.driveLetter = doc["driveIcon"].InnerText;
         // Setting the label here makes it the explicit label, even when the stored text was
@@ -1761,10 +1761,10 @@ internal sealed class VirtualDriveSession
         str.AppendLine(string.Format(StringTable.Get(814), verboseLogging));
         str.AppendLine(string.Format(StringTable.Get(829), allowNetworkShare));
         str.AppendLine(StringTable.Get(839));
-        str.AppendLine(StringTable.Get(873) + FileInfoLabels.Names[cacheOptions.Storage]);
-        str.AppendLine(string.Format(StringTable.Get(883), cacheOptions.Encrypted));
-        str.AppendLine(string.Format(StringTable.Get(659), cacheOptions.Compressed));
-        str.AppendLine(string.Format(StringTable.Get(688), cacheOptions.Deduplicated));
+        str.AppendLine(StringTable.Get(873) + FileInfoLabels.Names[storageOptions.Storage]);
+        str.AppendLine(string.Format(StringTable.Get(883), storageOptions.Encrypted));
+        str.AppendLine(string.Format(StringTable.Get(659), storageOptions.Compressed));
+        str.AppendLine(string.Format(StringTable.Get(688), storageOptions.Deduplicated));
         str.AppendLine(StringTable.Get(711));
         str.AppendLine(string.Format(StringTable.Get(722), cachePolicy.IsEnabled));
         str.AppendLine(string.Format(StringTable.Get(761), cachePolicy.ListingCacheEnabled));
