@@ -285,18 +285,18 @@ internal sealed class FileCache
         IEnumerable<KeyValuePair<string, ItemCache>> staleCache = entries.Where(kvp => !validator.IsWithinWindow(kvp.Value.CreatedAt));
         // ToArray copies the keys before any removal, because removing from a Dictionary while
         // enumerating its Where query throws InvalidOperationException.
-        string[] forStringDeletion = staleCache.Select(kvp => kvp.Key).ToArray();
+        string[] staleKeys = staleCache.Select(kvp => kvp.Key).ToArray();
 
-        for (int index = 0; index < forStringDeletion.Length; index++)
+        for (int index = 0; index < staleKeys.Length; index++)
         {
-            string key = forStringDeletion[index];
+            string key = staleKeys[index];
 
             entries.Remove(key);
         }
 
-        if (forStringDeletion.Length > 0)
+        if (staleKeys.Length > 0)
         {
-            AppLogger.LogDebug(string.Format("Removed: {0} outdated entries from file metadata cache", forStringDeletion.Length));
+            AppLogger.LogDebug(string.Format("Removed: {0} outdated entries from file metadata cache", staleKeys.Length));
         }
     }
 
