@@ -35,7 +35,7 @@ internal sealed class ClientSettings
         get { return IsEnabled || ListingCacheEnabled; }
     }
 
-    public string ToReport()
+    public string ToXml()
     {
         StringBuilder str = new StringBuilder();
 

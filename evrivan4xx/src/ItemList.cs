@@ -27,7 +27,7 @@ internal sealed class ItemList : EventArgs
     {
         var ret = "<LogList>";
         // Each session writes its own XML fragment. An empty array gives an empty LogList element.
-        ret += string.Join(null, Items.Select(i => i.DescribeState()));
+        ret += string.Join(null, Items.Select(i => i.ToXml()));
         ret += "</LogList>";
         return ret;
     }

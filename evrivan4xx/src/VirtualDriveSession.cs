@@ -1698,7 +1698,7 @@ internal sealed class VirtualDriveSession
     /// <summary>
     /// The element names here match what FromXml reads, so a described drive can be loaded again.
     /// </summary>
-    public string DescribeState()
+    public string ToXml()
     {
         StringBuilder str = new StringBuilder();
 
@@ -1716,7 +1716,7 @@ internal sealed class VirtualDriveSession
         str.AppendFormat("<{0}>{1}</{0}>", "driveLabel", SecurityElement.Escape(this.VolumeLabel));
         str.AppendFormat("<{0}>{1}</{0}>", "isStoragePresent", this.verboseLogging);
 
-        str.Append(this.cachePolicy.ToReport());
+        str.Append(this.cachePolicy.ToXml());
 
         str.Append("</objDrive>");
         return str.ToString();
