@@ -23,11 +23,11 @@ internal sealed class ContentStore
 
     public EventHandler<StoreChangedArgs> Changed;
 
-    public ContentStore(string rootPath, StorageOptions options, string drivePrefix, string instanceId)
+    public ContentStore(string accountPath, StorageOptions options, string bucket, string instanceId)
     {
-        this.credentials = EntryIndex.LoadCredentials(rootPath);
+        this.credentials = EntryIndex.LoadCredentials(accountPath);
         this.options = options;
-        this.bucket = drivePrefix;
+        this.bucket = bucket;
         this.instanceId = instanceId;
     }
 
@@ -35,12 +35,12 @@ internal sealed class ContentStore
     /// True while the queue runs: its entries are then the only temp files of the data folder that
     /// are still needed.
     /// </summary>
-    public bool IsSynchronized
+    public bool IsRunning
     {
         get { lock (queue) return running; }
     }
 
-    public IEnumerable<string> Enumerate()
+    public IEnumerable<string> TempFilePaths()
     {
         lock (queue)
         {

@@ -2,45 +2,45 @@ using System.IO;
 
 /// <summary>
 /// The drive's view of its bucket: every file operation of a mounted drive that needs the server
-/// goes through here. ace, acf and acg are the account, the upload options and the bucket each
-/// request is built with.
+/// goes through here. Each request is built with the account (credentials), the upload options and
+/// the bucket.
 /// </summary>
 internal abstract class EntryIndex
 {
-    protected readonly ClientCredentials ace;
+    protected readonly ClientCredentials credentials;
 
-    protected readonly StorageOptions acf;
+    protected readonly StorageOptions options;
 
-    protected readonly string acg;
+    protected readonly string bucket;
 
-    protected EntryIndex(ClientCredentials credentials, StorageOptions options, string location)
+    protected EntryIndex(ClientCredentials credentials, StorageOptions options, string bucket)
     {
-        ace = credentials;
-        acf = options;
-        acg = location;
+        this.credentials = credentials;
+        this.options = options;
+        this.bucket = bucket;
     }
 
     /// <summary>
-    /// rootPath names the drive's account (the drive XML's drivePath); drivePrefix is the bucket.
+    /// accountPath names the drive's account (the drive XML's drivePath).
     /// </summary>
-    public static EntryIndex Create(string rootPath, StorageOptions options, string drivePrefix)
+    public static EntryIndex Create(string accountPath, StorageOptions options, string bucket)
     {
-        return new FileSystemProvider(LoadCredentials(rootPath), options, drivePrefix);
+        return new FileSystemProvider(LoadCredentials(accountPath), options, bucket);
     }
 
     /// <summary>
     /// The account is a ServerProfile kept as XML in a file of the settings folder named by the
-    /// account, the folder the drives container is in. A rootPath that is a full path names the
+    /// account, the folder the drives container is in. An accountPath that is a full path names the
     /// file itself.
     /// </summary>
-    public static ClientCredentials LoadCredentials(string rootPath)
+    public static ClientCredentials LoadCredentials(string accountPath)
     {
-        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.ba.t_, rootPath))));
+        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.ba.t_, accountPath))));
     }
 
     public abstract FileEntry ResolveEntry(string path);
 
-    public abstract int ValidateName(string path);
+    public abstract int CreateEmptyFile(string path);
 
     public abstract int Download(string path, long size, string localPath);
 

@@ -23,14 +23,14 @@ internal sealed class ItemCache
             {
                 // Enter with lockTaken ensures Exit runs only if the lock was really acquired,
                 // even if Enter throws.
-                System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+                System.Threading.Monitor.Enter(lockObject, ref lockTaken);
                 return System.Linq.Enumerable.ToArray(entries.Values);
             }
             finally
             {
                 if (lockTaken)
                 {
-                    System.Threading.Monitor.Exit((object)lockObject);
+                    System.Threading.Monitor.Exit(lockObject);
                 }
             }
         }
@@ -47,7 +47,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(entry.Path))
             {
                 FileEntry existing = entries[entry.Path];
@@ -69,12 +69,12 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
     }
     /// <summary>
-    /// Returns null both when the key is absent and when the entry's Modified time falls outside
+    /// Returns null both when the key is absent and when the entry's CachedAt time falls outside
     /// the validator's window; only the stale case is logged. The entry is kept either way.
     /// </summary>
     public FileEntry TryGetValid(string key, ClockSkewValidator validator)
@@ -83,10 +83,10 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
-                if (validator.IsWithinWindow(entries[key].Modified))
+                if (validator.IsWithinWindow(entries[key].CachedAt))
                 {
                     return entries[key];
                 }
@@ -97,7 +97,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
         return null;
@@ -108,7 +108,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
                 return entries[key];
@@ -118,7 +118,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
         return null;
@@ -132,7 +132,7 @@ internal sealed class ItemCache
         bool lockTaken = false;
         try
         {
-            System.Threading.Monitor.Enter((object)lockObject, ref lockTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockTaken);
             if (entries.ContainsKey(key))
             {
                 entries.Remove(key);
@@ -142,7 +142,7 @@ internal sealed class ItemCache
         {
             if (lockTaken)
             {
-                System.Threading.Monitor.Exit((object)lockObject);
+                System.Threading.Monitor.Exit(lockObject);
             }
         }
     }

@@ -46,7 +46,7 @@ internal sealed class UrlRedirect
     {
         // A null name throws here. The pattern was lower-cased in the setter, so both sides are
         // compared in lower case.
-        return sourceFilter.a(name.ToLower());
+        return sourceFilter.IsMatch(name.ToLower());
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ internal sealed class UrlRedirect
     /// <returns></returns>
     public bool MatchesTarget(string name)
     {
-        return targetFilter.a(name.ToLower());
+        return targetFilter.IsMatch(name.ToLower());
     }
 
     /// <summary>

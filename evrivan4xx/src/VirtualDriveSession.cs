@@ -17,16 +17,16 @@ internal sealed class VirtualDriveSession
     private const long GenericReadAccess = 0x120089L;
     private const long GenericWriteAccess = 0x120116L;
 
-    private EntryIndex m_file_list_manager;
+    private EntryIndex m_index;
     private FileCache m_caches;
     private ContentStore m_storage;
     private CBFS m_driver;
     private bool m_driver_initialized;
     private bool m_driver_mounted;
 
-    public string rootPath;
-    public bool useSharedStorage;
-    public string volumeName;
+    public string accountPath;
+    public bool isReadOnly;
+    public string driveLetter;
     public bool allowNetworkShare;
 
     public bool IsMounted { get { return m_driver_mounted; } private set { m_driver_mounted = value; } }
@@ -45,7 +45,7 @@ internal sealed class VirtualDriveSession
 
     public VolumeSettings volumeSettings = VolumeSettings.Default;
 
-    public StorageOptions cacheOptions = new StorageOptions();
+    public StorageOptions storageOptions = new StorageOptions();
 
     public bool verboseLogging = true;
 
@@ -89,9 +89,9 @@ internal sealed class VirtualDriveSession
                 return;
             }
 
-            // Without synchronization the store's file list cannot be trusted, so nothing is
+            // While the queue is not running its file list cannot be trusted, so nothing is
             // deleted.
-            if (!Store.IsSynchronized)
+            if (!Store.IsRunning)
             {
                 AppLogger.LogInfo("Failed to Monitor Cache Folder for " + instanceId + ". Cache Persistence is Disabled");
 
@@ -100,7 +100,7 @@ internal sealed class VirtualDriveSession
 
             // Only files the store still references are kept. The match ignores case, so
             // differences in path casing do not cause deletions.
-            HashSet<string> allowed_files = new HashSet<string>(Store.Enumerate(), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> allowed_files = new HashSet<string>(Store.TempFilePaths(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var file in Directory.EnumerateFiles(ServiceDataFolder))
             {
@@ -131,11 +131,11 @@ internal sealed class VirtualDriveSession
 
         m_caches = new FileCache(cachePolicy.TimeoutSeconds, instanceId, cachePolicy.MaxSizeKb);
         // The store's Changed callback keeps the caches in step with finished or failed uploads.
-        Store = new ContentStore(rootPath, cacheOptions, volumeSettings.DrivePrefix, instanceId) { Changed = OnStoreChanged };
+        Store = new ContentStore(accountPath, storageOptions, volumeSettings.Bucket, instanceId) { Changed = OnStoreChanged };
 
         m_driver = new CBFS(StringTable.Get(11073))
         {
-            StorageCharacteristics = useSharedStorage ? 18 : 16,
+            StorageCharacteristics = isReadOnly ? 18 : 16,
             FileSystemName = StringTable.Get(10971),
             FileCache = cachePolicy.IsEnabled ? CBFSFileCaches.fcWinCache : CBFSFileCaches.fcNone,
             FireAllOpenCloseEvents = false,
@@ -176,7 +176,7 @@ internal sealed class VirtualDriveSession
 
     private void LoadIndex()
     {
-        m_file_list_manager = EntryIndex.Create(rootPath, cacheOptions, volumeSettings.DrivePrefix);
+        m_index = EntryIndex.Create(accountPath, storageOptions, volumeSettings.Bucket);
     }
 
     public string VolumeLocation
@@ -185,12 +185,12 @@ internal sealed class VirtualDriveSession
         {
             if (DriveType.Removable == driveKind)
             {
-                return volumeName;
+                return driveLetter;
             }
 
             if (DriveType.Network == driveKind)
             {
-                return volumeName + StringTable.Get(10419) + Environment.MachineName + StringTable.Get(10419) + VolumeLabel;
+                return driveLetter + StringTable.Get(10419) + Environment.MachineName + StringTable.Get(10419) + VolumeLabel;
             }
 
             AppLogger.LogError(StringTable.Get(10472));
@@ -379,14 +379,12 @@ internal sealed class VirtualDriveSession
     {
         // Paths under the virtual root lose that prefix before resolving. Other paths are resolved
         // relative to the root as they are.
-        string comparisonName = !virtualPath.StartsWith(volumeSettings.VirtualRoot)
+        return !virtualPath.StartsWith(volumeSettings.VirtualRoot)
             ? PathNormalizer.ResolveFullPath(PathNormalizer.RelativeTo(volumeSettings.VirtualRoot, virtualPath))
             : PathNormalizer.ResolveFullPath(PathNormalizer.RelativeTo(volumeSettings.VirtualRoot, virtualPath.Substring(volumeSettings.VirtualRoot.Length)));
-
-        return comparisonName;
     }
 
-    private OpenFileContext Wrap(IntPtr fileContext)
+    private OpenFileContext Unwrap(IntPtr fileContext)
     {
         // Turns the driver's context pointer back into the OpenFileContext allocated in create or
         // open.
@@ -506,7 +504,7 @@ internal sealed class VirtualDriveSession
 
             VolumeLabel = e.VolumeLabel;
 
-            SettingsFile.Remove(this);
+            SettingsFile.Update(this);
         }
         catch (Exception ex)
         {
@@ -556,11 +554,11 @@ internal sealed class VirtualDriveSession
             var normalized_name = NormalizePath(args.FileName);
 
             //create file context for this request
-            fileContext = new OpenFileContext(rootPath, volumeSettings.DrivePrefix, normalized_name, CreateTempFilePath());
+            fileContext = new OpenFileContext(accountPath, volumeSettings.Bucket, normalized_name, CreateTempFilePath());
 
             // Directories are created in the index at once. Files exist only as a local temp file
             // until close queues them.
-            var result = isdir ? m_file_list_manager.CreateDirectory(normalized_name) : 0;
+            var result = isdir ? m_index.CreateDirectory(normalized_name) : 0;
 
             if (result != 0)
             {
@@ -618,7 +616,7 @@ internal sealed class VirtualDriveSession
 
             // IsExisting marks files opened from the index, so PersistOnClose knows to merge with
             // remote content.
-            file = new OpenFileContext(rootPath, volumeSettings.DrivePrefix, normalized, CreateTempFilePath()) { IsExisting = true };
+            file = new OpenFileContext(accountPath, volumeSettings.Bucket, normalized, CreateTempFilePath()) { IsExisting = true };
 
             args.FileContext = GCHandle.ToIntPtr(GCHandle.Alloc(file));
         }
@@ -640,8 +638,8 @@ internal sealed class VirtualDriveSession
             if (args.FileName.Equals(StringTable.Get(4996)))
                 return;
 
-            // Wrap throws if the context is zero or no longer holds a handle object.
-            var file = Wrap(args.FileContext);
+            // Unwrap throws if the context is zero or no longer holds a handle object.
+            var file = Unwrap(args.FileContext);
 
             LogCallback(string.Format("dispatch callback: OnCloseFile {0}, N: {1}", args.FileName, file.IsModified));
 
@@ -709,14 +707,14 @@ internal sealed class VirtualDriveSession
             // -1 means the remote size has not been looked up yet for this handle.
             if (-1L == file.RemoteSize)
             {
-                FileEntry remote = m_file_list_manager.ResolveEntry(file.Path);
+                FileEntry remote = m_index.ResolveEntry(file.Path);
                 if (null != remote)
                 {
                     file.RemoteSize = remote.Size;
                 }
             }
 
-            m_file_list_manager.Download(file.Path, file.RemoteSize, cache);
+            m_index.Download(file.Path, file.RemoteSize, cache);
         }
 
         using (var cachedStream = new FileStream(cache, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
@@ -759,7 +757,7 @@ internal sealed class VirtualDriveSession
 
     /// <summary>
     /// Decides whether the remote content must be fetched before local writes are merged on close.
-    /// No download is needed for new files, files without a remote copy, empty files, or remote
+    /// No download is needed for new files, files whose temp file is not open, empty files, or remote
     /// entries that are missing or empty. Otherwise a size mismatch forces one. When sizes match,
     /// the download is skipped only if the written ranges, taken in order, cover the file from 0
     /// with no gap. Example: remote size 100 and ranges (0,60),(60,40) give covered = 100, so no
@@ -769,7 +767,7 @@ internal sealed class VirtualDriveSession
     {
         if (!file.IsExisting) return false;
 
-        if (!file.HasRemote) return false;
+        if (!file.IsTempFileOpen) return false;
 
         if (file.Size == 0L) return false;
 
@@ -808,7 +806,7 @@ internal sealed class VirtualDriveSession
                 args.FileExists = true;
                 args.Size = fileInfo.Size;
                 args.AllocationSize = fileInfo.Size;
-                args.LastWriteTime = fileInfo.Created;
+                args.LastWriteTime = fileInfo.LastWriteTime;
                 args.Attributes = fileInfo.IsDirectory ? (long)FileAttributes.Directory : (long)FileAttributes.Normal;
                 args.FileId = 0;
             }
@@ -838,7 +836,7 @@ internal sealed class VirtualDriveSession
             return result;
         }
 
-        FileEntry entry = m_file_list_manager.ResolveEntry(normalized);
+        FileEntry entry = m_index.ResolveEntry(normalized);
         if (null == entry)
         {
             // Missing paths get an invalid placeholder. It is cached like real entries, so
@@ -888,9 +886,9 @@ internal sealed class VirtualDriveSession
             {
                 LogCallback("dispatch callback: OnEnumerateDirectory" + string.Format(" FN: {0}, Mask: {1}, Restart: {2}", args.FileName, args.Mask, args.Restart));
 
-                if (cachePolicy.AllowOverride)
+                if (cachePolicy.ListingCacheEnabled)
                 {
-                    files = m_caches.GetEntry(normalized);
+                    files = m_caches.GetListing(normalized);
                 }
 
                 // IsDirty marks a listing already merged with the index. A clean one is rebuilt
@@ -900,7 +898,7 @@ internal sealed class VirtualDriveSession
                 {
                     FileEntry[] cached = files.Items;
 
-                    files = m_file_list_manager.ListDirectory(normalized);
+                    files = m_index.ListDirectory(normalized);
 
                     for (int i = 0; i < cached.Length; i++)
                     {
@@ -911,9 +909,9 @@ internal sealed class VirtualDriveSession
                         }
                     }
 
-                    if (cachePolicy.AllowOverride)
+                    if (cachePolicy.ListingCacheEnabled)
                     {
-                        m_caches.SetEntry(normalized, files);
+                        m_caches.SetListing(normalized, files);
                     }
 
                     files.IsDirty = true;
@@ -968,7 +966,7 @@ internal sealed class VirtualDriveSession
                 }
                 args.Size = fileToReturn.Size;
                 args.AllocationSize = fileToReturn.Size;
-                args.LastWriteTime = fileToReturn.Created;
+                args.LastWriteTime = fileToReturn.LastWriteTime;
                 args.Attributes = fileToReturn.IsDirectory ? (long)FileAttributes.Directory : (long)FileAttributes.Normal;
                 args.FileName = fileToReturn.Path;
             }
@@ -1022,7 +1020,7 @@ internal sealed class VirtualDriveSession
         {
             LogCallback("dispatch callback: OnSetFileSize" + string.Format(" FN: {0}, Size: {1}", args.FileName, args.Size));
 
-            file = Wrap(args.FileContext);
+            file = Unwrap(args.FileContext);
 
             if (cachePolicy.IsActive)
             {
@@ -1033,7 +1031,7 @@ internal sealed class VirtualDriveSession
             // ranges.
             file.SizeChanged = true;
 
-            remote = file.HasRemote ? file.Size : -1;
+            remote = file.IsTempFileOpen ? file.Size : -1;
 
             lock (file.WrittenRanges)
             {
@@ -1042,7 +1040,7 @@ internal sealed class VirtualDriveSession
                 file.LocalStream.Flush();
             }
 
-            // remote holds the size before truncation when a remote copy exists, else -1. A resize
+            // remote holds the size before truncation when the temp file is open, else -1. A resize
             // therefore counts as a change unless the final size equals that value; earlier changes
             // of the handle still count.
             file.IsModified |= file.Size != remote;
@@ -1071,7 +1069,7 @@ internal sealed class VirtualDriveSession
             LogCallback("dispatch callback: OnSetFileAttributes" + string.Format(" FN: {0}, CreationTime: {1}", args.FileName, args.CreationTime) +
                         string.Format(", LastAccessTime: {0}, LastWriteTime: {1}, Attributes: {2}", args.LastAccessTime, args.LastWriteTime, args.Attributes));
 
-            file = Wrap(args.FileContext);
+            file = Unwrap(args.FileContext);
 
             file.LastWriteTime = args.LastWriteTime;
 
@@ -1119,16 +1117,16 @@ internal sealed class VirtualDriveSession
 
             normalized = NormalizePath(args.FileName);
 
-            int uploadResult = file.IsDirectory
-                ? m_file_list_manager.DeleteDirectory(normalized)
-                : m_file_list_manager.DeleteFile(normalized);
+            int deleteResult = file.IsDirectory
+                ? m_index.DeleteDirectory(normalized)
+                : m_index.DeleteFile(normalized);
 
             // A queued upload for the path is dropped whether or not the index delete succeeded.
             m_storage.Remove(normalized);
 
             // The cache entry is removed only when the index delete succeeded. Otherwise the
             // status goes back to the driver.
-            if (uploadResult == 0)
+            if (deleteResult == 0)
             {
                 if (cachePolicy.IsActive)
                 {
@@ -1137,7 +1135,7 @@ internal sealed class VirtualDriveSession
             }
             else
             {
-                args.ResultCode = uploadResult;
+                args.ResultCode = deleteResult;
             }
         }
         catch (Exception ex)
@@ -1178,7 +1176,7 @@ internal sealed class VirtualDriveSession
                     RenameFile(item.Path, item_new_name, out ignored);
                 }
 
-                if (m_file_list_manager.RenameDirectory(normalized, newName))
+                if (m_index.RenameDirectory(normalized, newName))
                 {
                     if (cachePolicy.IsActive)
                     {
@@ -1232,7 +1230,7 @@ internal sealed class VirtualDriveSession
                     pathFound.Transfer.Key = newName;
                 }
 
-                m_file_list_manager.DeleteFile(oldPath);
+                m_index.DeleteFile(oldPath);
 
                 if (cachePolicy.IsActive)
                 {
@@ -1244,7 +1242,7 @@ internal sealed class VirtualDriveSession
 
             // An upload in progress is renamed through the store. The old index entry is deleted
             // through the callback the store is given.
-            if (m_storage.Rename(oldPath, newName, () => m_file_list_manager.DeleteFile(oldPath)))
+            if (m_storage.Rename(oldPath, newName, () => m_index.DeleteFile(oldPath)))
             {
                 if (cachePolicy.IsActive)
                 {
@@ -1257,7 +1255,7 @@ internal sealed class VirtualDriveSession
 
         // Reached when there is no queued upload or the store rename failed. The rename then goes
         // to the index, and its non-zero status is handed back to the driver.
-        int status = m_file_list_manager.RenameEntry(oldPath, newName);
+        int status = m_index.RenameEntry(oldPath, newName);
         if (status == 0)
         {
             if (cachePolicy.IsActive)
@@ -1286,7 +1284,7 @@ internal sealed class VirtualDriveSession
         {
             try
             {
-                file = Wrap(args.FileContext);
+                file = Unwrap(args.FileContext);
             }
             catch (Exception ex)
             {
@@ -1298,15 +1296,15 @@ internal sealed class VirtualDriveSession
             {
                 if (-1L == file.RemoteSize)
                 {
-                    var remote = m_file_list_manager.ResolveEntry(file.Path);
+                    var remote = m_index.ResolveEntry(file.Path);
                     if (null != remote)
                     {
                         file.RemoteSize = remote.Size;
-                        file.IsUnavailable = remote.IsReadOnly;
+                        file.IsUnavailable = remote.IsUnavailable;
                     }
                 }
 
-                // A remote entry flagged read-only is treated as not ready. The read returns no
+                // A remote entry flagged unavailable is treated as not ready. The read returns no
                 // data and no error code.
                 if (file.IsUnavailable)
                 {
@@ -1338,7 +1336,7 @@ internal sealed class VirtualDriveSession
 
                     // Only the bytes actually read are copied out. A read near end of file can
                     // return fewer than requested.
-                    Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+                    Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
 
                     return;
                 }
@@ -1360,7 +1358,7 @@ internal sealed class VirtualDriveSession
                     {
                         args.BytesRead = args.BytesToRead;
 
-                        Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+                        Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
                     }
 
                     return;
@@ -1372,9 +1370,9 @@ internal sealed class VirtualDriveSession
                 throw;
             }
 
-            // The in-memory cache is used only when compression is on and the remote size is at
-            // most MaxItems megabytes. Example: MaxItems 10 allows up to 10,485,760 bytes.
-            bool usememcache = cachePolicy.Compress && !(file.RemoteSize > cachePolicy.MaxItems * 1024 * 1024);
+            // The in-memory cache is used only when it is enabled and the remote size is at most
+            // MemoryCacheMaxFileMb megabytes. Example: 10 allows up to 10,485,760 bytes.
+            bool usememcache = cachePolicy.MemoryCacheEnabled && !(file.RemoteSize > cachePolicy.MemoryCacheMaxFileMb * 1024 * 1024);
 
             try
             {
@@ -1384,19 +1382,19 @@ internal sealed class VirtualDriveSession
 
                     // The cache is read again under the per-file lock, so only one thread
                     // downloads and loads the file into the memory cache while others wait.
-                    if (readbytes <= 0 && cachePolicy.Persist)
+                    if (readbytes <= 0 && cachePolicy.LoadWholeFiles)
                     {
                         lock (file.MemorySync)
                         {
                             readbytes = m_caches.Store.Read(file.Path, args.Position, (int)args.BytesToRead, buffer);
 
-                            // The whole file is downloaded only if it is at most RetryCount
+                            // The whole file is downloaded only if it is at most WholeFileMaxMb
                             // megabytes. Larger files fall through to ranged reads.
-                            if (readbytes <= 0 && !(file.RemoteSize > cachePolicy.RetryCount * 1024 * 1024))
+                            if (readbytes <= 0 && !(file.RemoteSize > cachePolicy.WholeFileMaxMb * 1024 * 1024))
                             {
                                 tempPath = CreateTempFilePath();
 
-                                downloadResult = m_file_list_manager.Download(file.Path, file.RemoteSize, tempPath);
+                                downloadResult = m_index.Download(file.Path, file.RemoteSize, tempPath);
 
                                 // A failed download returns its code to the driver with zero bytes
                                 // read.
@@ -1424,7 +1422,7 @@ internal sealed class VirtualDriveSession
                             args.BytesRead = args.BytesToRead;
                         }
 
-                        Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+                        Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
 
                         return;
                     }
@@ -1452,7 +1450,7 @@ internal sealed class VirtualDriveSession
                     int readbytes = 0;
                     // The index read may create or replace RangeCache through the ref argument,
                     // which is why it is used right after the call.
-                    if (m_file_list_manager.TransferData(file.Path, args.Position, buffer, (int)args.BytesToRead, ref readbytes, ref file.RangeCache))
+                    if (m_index.TransferData(file.Path, args.Position, buffer, (int)args.BytesToRead, ref readbytes, ref file.RangeCache))
                     {
                         args.BytesRead = readbytes;
 
@@ -1478,7 +1476,7 @@ internal sealed class VirtualDriveSession
                 throw;
             }
 
-            Marshal.Copy(buffer, 0, new IntPtr(args.Buffer.ToInt64()), (int)args.BytesRead);
+            Marshal.Copy(buffer, 0, args.Buffer, (int)args.BytesRead);
         }
         catch (Exception ex)
         {
@@ -1503,7 +1501,7 @@ internal sealed class VirtualDriveSession
     /// <summary>
     /// Overlays bytes this handle has written onto a buffer already filled from elsewhere, so reads
     /// see unsaved writes. Returns true only if at least one written range overlapped the request.
-    /// The source is the handle's own temp file when it has a remote copy, otherwise the temp file
+    /// The source is the handle's own temp file when it is open, otherwise the temp file
     /// of the queued upload for the same path. With neither, nothing is copied. Example: request
     /// start 100, length 50, and a written range at offset 80 with length 40. Only the second test
     /// matches, so 20 bytes are read from file offset 100 into buffer index 0.
@@ -1512,14 +1510,14 @@ internal sealed class VirtualDriveSession
     {
         bool result = false;
 
-        if (!file.HasRemote && null == m_storage.Get(file.Path))
+        if (!file.IsTempFileOpen && null == m_storage.Get(file.Path))
         {
             return result;
         }
 
         try
         {
-            string source = file.HasRemote ? file.TempFilePath : m_storage.Get(file.Path).TempFilePath;
+            string source = file.IsTempFileOpen ? file.TempFilePath : m_storage.Get(file.Path).TempFilePath;
 
             using (var localStream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
@@ -1594,7 +1592,7 @@ internal sealed class VirtualDriveSession
         IntPtr p = default(IntPtr);
         try
         {
-            OpenFileContext file = Wrap(args.FileContext);
+            OpenFileContext file = Unwrap(args.FileContext);
 
             // The driver calls on several threads at once, so the handle's seek, write and range
             // list are used by one of them at a time.
@@ -1608,7 +1606,7 @@ internal sealed class VirtualDriveSession
                 //destination
                 buffer = new byte[args.BytesToWrite];
                 p = args.Buffer;
-                Marshal.Copy(new IntPtr(p.ToInt64()), buffer, 0, (int)args.BytesToWrite);
+                Marshal.Copy(p, buffer, 0, (int)args.BytesToWrite);
 
                 file.LocalStream.Write(buffer, 0, (int)args.BytesToWrite);
                 args.BytesWritten = (int)(file.LocalStream.Position - offset);
@@ -1639,9 +1637,9 @@ internal sealed class VirtualDriveSession
 
             normalized = NormalizePath(args.DirectoryName);
 
-            if (cachePolicy.AllowOverride)
+            if (cachePolicy.ListingCacheEnabled)
             {
-                files = m_caches.GetEntry(normalized);
+                files = m_caches.GetListing(normalized);
                 if (files.IsDirty)
                 {
                     // A merged listing in the cache decides emptiness without querying the index.
@@ -1651,7 +1649,7 @@ internal sealed class VirtualDriveSession
                 }
             }
 
-            args.IsEmpty = m_file_list_manager.IsEmpty(normalized);
+            args.IsEmpty = m_index.IsEmpty(normalized);
         }
         catch (Exception ex)
         {
@@ -1673,13 +1671,13 @@ internal sealed class VirtualDriveSession
             {
                 return drive_label_;
             }
-            // With no drive prefix the label is a short hash of instanceId, so it stays the same
+            // With no bucket the label is a short hash of instanceId, so it stays the same
             // for this instance.
-            if (string.IsNullOrEmpty(volumeSettings.DrivePrefix))
+            if (string.IsNullOrEmpty(volumeSettings.Bucket))
             {
                 return HashHelper.ComputeShortHash(instanceId);
             }
-            string path = volumeSettings.DrivePrefix + (string.IsNullOrEmpty(volumeSettings.VirtualRoot) ? string.Empty : StringTable.Get(1356) + volumeSettings.VirtualRoot.Replace(PathNormalizer.Separator, StringTable.Get(1356)));
+            string path = volumeSettings.Bucket + (string.IsNullOrEmpty(volumeSettings.VirtualRoot) ? string.Empty : StringTable.Get(1356) + volumeSettings.VirtualRoot.Replace(PathNormalizer.Separator, StringTable.Get(1356)));
 
             // Derived labels are cut to at most 31 characters.
             return path.Substring(0, Math.Min(31, path.Length));
@@ -1700,7 +1698,7 @@ internal sealed class VirtualDriveSession
     /// <summary>
     /// The element names here match what FromXml reads, so a described drive can be loaded again.
     /// </summary>
-    public string DescribeState()
+    public string ToXml()
     {
         StringBuilder str = new StringBuilder();
 
@@ -1708,17 +1706,17 @@ internal sealed class VirtualDriveSession
 
         str.AppendFormat("<{0}>{1}</{0}>", "driveId", this.instanceId);
         str.AppendFormat("<{0}>{1}</{0}>", "driveGuid", this.sessionId);
-        str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.rootPath));
+        str.AppendFormat("<{0}>{1}</{0}>", "drivePath", SecurityElement.Escape(this.accountPath));
         str.AppendFormat("<{0}>{1}</{0}>", "driveSettings", SecurityElement.Escape(this.volumeSettings.Serialized));
-        str.Append(this.cacheOptions.ToXml());
-        str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.useSharedStorage);
+        str.Append(this.storageOptions.ToXml());
+        str.AppendFormat("<{0}>{1}</{0}>", "isReadOnly", this.isReadOnly);
         str.AppendFormat("<{0}>{1}</{0}>", "driveType", (int)this.driveKind);
         str.AppendFormat("<{0}>{1}</{0}>", "allowNetworkDrive", this.allowNetworkShare);
-        str.AppendFormat("<{0}>{1}</{0}>", "driveIcon", SecurityElement.Escape(this.volumeName));
+        str.AppendFormat("<{0}>{1}</{0}>", "driveIcon", SecurityElement.Escape(this.driveLetter));
         str.AppendFormat("<{0}>{1}</{0}>", "driveLabel", SecurityElement.Escape(this.VolumeLabel));
         str.AppendFormat("<{0}>{1}</{0}>", "isStoragePresent", this.verboseLogging);
 
-        str.Append(this.cachePolicy.ToReport());
+        str.Append(this.cachePolicy.ToXml());
 
         str.Append("</objDrive>");
         return str.ToString();
@@ -1733,11 +1731,11 @@ internal sealed class VirtualDriveSession
         VirtualDriveSession result = new VirtualDriveSession { instanceId = doc["driveId"].InnerText };
 
         result.sessionId = doc["driveGuid"] == null ? Guid.NewGuid() : Guid.Parse(doc["driveGuid"].InnerText);
-        result.rootPath = doc["drivePath"].InnerText;
+        result.accountPath = doc["drivePath"].InnerText;
         result.volumeSettings = VolumeSettings.Parse(doc["driveSettings"].InnerText);
-        result.cacheOptions = StorageOptions.FromXml(doc["driveCacheSettings"].OuterXml);
-        result.useSharedStorage = bool.Parse(doc["isReadOnly"].InnerText);
-        result.volumeName = doc["driveIcon"].InnerText;
+        result.storageOptions = StorageOptions.FromXml(doc["driveCacheSettings"].OuterXml);
+        result.isReadOnly = bool.Parse(doc["isReadOnly"].InnerText);
+        result.driveLetter = doc["driveIcon"].InnerText;
         // Setting the label here makes it the explicit label, even when the stored text was
         // derived.
         result.VolumeLabel = doc["driveLabel"].InnerText;
@@ -1753,28 +1751,28 @@ internal sealed class VirtualDriveSession
     {
         StringBuilder str = new StringBuilder();
 
-        str.AppendLine(StringTable.Get(949) + rootPath);
+        str.AppendLine(StringTable.Get(949) + accountPath);
         str.AppendLine(StringTable.Get(967) + volumeSettings.Serialized);
         str.AppendLine(StringTable.Get(976) + instanceId);
-        str.AppendLine(string.Format(StringTable.Get(993), useSharedStorage));
+        str.AppendLine(string.Format(StringTable.Get(993), isReadOnly));
         str.AppendLine(StringTable.Get(1009) + SettingsStore.Instance[driveKind]);
-        str.AppendLine(StringTable.Get(783) + volumeName);
+        str.AppendLine(StringTable.Get(783) + driveLetter);
         str.AppendLine(StringTable.Get(799) + VolumeLabel);
         str.AppendLine(string.Format(StringTable.Get(814), verboseLogging));
         str.AppendLine(string.Format(StringTable.Get(829), allowNetworkShare));
         str.AppendLine(StringTable.Get(839));
-        str.AppendLine(StringTable.Get(873) + FileInfoLabels.Names[cacheOptions.Storage]);
-        str.AppendLine(string.Format(StringTable.Get(883), cacheOptions.Encrypted));
-        str.AppendLine(string.Format(StringTable.Get(659), cacheOptions.Compressed));
-        str.AppendLine(string.Format(StringTable.Get(688), cacheOptions.Deduplicated));
+        str.AppendLine(StringTable.Get(873) + FileInfoLabels.Names[storageOptions.Storage]);
+        str.AppendLine(string.Format(StringTable.Get(883), storageOptions.Encrypted));
+        str.AppendLine(string.Format(StringTable.Get(659), storageOptions.Compressed));
+        str.AppendLine(string.Format(StringTable.Get(688), storageOptions.Deduplicated));
         str.AppendLine(StringTable.Get(711));
         str.AppendLine(string.Format(StringTable.Get(722), cachePolicy.IsEnabled));
-        str.AppendLine(string.Format(StringTable.Get(761), cachePolicy.AllowOverride));
-        str.AppendLine(string.Format(StringTable.Get(515), cachePolicy.Compress));
-        str.AppendLine(string.Format(StringTable.Get(558), cachePolicy.MaxItems));
+        str.AppendLine(string.Format(StringTable.Get(761), cachePolicy.ListingCacheEnabled));
+        str.AppendLine(string.Format(StringTable.Get(515), cachePolicy.MemoryCacheEnabled));
+        str.AppendLine(string.Format(StringTable.Get(558), cachePolicy.MemoryCacheMaxFileMb));
         str.AppendLine(string.Format(StringTable.Get(577), cachePolicy.MaxSizeKb));
-        str.AppendLine(string.Format(StringTable.Get(613), cachePolicy.Persist));
-        str.AppendLine(string.Format(StringTable.Get(398), cachePolicy.RetryCount));
+        str.AppendLine(string.Format(StringTable.Get(613), cachePolicy.LoadWholeFiles));
+        str.AppendLine(string.Format(StringTable.Get(398), cachePolicy.WholeFileMaxMb));
         str.AppendLine(string.Format(StringTable.Get(420), cachePolicy.TimeoutSeconds));
 
         return str.ToString();
