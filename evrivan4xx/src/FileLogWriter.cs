@@ -16,10 +16,10 @@ sealed class FileLogWriter : CrashReporter
     {
         get
         {
-            return s_.Value;
+            return s_instance.Value;
         }
     }
-    DirectoryInfo g_dirLogs
+    DirectoryInfo ReportDirectory
     {
         get
         {
@@ -28,9 +28,9 @@ sealed class FileLogWriter : CrashReporter
             return Directory.CreateDirectory(Path.Combine(AppLogger.LogDirectory.FullName, StringTable.bi(29650)));
         }
     }
-    string f_path(DateTime a_cTime)
+    string ReportFilePath(DateTime a_cTime)
     {
-        return Path.Combine(g_dirLogs.FullName, string.Format(StringTable.bi(29666), a_cTime.Year, a_cTime.Month, a_cTime.Day, a_cTime.Hour, a_cTime.Minute, a_cTime.Second, a_cTime.Millisecond));
+        return Path.Combine(ReportDirectory.FullName, string.Format(StringTable.bi(29666), a_cTime.Year, a_cTime.Month, a_cTime.Day, a_cTime.Hour, a_cTime.Minute, a_cTime.Second, a_cTime.Millisecond));
     }
     /// <summary>
     /// Reads every file in the folder on each call, so cost grows with the number of stored
@@ -38,7 +38,7 @@ sealed class FileLogWriter : CrashReporter
     /// </summary>
     bool isAlreadyLogged(string a_cMessage)
     {
-        return (from a_path in g_dirLogs.GetFiles()
+        return (from a_path in ReportDirectory.GetFiles()
                 select File.ReadAllText(a_path.FullName) into file_content
                 where file_content == a_cMessage
                 select file_content).Any();
@@ -50,7 +50,7 @@ sealed class FileLogWriter : CrashReporter
             // Identical text already on disk is not written again, but it is still passed to the
             // application log below.
             if (!isAlreadyLogged(a_cMessage))
-                File.WriteAllText(f_path(DateTime.Now), a_cMessage);
+                File.WriteAllText(ReportFilePath(DateTime.Now), a_cMessage);
         }
         catch (Exception ex)
         {
@@ -67,7 +67,7 @@ sealed class FileLogWriter : CrashReporter
             EventLogger.Log(ex);
         }
     }
-    static readonly Lazy<FileLogWriter> s_ = new Lazy<FileLogWriter>(() => new FileLogWriter());
+    static readonly Lazy<FileLogWriter> s_instance = new Lazy<FileLogWriter>(() => new FileLogWriter());
 }
 static class EventLogger
 {
@@ -98,15 +98,15 @@ static class EventLogger
 /// Base of the tasks addressed to the vendor's server (ConfigurableOperation, StartupTask,
 /// PortSettingTask, ActivationTask).
 /// </summary>
-abstract class aq
+abstract class ServerTask
 {
     /// <summary>
     /// Hash of the configuration given to the last ConfigurableOperation, shared by every task.
     /// </summary>
-    public static string i_;
+    public static string ConfigurationHash;
 }
 
-sealed class ConfigurableOperation : aq
+sealed class ConfigurableOperation : ServerTask
 {
     readonly string configuration;
 
@@ -114,17 +114,17 @@ sealed class ConfigurableOperation : aq
     {
         configuration = a_cConfiguration;
         // Sets a field of the base class, so the last constructed instance decides its value.
-        aq.i_ = HashHelper.ComputeHashHex(a_cConfiguration);
+        ServerTask.ConfigurationHash = HashHelper.ComputeHashHex(a_cConfiguration);
     }
 }
-sealed class StartupTask : aq
+sealed class StartupTask : ServerTask
 {
 }
-sealed class PortSettingTask : aq
+sealed class PortSettingTask : ServerTask
 {
     ushort port;
 }
-sealed class ActivationTask : aq
+sealed class ActivationTask : ServerTask
 {
 }
 static class NetworkInfo
@@ -177,9 +177,9 @@ static class SettingsCache
 /// Status names of a StatusReport and their codes: the reverse lookup of ResultCodeCatalog, strict,
 /// so a name missing from it throws.
 /// </summary>
-static class az
+static class StatusCodes
 {
-    public static readonly ResultCodeCatalog b = new ResultCodeCatalog { IsStrict = true, CaseInsensitive = true };
+    public static readonly ResultCodeCatalog ByName = new ResultCodeCatalog { IsStrict = true, CaseInsensitive = true };
 }
 
 sealed class StatusReport
@@ -200,7 +200,7 @@ sealed class StatusReport
         else
         {
             // A status name missing from the table throws here rather than falling back to -1.
-            Status = az.b[a_cStatus];
+            Status = StatusCodes.ByName[a_cStatus];
         }
         
         // The message is kept only when the status maps to -1; any other status leaves it empty.

@@ -26,7 +26,7 @@ internal static class StateValue
     /// A task for the vendor's server: that server cannot be reached from here, so the task
     /// fails without sending anything.
     /// </summary>
-    public static bool c(aq task)
+    public static bool c(ServerTask task)
     {
         AppLogger.LogWarning(task.GetType().Name + ": no vendor server here");
         return false;
