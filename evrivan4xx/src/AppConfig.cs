@@ -4,16 +4,11 @@ using System.IO;
 
 /// <summary>
 /// The service-wide settings, read once from "evrivan serviceconfig.ini" in the EvriVan folder
-/// under ProgramData. Current and ba are the same object.
+/// under ProgramData.
 /// </summary>
 internal static class AppConfig
 {
     public static readonly AppConfigData Current = AppConfigData.Load();
-
-    public static AppConfigData ba
-    {
-        get { return Current; }
-    }
 }
 
 /// <summary>
@@ -43,7 +38,7 @@ internal sealed class AppConfigData
     public string TempDirectory;
     public FolderSettings Folders;
     /// <summary>Folder of the drives container and the endpoints file.</summary>
-    public string t_;
+    public string SettingsFolder;
 
     /// <summary>0 logs every driver callback at Debug level; any other value logs none.</summary>
     public int DriverLogging;
@@ -59,9 +54,9 @@ internal sealed class AppConfigData
     public BoolSetting ParallelHashing;
 
     /// <summary>Segmented download on.</summary>
-    public BoolSetting s;
+    public BoolSetting SegmentedDownload;
     /// <summary>Size in bytes above which a download is segmented.</summary>
-    public IntSetting t;
+    public IntSetting SegmentedDownloadThreshold;
 
     public static AppConfigData Load()
     {
@@ -82,7 +77,7 @@ internal sealed class AppConfigData
         {
             TempDirectory = Read(values, "TempDirectory", folder),
             Folders = new FolderSettings { DataFolder = Read(values, "DataFolder", Path.Combine(folder, "Data")) },
-            t_ = Read(values, "SettingsFolder", folder),
+            SettingsFolder = Read(values, "SettingsFolder", folder),
             DriverLogging = int.Parse(Read(values, "DriverLogging", "1")),
             LogOnlyErrors = int.Parse(Read(values, "LogOnlyErrors", "0")),
             LogEnabled = new BoolSetting(bool.Parse(Read(values, "LogEnabled", "true"))),
@@ -91,8 +86,8 @@ internal sealed class AppConfigData
             Throttling = new BoolSetting(bool.Parse(Read(values, "Throttling", "false"))),
             ThrottleRate = new IntSetting(int.Parse(Read(values, "ThrottleRate", "0"))),
             ParallelHashing = new BoolSetting(bool.Parse(Read(values, "ParallelHashing", "false"))),
-            s = new BoolSetting(bool.Parse(Read(values, "SegmentedDownload", "false"))),
-            t = new IntSetting(int.Parse(Read(values, "SegmentedDownloadThreshold", "0"))),
+            SegmentedDownload = new BoolSetting(bool.Parse(Read(values, "SegmentedDownload", "false"))),
+            SegmentedDownloadThreshold = new IntSetting(int.Parse(Read(values, "SegmentedDownloadThreshold", "0"))),
         };
     }
 
@@ -122,11 +117,6 @@ internal sealed class BoolSetting
     {
         get { return Value; }
     }
-
-    public bool k
-    {
-        get { return Value; }
-    }
 }
 
 internal sealed class IntSetting
@@ -136,10 +126,5 @@ internal sealed class IntSetting
     public IntSetting(int value)
     {
         Value = value;
-    }
-
-    public long j
-    {
-        get { return Value; }
     }
 }

@@ -35,7 +35,7 @@ internal abstract class EntryIndex
     /// </summary>
     public static ClientCredentials LoadCredentials(string rootPath)
     {
-        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.ba.t_, rootPath))));
+        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.Current.SettingsFolder, rootPath))));
     }
 
     public abstract FileEntry ResolveEntry(string path);

@@ -14,7 +14,7 @@ internal static class EntryStore
     {
         get
         {
-            return PathUtils.Combine(AppConfig.ba.t_, StringTable.bi(11683));
+            return PathUtils.Combine(AppConfig.Current.SettingsFolder, StringTable.bi(11683));
         }
     }
 

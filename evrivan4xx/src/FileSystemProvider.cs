@@ -153,7 +153,7 @@ internal sealed class FileSystemProvider : EntryIndex
         ClientBase request = null;
         // Large files go through the other request type only when the setting is enabled and the
         // size is strictly above the threshold. A size equal to the threshold uses FullDownload.
-        if ((((AppConfig.ba.s.k == true)) && ((size > AppConfig.ba.t.j))))
+        if ((((AppConfig.Current.SegmentedDownload.Value == true)) && ((size > AppConfig.Current.SegmentedDownloadThreshold.Value))))
         {
             request = new cp(this.ace, this.acf, this.acg, path, size, contentType, 0);
         }

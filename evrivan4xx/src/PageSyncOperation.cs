@@ -142,7 +142,7 @@ internal sealed class PageSyncOperation : FileJob
     {
         // Returns null when hashing is turned off, and the metadata request is made without a
         // hash.
-        if (!AppConfig.ba.c.k)
+        if (!AppConfig.Current.c.k)
         {
             return null;
         }
@@ -156,7 +156,7 @@ internal sealed class PageSyncOperation : FileJob
             FileStream fileStream = PathUtils.CreateReadStream(this.xd);
             try
             {
-                return this.e(AppConfig.ba.@as, fileStream, fileStream.Length);
+                return this.e(AppConfig.Current.@as, fileStream, fileStream.Length);
             }
             finally
             {

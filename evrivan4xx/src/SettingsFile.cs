@@ -7,7 +7,7 @@ static class SettingsFile
 {
     private static string Container
     {
-        get { return PathUtils.Combine(AppConfig.ba.t_, StringTable.bi(10078)); }
+        get { return PathUtils.Combine(AppConfig.Current.SettingsFolder, StringTable.bi(10078)); }
     }
     private static string ContainerTmp
     {
