@@ -7,16 +7,16 @@ using System.Xml;
 /// Holds the header expression and the rule list; both default to empty values so Render works
 /// before any Load.
 /// </summary>
-internal sealed class Configuration2
+internal sealed class Configuration
 {
     public Expression Header = new Expression();
 
     public Rule[] Rules = new Rule[0];
 
-    public static Configuration2 Load(string xml)
+    public static Configuration Load(string xml)
     {
         XmlElement rootElement = XmlSettingsDocument.Create(xml).RootElement;
-        Configuration2 configuration = new Configuration2();
+        Configuration configuration = new Configuration();
         configuration.Header = ReadHeader(rootElement);
         configuration.Rules = ReadRules(rootElement);
         return configuration;
