@@ -109,7 +109,7 @@ internal sealed class HashDigest
             case 4:
                 return new SHA256CryptoServiceProvider();
             case 99:
-                return new Blake2bHash();
+                return new Konscious.Security.Cryptography.HMACBlake2B(128);
             default:
                 // Unknown ids throw instead of returning null, so callers always get a working
                 // algorithm.

@@ -7,7 +7,7 @@ static class HashHelper {
         if ((string.IsNullOrEmpty(text) == true)) {
             return new byte[0];
         }
-        using (HashProvider cs = new HashProvider()) {
+        using (System.Security.Cryptography.SHA1Managed cs = new System.Security.Cryptography.SHA1Managed()) {
             // ASCII encoding turns every non-ASCII character into the same replacement byte, so
             // such texts can hash alike.
             return cs.ComputeHash(System.Text.Encoding.ASCII.GetBytes(text));
@@ -31,10 +31,4 @@ static class HashHelper {
             return ComputeHashHex(System.Guid.NewGuid().ToString());
         }
     }
-}
-
-/// <summary>
-/// The hash behind HashHelper: SHA-1.
-/// </summary>
-sealed class HashProvider : System.Security.Cryptography.SHA1Managed {
 }
