@@ -36,7 +36,7 @@ internal static class LegacyPasswordCipher
                         {
                             if (output != null)
                             {
-                                ((IDisposable) output).Dispose();
+                                output.Dispose();
                             }
                         }
                     }
@@ -52,7 +52,7 @@ internal static class LegacyPasswordCipher
                 {
                     if (keyDerivation != null)
                     {
-                        ((IDisposable) keyDerivation).Dispose();
+                        keyDerivation.Dispose();
                     }
                 }
             }
@@ -61,7 +61,7 @@ internal static class LegacyPasswordCipher
         {
             if (aes != null)
             {
-                ((IDisposable) aes).Dispose();
+                aes.Dispose();
             }
         }
     }
@@ -103,7 +103,7 @@ internal static class LegacyPasswordCipher
                             {
                                 if (input != null)
                                 {
-                                    ((IDisposable) input).Dispose();
+                                    input.Dispose();
                                 }
                             }
                         }
@@ -119,7 +119,7 @@ internal static class LegacyPasswordCipher
                     {
                         if (keyDerivation != null)
                         {
-                            ((IDisposable) keyDerivation).Dispose();
+                            keyDerivation.Dispose();
                         }
                     }
                 }
@@ -128,7 +128,7 @@ internal static class LegacyPasswordCipher
             {
                 if (aes != null)
                 {
-                    ((IDisposable) aes).Dispose();
+                    aes.Dispose();
                 }
             }
         }

@@ -43,7 +43,7 @@ internal static class SaltedAesCipher
                     {
                         if (output != null)
                         {
-                            ((IDisposable) output).Dispose();
+                            output.Dispose();
                         }
                     }
                 }
@@ -59,7 +59,7 @@ internal static class SaltedAesCipher
             {
                 if (aes != null)
                 {
-                    ((IDisposable) aes).Dispose();
+                    aes.Dispose();
                 }
             }
         }
@@ -67,7 +67,7 @@ internal static class SaltedAesCipher
         {
             if (keyDerivation != null)
             {
-                ((IDisposable) keyDerivation).Dispose();
+                keyDerivation.Dispose();
             }
         }
 
@@ -115,7 +115,7 @@ internal static class SaltedAesCipher
                 {
                     if (aes != null)
                     {
-                        ((IDisposable) aes).Dispose();
+                        aes.Dispose();
                     }
                 }
             }
@@ -123,7 +123,7 @@ internal static class SaltedAesCipher
             {
                 if (input != null)
                 {
-                    ((IDisposable) input).Dispose();
+                    input.Dispose();
                 }
             }
 
@@ -133,7 +133,7 @@ internal static class SaltedAesCipher
         {
             if (keyDerivation != null)
             {
-                ((IDisposable) keyDerivation).Dispose();
+                keyDerivation.Dispose();
             }
         }
     }
