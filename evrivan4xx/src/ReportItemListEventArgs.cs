@@ -2,12 +2,12 @@ using System;
 using System.Linq;
 using System.Text;
 
-internal sealed class ItemListEventArgs2 : EventArgs
+internal sealed class ReportItemListEventArgs : EventArgs
 {
     public string Name;
     public ReportItem[] Items;
 
-    public ItemListEventArgs2(string name, ReportItem[] items)
+    public ReportItemListEventArgs(string name, ReportItem[] items)
     {
         Name = name;
         this.Items = items;
@@ -28,7 +28,7 @@ internal sealed class ItemListEventArgs2 : EventArgs
     private static readonly string parentPathString = @"""parentPath";
     private static readonly string nameString = @"""name""";
     private static readonly string filesToFolderString = "foldersToBeCreated";
-    private ItemListEventArgs2()
+    private ReportItemListEventArgs()
     {
 
     }
