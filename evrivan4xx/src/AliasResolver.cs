@@ -20,13 +20,13 @@ internal sealed class AliasResolver
     /// <returns></returns>
     public static string Resolve(string path)
     {
-        var @do = PathUtils.GetFileExtension(path);
-        if (!string.IsNullOrEmpty(@do))
+        var extension = PathUtils.GetFileExtension(path);
+        if (!string.IsNullOrEmpty(extension))
         {
             // The extension is lower-cased and leading and trailing dots are trimmed, so ".TXT"
             // and "txt" look up the same key.
-            var @add = @do.ToLower();
-            @do = @add.Trim(new char[]
+            var lowerCase = extension.ToLower();
+            extension = lowerCase.Trim(new char[]
             {
                 '.'
             });
@@ -34,9 +34,9 @@ internal sealed class AliasResolver
 
         // The lookup is ordinal and case-sensitive, which is why the key was lower-cased above. A
         // null extension would make ContainsKey throw.
-        if (Map.ContainsKey(@do))
+        if (Map.ContainsKey(extension))
         {
-            return Map[@do];
+            return Map[extension];
         }
 
         return defaultValue;
@@ -50,11 +50,11 @@ internal sealed class AliasResolver
     {
         get
         {
-            var @do = syncRoot;
-            bool @if = false;
+            var lockObject = syncRoot;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(@do, ref @if);
+                Monitor.Enter(lockObject, ref lockTaken);
                 if (map == null)
                 {
                     // The keys must stay distinct. The collection initializer calls Add, which
@@ -368,9 +368,9 @@ internal sealed class AliasResolver
             {
                 // The lock is released only if Enter actually took it, so an exception during
                 // Enter does not lead to an unbalanced Exit.
-                if (@if)
+                if (lockTaken)
                 {
-                    Monitor.Exit(@do);
+                    Monitor.Exit(lockObject);
                 }
             }
 
