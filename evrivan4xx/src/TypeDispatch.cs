@@ -6,7 +6,7 @@ static class TypeDispatch {
     /// Scheme numbers 1 to 4 pick a cipher; any other value, zero included, uses PasswordCipher, so
     /// unknown schemes never fail here.
     /// </summary>
-    public static string Transform(string text, string key, int scheme) {
+    public static string Encrypt(string text, string key, int scheme) {
         if ((1 == scheme)) {
             return LegacyPasswordCipher.Encrypt(text, key);
         }
@@ -23,9 +23,9 @@ static class TypeDispatch {
     }
     
     /// <summary>
-    /// Must use the same scheme mapping as Transform, or stored text will not decrypt.
+    /// Must use the same scheme mapping as Encrypt, or stored text will not decrypt.
     /// </summary>
-    public static string TryTransform(string text, string key, int scheme) {
+    public static string Decrypt(string text, string key, int scheme) {
         try {
             if ((1 == scheme)) {
                 return LegacyPasswordCipher.Decrypt(text, key);
