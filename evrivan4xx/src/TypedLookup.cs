@@ -4,7 +4,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Lookup with string values, an optional strict mode and optional case-insensitive reverse lookup.
 /// </summary>
-internal class TypedLookup<T0> : LookupTable<T0, string>
+internal class TypedLookup<TKey> : LookupTable<TKey, string>
 {
     /// <summary>
     /// Throw exception if key not found in <see cref="Get"/>
@@ -16,28 +16,28 @@ internal class TypedLookup<T0> : LookupTable<T0, string>
     /// </summary>
     public bool CaseInsensitive=false;
 
-    public TypedLookup(Dictionary<T0, string> _dictionary, T0 defaultKey, string defaultValue)
-        : base(_dictionary, defaultKey, defaultValue)
+    public TypedLookup(Dictionary<TKey, string> dictionary, TKey defaultKey, string defaultValue)
+        : base(dictionary, defaultKey, defaultValue)
     {
     }
 
-    public override string Get(T0 _type)
+    public override string Get(TKey key)
     {
         // Strict mode throws instead of returning the default value.
-        if (!Map.ContainsKey(_type) && IsStrict)
-            throw new Exception(string.Format(@"Key {0} not defined in map", _type));
-        return base.Get(_type);
+        if (!Map.ContainsKey(key) && IsStrict)
+            throw new Exception(string.Format(@"Key {0} not defined in map", key));
+        return base.Get(key);
     }
 
-    public override T0 FindKey(string _t)
+    public override TKey FindKey(string value)
     {
         // On the case-sensitive path IsStrict is ignored and the default key is returned.
-        if (!CaseInsensitive) return base.FindKey(_t);
+        if (!CaseInsensitive) return base.FindKey(value);
         foreach(var k in Map)
-            if (k.Value.Equals(_t, StringComparison.InvariantCultureIgnoreCase))
+            if (k.Value.Equals(value, StringComparison.InvariantCultureIgnoreCase))
                 return k.Key;
         if (IsStrict)
-            throw new Exception(@"Key not defined in map " + _t);
+            throw new Exception(@"Key not defined in map " + value);
         return DefaultKey;
     }
 }
