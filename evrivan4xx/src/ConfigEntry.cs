@@ -17,18 +17,18 @@ internal sealed class ConfigEntry
         }
         set
         {
-            string @if;
+            string newName;
             // Null or empty input is replaced by a fixed fallback, so the name is never null after
             // assignment.
             if (string.IsNullOrEmpty(value))
             {
-                @if = StringTable.bi(15699);
+                newName = StringTable.bi(15699);
             }
             else
             {
-                @if = value;
+                newName = value;
             }
-            name = @if;
+            name = newName;
         }
     }
 
@@ -43,18 +43,18 @@ internal sealed class ConfigEntry
         }
         set
         {
-            string @if;
+            string newDescription;
             // The description uses the same rule as the name: empty or null becomes a fixed
             // fallback.
             if (string.IsNullOrEmpty(value))
             {
-                @if = StringTable.bi(15737);
+                newDescription = StringTable.bi(15737);
             }
             else
             {
-                @if = value;
+                newDescription = value;
             }
-            description = @if;
+            description = newDescription;
         }
     }
 
