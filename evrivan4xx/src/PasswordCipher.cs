@@ -22,16 +22,16 @@ internal static class PasswordCipher
 			return string.Empty;
 		}
 		// A fresh salt per call gives each token its own keys even with the same server secret.
-		byte[] array = RandomBytes(16);
+		byte[] salt = RandomBytes(16);
 		int iterations = 10000;
-		int num = 32;
+		int macLength = 32;
 		// A fresh IV per call means the same plaintext encrypts differently each time.
-		byte[] array2 = RandomBytes(16);
-		DeriveKeys(serverSecret, array, iterations, out var encKey, out var macKey);
-		byte[] ciphertext = AesEncrypt(Encoding.UTF8.GetBytes(plaintext), encKey, array2);
+		byte[] iv = RandomBytes(16);
+		DeriveKeys(serverSecret, salt, iterations, out var encKey, out var macKey);
+		byte[] ciphertext = AesEncrypt(Encoding.UTF8.GetBytes(plaintext), encKey, iv);
 		// The 32 written here must equal the HMAC-SHA256 output length appended below, because
 		// TryParse accepts only a MAC length of 32.
-		byte[] payload = BuildPayload(iterations, array, array2, ciphertext, num);
+		byte[] payload = BuildPayload(iterations, salt, iv, ciphertext, macLength);
 		byte[] result;
 		using (HMACSHA256 hMACSHA = new HMACSHA256(macKey))
 		{
@@ -65,14 +65,14 @@ internal static class PasswordCipher
 			return null;
 		}
 		DeriveKeys(serverSecret, salt, iterations, out var encKey, out var macKey);
-		byte[] array;
+		byte[] expectedMac;
 		using (HMACSHA256 hMACSHA = new HMACSHA256(macKey))
 		{
-			array = hMACSHA.ComputeHash(payloadAndMac, 0, authLen);
+			expectedMac = hMACSHA.ComputeHash(payloadAndMac, 0, authLen);
 		}
 		// The MAC is verified before any decryption, so a wrong secret or altered bytes never
 		// reach the CBC padding check.
-		if (!ConstantTimeEquals(mac, array))
+		if (!ConstantTimeEquals(mac, expectedMac))
 		{
 			return null;
 		}
@@ -143,52 +143,52 @@ internal static class PasswordCipher
 				return false;
 			}
 			iterations = binaryReader.ReadInt32();
-			int num = binaryReader.ReadInt32();
-			int num2 = binaryReader.ReadInt32();
-			int num3 = binaryReader.ReadInt32();
-			int num4 = binaryReader.ReadInt32();
+			int saltLength = binaryReader.ReadInt32();
+			int ivLength = binaryReader.ReadInt32();
+			int ciphertextLength = binaryReader.ReadInt32();
+			int macLength = binaryReader.ReadInt32();
 			// Caps the iteration count read from the token, because PBKDF2 runs before the MAC can
 			// be checked and an unbounded count would make a forged token arbitrarily expensive.
 			if (iterations <= 0 || iterations > 1000000)
 			{
 				return false;
 			}
-			if (num != 16)
+			if (saltLength != 16)
 			{
 				return false;
 			}
-			if (num2 != 16)
+			if (ivLength != 16)
 			{
 				return false;
 			}
-			if (num3 <= 0)
+			if (ciphertextLength <= 0)
 			{
 				return false;
 			}
-			if (num4 != 32)
+			if (macLength != 32)
 			{
 				return false;
 			}
-			salt = binaryReader.ReadBytes(num);
-			iv = binaryReader.ReadBytes(num2);
-			ciphertext = binaryReader.ReadBytes(num3);
-			if (salt.Length != num)
+			salt = binaryReader.ReadBytes(saltLength);
+			iv = binaryReader.ReadBytes(ivLength);
+			ciphertext = binaryReader.ReadBytes(ciphertextLength);
+			if (salt.Length != saltLength)
 			{
 				return false;
 			}
-			if (iv.Length != num2)
+			if (iv.Length != ivLength)
 			{
 				return false;
 			}
-			if (ciphertext.Length != num3)
+			if (ciphertext.Length != ciphertextLength)
 			{
 				return false;
 			}
 			// Everything read so far is what the MAC covers, so authLen marks where the MAC
 			// starts; Decrypt hashes exactly this prefix.
 			authLen = checked((int)input.Position);
-			mac = binaryReader.ReadBytes(num4);
-			if (mac.Length != num4)
+			mac = binaryReader.ReadBytes(macLength);
+			if (mac.Length != macLength)
 			{
 				return false;
 			}
@@ -274,16 +274,16 @@ internal static class PasswordCipher
 		}
 		// Seeding with the length XOR makes arrays of different length compare unequal even when
 		// the shorter one is a zero-padded prefix of the longer.
-		int num = left.Length ^ right.Length;
-		int num2 = Math.Max(left.Length, right.Length);
+		int difference = left.Length ^ right.Length;
+		int length = Math.Max(left.Length, right.Length);
 		// Runs over the longer length with no early exit, so the time taken does not reveal where
 		// the first differing byte is.
-		for (int i = 0; i < num2; i++)
+		for (int i = 0; i < length; i++)
 		{
-			byte b2 = ((i < left.Length) ? left[i] : ((byte)0));
-			byte b3 = ((i < right.Length) ? right[i] : ((byte)0));
-			num |= b2 ^ b3;
+			byte leftByte = ((i < left.Length) ? left[i] : ((byte)0));
+			byte rightByte = ((i < right.Length) ? right[i] : ((byte)0));
+			difference |= leftByte ^ rightByte;
 		}
-		return num == 0;
+		return difference == 0;
 	}
 }
