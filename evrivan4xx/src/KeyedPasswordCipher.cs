@@ -10,11 +10,11 @@ internal static class KeyedPasswordCipher {
         }
 
         string retVal = null;
-        using (var dam = new Rfc2898DeriveBytes(password, SaltBytes)) //используем SaltBytes
+        using (var pdb = new Rfc2898DeriveBytes(password, SaltBytes)) //используем SaltBytes
 
         {
             using (var descsp = new DESCryptoServiceProvider()) {
-                descsp.Key = dam.GetBytes(descsp.KeySize / 8); //создаем ключ из пароля и пароль
+                descsp.Key = pdb.GetBytes(descsp.KeySize / 8); //создаем ключ из пароля и пароль
                 using (var desEncryptor = descsp.CreateEncryptor(descsp.Key, descsp.IV)) { //создаем объект шифрования
                     // Записываем зашифрованные данные в MemoryStream
                     using (var msEncrypt = new MemoryStream())
@@ -48,9 +48,9 @@ internal static class KeyedPasswordCipher {
                 using (var descsp = new DESCryptoServiceProvider()) {
                     descsp.Key = pdb.GetBytes(descsp.KeySize / 8); //создаем ключ и пароль
                     descsp.IV = ReadByteArray(ms);
-                    using (var desEncryptor = descsp.CreateDecryptor(descsp.Key, descsp.IV)) { //создаем объект дешифрования
+                    using (var desDecryptor = descsp.CreateDecryptor(descsp.Key, descsp.IV)) { //создаем объект дешифрования
                         //используем источник данных CryptoStream
-                        using (var sr = new StreamReader(new CryptoStream(ms, desEncryptor, CryptoStreamMode.Read))) {
+                        using (var sr = new StreamReader(new CryptoStream(ms, desDecryptor, CryptoStreamMode.Read))) {
                             //читаем расшифрованные данные
                             retVal = sr.ReadToEnd();
                         }
