@@ -6,7 +6,7 @@ internal abstract class Crc32Algorithm : HashAlgorithm
   /// <summary>
   /// Equal to uint.MaxValue, the standard CRC-32 starting register.
   /// </summary>
-  private uint value = 4294967295U;
+  private uint value = uint.MaxValue;
 
   protected Crc32Algorithm(uint poly)
   {

@@ -61,7 +61,7 @@ internal sealed class Expression
     /// </summary>
     public string Render()
     {
-        if ((Kind == 0 ? 0 : 1) == 0)
+        if (Kind == 0)
         {
             return RenderDefault();
         }

@@ -106,8 +106,7 @@ internal static class PasswordCipher
 			binaryWriter.Write(iv);
 			binaryWriter.Write(ciphertext);
 			binaryWriter.Flush();
-			byte[] result = memoryStream.ToArray();
-			return result;
+			return memoryStream.ToArray();
 		}
 		finally
 		{
