@@ -22,7 +22,7 @@ sealed class ArrayNode : WrappedTypeNode {
     /// <summary>
     /// True only when at least one element is present; null and empty give no suffix.
     /// </summary>
-    public bool Wrapped {
+    public bool HasElements {
         get {
             return ((this.Elements != null) 
                         && (this.Elements.Length > 0));
@@ -43,7 +43,7 @@ sealed class ArrayNode : WrappedTypeNode {
         // The suffix is cached on first use, so changing Elements after that does not change
         // DisplayName.
         if ((this.elementSuffix == null)) {
-            this.elementSuffix = ((this.Wrapped == true) 
+            this.elementSuffix = ((this.HasElements == true) 
                         ? this.FormatElements(this.Elements) 
                         : "");
         }
