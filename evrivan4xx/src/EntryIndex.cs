@@ -35,7 +35,7 @@ internal abstract class EntryIndex
     /// </summary>
     public static ClientCredentials LoadCredentials(string accountPath)
     {
-        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.ba.t_, accountPath))));
+        return ClientCredentials.FromProfile(ServerProfile.FromXml(File.ReadAllText(Path.Combine(AppConfig.Current.SettingsFolder, accountPath))));
     }
 
     public abstract FileEntry ResolveEntry(string path);
