@@ -137,7 +137,7 @@ public static class FileIconCache
             }
 
             // Call the "Icon" method.
-            System.Drawing.Icon icon = cg.mu.a(extension, 1, false);
+            System.Drawing.Icon icon = ShellIcon.ForExtension(extension, 1, false);
 
             // Check if there's no icon instance.
             if (icon == null)

@@ -3,16 +3,13 @@
 /// does not have, so no extension has a shell icon here and the result is null, which
 /// FileIconCache turns into its fallback index.
 /// </summary>
-public static class cg
+public static class ShellIcon
 {
-    public static class mu
+    /// <param name="extension">The extension, with its dot.</param>
+    /// <param name="size">0 for the large icon, 1 for the small one.</param>
+    /// <param name="linkOverlay">Whether the shortcut arrow is drawn over the icon.</param>
+    public static System.Drawing.Icon ForExtension(string extension, int size, bool linkOverlay)
     {
-        /// <param name="extension">The extension, with its dot.</param>
-        /// <param name="size">0 for the large icon, 1 for the small one.</param>
-        /// <param name="linkOverlay">Whether the shortcut arrow is drawn over the icon.</param>
-        public static System.Drawing.Icon a(string extension, int size, bool linkOverlay)
-        {
-            return null;
-        }
+        return null;
     }
 }
