@@ -26,7 +26,7 @@ public static class ClipboardHelper
         {
             // This may return null, for example when no holder could be found, so the name falls
             // back to the localized text below.
-            System.Diagnostics.Process process = es.v();
+            System.Diagnostics.Process process = ClipboardOwner.FindProcess();
 
             // Assign the process name.
             string name = process != null ? process.ProcessName : LocalizedText.bh(48158);
@@ -56,7 +56,7 @@ public static class ClipboardHelper
         catch
         {
             // Same lookup as in CopyText; a null result is handled the same way.
-            System.Diagnostics.Process process = es.v();
+            System.Diagnostics.Process process = ClipboardOwner.FindProcess();
 
             // Assign the process name.
             string name = process != null ? process.ProcessName : LocalizedText.bh(48228);

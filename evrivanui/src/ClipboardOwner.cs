@@ -3,9 +3,9 @@
 /// does not have, so no holder is ever known here and the result is null, which ClipboardHelper
 /// handles with its fallback text.
 /// </summary>
-public static class es
+public static class ClipboardOwner
 {
-    public static System.Diagnostics.Process v()
+    public static System.Diagnostics.Process FindProcess()
     {
         return null;
     }
