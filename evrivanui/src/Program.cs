@@ -76,7 +76,7 @@ static class Program
         }
         finally
         {
-            if (mutex != null) ((IDisposable)mutex).Dispose();
+            if (mutex != null) mutex.Dispose();
         }
 
         return true;
