@@ -17,8 +17,8 @@ public static class HashUtil
   /// </summary>
   public static byte[] ComputeSha256(byte[] data, int length = 0)
   {
-    using (SHA256 shA256 = SHA256.Create())
-      return shA256.ComputeHash(data, 0, length > 0 ? length : data.Length);
+    using (SHA256 sha256 = SHA256.Create())
+      return sha256.ComputeHash(data, 0, length > 0 ? length : data.Length);
   }
 
   public static string ComputeHmacSha256Hex(string text, string key)
@@ -28,12 +28,12 @@ public static class HashUtil
 
   public static byte[] ComputeHmacSha256(byte[] data, byte[] key)
   {
-    using (HMACSHA256 hmacshA256 = new HMACSHA256(key))
-      return hmacshA256.ComputeHash(data);
+    using (HMACSHA256 hmac = new HMACSHA256(key))
+      return hmac.ComputeHash(data);
   }
 
   /// <summary>
   /// The 64 is the hex length of a 32-byte SHA-256 digest, two characters per byte.
   /// </summary>
-  public static bool IsSha256Hex(string text) => HexConverter.IsHexOfLength(text, 64 /*0x40*/);
+  public static bool IsSha256Hex(string text) => HexConverter.IsHexOfLength(text, 64);
 }
