@@ -25,7 +25,7 @@ public class FsArgs : EventArgs
 	public static FsArgs FromXml(string xml)
 	{
 		// Each child node's outer XML is parsed separately back into an item.
-		return new FsArgs((from node in fw.c(xml).av_
+		return new FsArgs((from node in XmlSettingsDocument.Create(xml).Children
 		select fs.d(node.OuterXml)).ToArray<fs>());
 	}
 
