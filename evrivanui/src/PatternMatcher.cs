@@ -5,7 +5,7 @@ public static class PatternMatcher
 	public static bool MatchesEitherPattern(string text)
 	{
 		// The second pattern is only tried when the first fails.
-		return (!PatternMatcher.firstPattern.IsMatch(text)) ? PatternMatcher.secondPattern.IsMatch(text) : true;
+		return PatternMatcher.firstPattern.IsMatch(text) || PatternMatcher.secondPattern.IsMatch(text);
 	}
 
 	/// <summary>
