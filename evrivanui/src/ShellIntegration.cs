@@ -128,7 +128,7 @@ public static class ShellIntegration
     [System.Serializable]
     private sealed class ControllerFactory
     {
-        public static readonly ShellIntegration.ControllerFactory Instance = new ShellIntegration.ControllerFactory();
+        public static readonly ControllerFactory Instance = new ControllerFactory();
 
         public ControllerFactory()
         {
