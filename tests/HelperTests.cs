@@ -5,7 +5,7 @@ using Xunit;
 using static ServiceHost;
 
 /// <summary>
-/// Rules of the service's own helpers that the jobs rest on: the path helpers behind the temp,
+/// Rules of the service's own helpers that its work rests on: the path helpers behind the temp,
 /// data and download files, and the password cipher.
 /// </summary>
 public class HelperTests

@@ -8,7 +8,7 @@ using Xunit;
 using static ServiceHost;
 
 /// <summary>
-/// The jobs S1-S13 of the service (shared/PLAN.md), each through the real code: the service started
+/// What the service does, each through the real code: the service started
 /// and stopped as mono-service does it, the operating system played through the driver stand-in
 /// (stubs/CBFS.cs), S3 on moto_server. Where a hidden string decides a result (HTTP methods and
 /// header names behind StringTable), the test stops at the outcome the program really gives.
@@ -23,7 +23,7 @@ public class ServiceTests
         this.host = host;
     }
 
-    // S1: start mounts every drive of the container (log started, data folders made); stop unmounts them all.
+    // Start mounts every drive of the container (log started, data folders made); stop unmounts them all.
     [Fact]
     public void StartMountsEveryDriveAndStopUnmountsThem()
     {
@@ -40,7 +40,7 @@ public class ServiceTests
         Assert.All(Drives.Keys, letter => Mounted(letter));
     }
 
-    // S1: the built exe under mono-service mounts the README's drive, and SIGTERM stops it.
+    // The built exe under mono-service mounts the README's drive, and SIGTERM stops it.
     [Fact]
     public void MonoServiceStartsAndStopsTheExe()
     {
@@ -70,7 +70,7 @@ public class ServiceTests
         }
     }
 
-    // S2: a start with the driver missing installs it through ServiceManager, then mounts.
+    // A start with the driver missing installs it through ServiceManager, then mounts.
     [Fact]
     public void MissingDriverIsInstalledAtStart()
     {
@@ -84,7 +84,7 @@ public class ServiceTests
         Mounted("S:");
     }
 
-    // S3: volume size, label and id; a relabel is served and saved in the drives container.
+    // Volume size, label and id; a relabel is served and saved in the drives container.
     [Fact]
     public void VolumeInformationAndRelabel()
     {
@@ -101,7 +101,7 @@ public class ServiceTests
         new System.Xml.XmlDocument().LoadXml(saved);
     }
 
-    // S4 and the folder rules of ResolveEntry: a key is a file, a marker or a key below makes a
+    // File info and the folder rules of ResolveEntry: a key is a file, a marker or a key below makes a
     // folder, a junk name and an absent key are missing.
     [Fact]
     public void FileAndFolderInfo()
@@ -120,7 +120,7 @@ public class ServiceTests
         Assert.Equal(2, ErrorOf(() => drive.GetFileInfo("\\info\\absent.txt")));
     }
 
-    // S5: a listing gives the folder's files and subfolders (then closes); is-folder-empty.
+    // A listing gives the folder's files and subfolders (then closes); is-folder-empty.
     [Fact]
     public void ListFolderAndEmptiness()
     {
@@ -140,7 +140,7 @@ public class ServiceTests
         Assert.Equal("NoSuchBucket", Mounted("F:").EnumerateDirectory("\\").Single().FileName);
     }
 
-    // S6: both reads of a remote file stop where hidden strings decide: the ranged read at its Range
+    // Both reads of a remote file stop where hidden strings decide: the ranged read at its Range
     // header (set through a method named by one) returns no data; the whole-file download for the
     // memory cache sends its GET, whose hidden method the server refuses, and the read fails.
     [Fact]
@@ -160,7 +160,7 @@ public class ServiceTests
         Assert.Equal(31, ErrorOf(() => Mounted("M:").ReadAllBytes("\\read\\shrunk.txt")));
     }
 
-    // S7: a written file is uploaded on close through the upload queue, and its entry takes the size.
+    // A written file is uploaded on close through the upload queue, and its entry takes the size.
     [Fact]
     public void WrittenFileIsUploadedOnClose()
     {
@@ -179,7 +179,7 @@ public class ServiceTests
         Assert.True(Eventually(() => host.Http("GET", "up/parallel.bin").Item2.SequenceEqual(data)));
     }
 
-    // S7: a resize of a file whose upload still waits in the queue (behind a large one) keeps the
+    // A resize of a file whose upload still waits in the queue (behind a large one) keeps the
     // queued content.
     [Fact]
     public void ResizeOfAQueuedFileKeepsItsContent()
@@ -193,7 +193,7 @@ public class ServiceTests
         Assert.True(Eventually(() => host.Get("up/queued.txt") == "hello"));
     }
 
-    // S7: a failed upload drops the cached entry and notifies the folder's watchers (2: removed).
+    // A failed upload drops the cached entry and notifies the folder's watchers (2: removed).
     [Fact]
     public void FailedUploadIsNoticed()
     {
@@ -203,7 +203,7 @@ public class ServiceTests
         Assert.Equal(2, ErrorOf(() => drive.GetFileInfo("\\lost.txt")));
     }
 
-    // S8: a new folder is a marker object in the bucket.
+    // A new folder is a marker object in the bucket.
     [Fact]
     public void CreateFolderPutsItsMarker()
     {
@@ -213,7 +213,7 @@ public class ServiceTests
         Assert.Equal((long)FileAttributes.Directory, drive.GetFileInfo("\\made").Attributes);
     }
 
-    // S9: the DELETE's method is a hidden string that the server refuses, so the driver reports 31
+    // The DELETE's method is a hidden string that the server refuses, so the driver reports 31
     // (for a file and for a folder) and the objects stay.
     [Fact]
     public void DeleteReportsTheRefusedRequest()
@@ -227,7 +227,7 @@ public class ServiceTests
         Assert.True(Eventually(() => host.Log.Contains("Listing " + host.Bucket + "/del/d.txt: The remote server returned an error: (405)")));
     }
 
-    // S10: a rename moves the object; a folder rename moves its marker and everything below it.
+    // A rename moves the object; a folder rename moves its marker and everything below it.
     [Fact]
     public void RenameMovesFilesAndFolders()
     {
@@ -246,7 +246,7 @@ public class ServiceTests
         Assert.Null(host.Get("rdir/x.txt"));
     }
 
-    // S11: a cached entry (here a miss) is served until it expires, then the server's answer is
+    // A cached entry (here a miss) is served until it expires, then the server's answer is
     // served and kept.
     [Fact]
     public void MetadataCacheExpires()
@@ -261,7 +261,7 @@ public class ServiceTests
         Assert.Equal(4, drive.GetFileInfo("\\late.txt").Size);
     }
 
-    // S11: a mount purges stale temp files of the drive's data folder and starts with empty caches.
+    // A mount purges stale temp files of the drive's data folder and starts with empty caches.
     [Fact]
     public void MountPurgesTempFilesAndFlushesCaches()
     {
@@ -275,7 +275,7 @@ public class ServiceTests
         Assert.Equal(5, Mounted("S:").GetFileInfo("\\fresh.txt").Size);
     }
 
-    // S12: a crash report is written once to the crash files and to the log.
+    // A crash report is written once to the crash files and to the log.
     [Fact]
     public void CrashReportGoesToCrashFileAndLog()
     {
@@ -289,7 +289,7 @@ public class ServiceTests
         Assert.True(Eventually(() => host.Log.Contains("Error " + "_29843")) && host.Log.Contains(crash.Message));
     }
 
-    // S13: in a tampered state the start mounts nothing.
+    // In a tampered state the start mounts nothing.
     [Fact]
     public void TamperedStateRefusesTheMount()
     {

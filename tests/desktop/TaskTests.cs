@@ -3,7 +3,7 @@ using System.Linq;
 using Xunit;
 
 /// <summary>
-/// The one-off tasks (U3-U6) and the crash path (U9), each run as the program starts it:
+/// The one-off tasks and the crash path, each run as the program starts it:
 /// `mono evrivanui.exe TASK` under the test's X display.
 /// </summary>
 public class TaskTests

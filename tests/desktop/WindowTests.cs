@@ -6,8 +6,9 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// The window path (U1, U7, U8) as `mono evrivanui.exe` runs it, and the service control from
-/// the window (U2) in this process, where its toolbar can be clicked.
+/// The window path (update check, window, settings written on close) as `mono evrivanui.exe`
+/// runs it, and the service control from the window in this process, where its toolbar can be
+/// clicked.
 /// </summary>
 public class WindowTests
 {
