@@ -131,7 +131,7 @@ internal sealed class CachedRangeDownload : FileJob
 	private void OnChunkFinished(object sender, EventArgs e)
 	{
 		ChangeEventArgs operation = sender as ChangeEventArgs;
-		// Throws if the sender is not an ChangeEventArgs.
+		// Throws if the sender is not a ChangeEventArgs.
 		if (!operation.Succeeded)
 		{
 			return;

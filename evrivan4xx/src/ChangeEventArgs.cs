@@ -3,7 +3,7 @@ using System.Net;
 
 /// <summary>
 /// A PUT of one object whose body is the local file LocalPath, or empty when there is none; the
-/// base of the requests that write an object.
+/// base of the requests that write an object (not an EventArgs, despite its name).
 /// </summary>
 internal abstract class ChangeEventArgs : FileTransferBase
 {
