@@ -7,7 +7,10 @@
 // Running means: mono-service's lock file (beside it in the temp folder, "<exe file name>.lock")
 // holds the id of a live process; mono-service removes the file once OnStop has returned.
 // Stop sends that process SIGTERM and notes its id in "<lock file>.stop", so that the process
-// reads as StopPending until the lock file is gone.
+// reads as StopPending until the lock file is gone. A service process that ended without
+// removing its lock file (SIGTERM before mono-service handles it) leaves it with a dead id, and
+// mono-service starts nothing while it exists: Start removes such a lock file, and its ".stop"
+// file, before it runs mono-service.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -65,6 +68,12 @@ namespace System.ServiceProcess
             if (ReadStatus() != ServiceControllerStatus.Stopped)
             {
                 throw new InvalidOperationException("Service " + ServiceName + " is already running.");
+            }
+            int pid;
+            if (TryReadLock(out pid) && !IsAlive(pid))
+            {
+                File.Delete(LockPath);
+                File.Delete(LockPath + ".stop");
             }
             var exe = ExePath;
             var startInfo = new ProcessStartInfo("mono-service", string.Format("-l:\"{0}\" -d:\"{1}\" \"{2}\"", LockPath, Path.GetDirectoryName(exe), exe))
